@@ -1,0 +1,6 @@
+namespace AllaDor.Infrastructure.Auth.Entities;
+
+public abstract class EntityBase
+{
+    public long Id { get; set; }
+}
