@@ -51,6 +51,23 @@ internal static class SylaraOpenHttp
         }
     }
 
+    /// <summary>发送任意请求体（如固件 multipart），超时由调用方给定。</summary>
+    internal static async Task<(HttpStatusCode Status, string Body)> PostContentAsync(
+        string ip,
+        DeviceCredentials credentials,
+        string path,
+        HttpContent content,
+        TimeSpan timeout,
+        CancellationToken cancellationToken)
+    {
+        using var client = CreateClient(ip, credentials);
+        client.Timeout = timeout;
+        using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = content };
+        using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        return (response.StatusCode, body);
+    }
+
     private static HttpRequestMessage CreateRequest(string path, string json) =>
         new(HttpMethod.Post, path)
         {
@@ -93,7 +110,7 @@ internal static class SylaraOpenHttp
             new AuthenticationHeaderValue("Basic", token);
     }
 
-    private static bool IsConnectionDrop(Exception ex)
+    internal static bool IsConnectionDrop(Exception ex)
     {
         Exception? current = ex;
         while (current is not null)

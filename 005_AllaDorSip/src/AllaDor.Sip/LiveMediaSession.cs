@@ -14,7 +14,7 @@ internal static class LiveMediaSession
     internal const int RtpPortStart = 40000;
     internal const int RtpPortEnd = 40199;
 
-    internal static VoIPMediaSession Create(AudioExtrasSource audioSource, IPAddress bindAddress)
+    internal static VoIPMediaSession Create(AudioExtrasSource audioSource, IPAddress? bindAddress = null)
     {
         lock (Gate)
         {

@@ -92,7 +92,7 @@ public sealed class SipInboundCallService : ISipInboundCallService, IDisposable
         var ua = new SIPUserAgent(transport, null, true);
         ua.OnIncomingCall += (userAgent, req) =>
             _ = HandleIncomingCallAsync(userAgent, req);
-        ua.OnCallHungup += _ =>
+        ua.OnCallHungup += dialogue =>
         {
             if (_peerCalls.HasActiveCall)
                 _ = _peerCalls.EndAsync("remote-hangup");

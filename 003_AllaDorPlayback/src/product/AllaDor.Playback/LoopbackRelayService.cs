@@ -197,7 +197,7 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
         resolved.EnsureHasTargets("没有可呼叫的终端。SIP 配置只需下发一次；若从未配置过，请到「区域管理」点一次「自动配置 SIP 注册」。");
 
         var result = await _sipCaller
-            .CallAndTalkAsync(resolved.Targets, cancellationToken, replaceActiveCall: true, returnWhenFirstConnected)
+            .CallAndTalkAsync(resolved.Targets, cancellationToken, hangupOthersFirst: true, returnWhenFirstConnected)
             .ConfigureAwait(false);
 
         if (result.Success)
@@ -816,7 +816,7 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
                     .CallAndTalkAsync(
                         inviteTargets,
                         cancellationToken,
-                        replaceActiveCall: false,
+                        hangupOthersFirst: false,
                         returnWhenFirstConnected: false)
                     .ConfigureAwait(false);
 

@@ -170,42 +170,42 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
     {
         if (_capture.IsCapturing)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Blocked, "喊话中无法暂停。");
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.InvalidState, "喊话中无法暂停。");
         }
 
         if (!_playback.IsPlaying)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Idle, "当前没有正在播放的任务。");
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.InvalidState, "当前没有正在播放的任务。");
         }
 
         if (_playback.IsPaused)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Unchanged, "已暂停");
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.NoOp, "已暂停");
         }
 
         await PauseGlobalFilePlaybackAsync(cancellationToken).ConfigureAwait(false);
-        return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Applied, "已暂停");
+        return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Success, "已暂停");
     }
 
     public async Task<ConsolePlaybackControlOutcome> TryResumeGlobalFilePlaybackAsync(CancellationToken cancellationToken = default)
     {
         if (_capture.IsCapturing)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Blocked, "喊话中无法继续播放。");
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.InvalidState, "喊话中无法继续播放。");
         }
 
         if (!_playback.IsPlaying)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Idle, "当前没有可继续的播放。");
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.InvalidState, "当前没有可继续的播放。");
         }
 
         if (!_playback.IsPaused)
         {
-            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Unchanged, null);
+            return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.NoOp, null);
         }
 
         await ResumeGlobalFilePlaybackAsync(cancellationToken).ConfigureAwait(false);
-        return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Applied, null);
+        return new ConsolePlaybackControlOutcome(ConsolePlaybackControlKind.Success, null);
     }
 
     private IReadOnlyList<ScheduleNotificationItem> DrainScheduleNotifications() =>
@@ -331,7 +331,7 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
             return;
         }
 
-        if (!_playback.TryReplaceSessionSource(id, nextTrack, restartCadence: false))
+        if (!_playback.TryReplaceSessionSource(id, nextTrack, loopFilePlayback: false))
         {
             _playlists.Remove(id);
         }
@@ -375,9 +375,9 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
         }
 
         var engineId = BroadcastTaskEngineRegistry.ResolveEngine(task);
-        if (engineId is BroadcastTaskEngineId.WebShout or BroadcastTaskEngineId.EmergencyBroadcast)
+        if (engineId is BroadcastTaskEngineId.Shout or BroadcastTaskEngineId.EmergencyShout)
         {
-            return BroadcastStartResult.Failed(engineId == BroadcastTaskEngineId.WebShout
+            return BroadcastStartResult.Failed(engineId == BroadcastTaskEngineId.Shout
                 ? "喊话任务请从调度台发起。"
                 : "紧急喊话请从调度台发起。");
         }

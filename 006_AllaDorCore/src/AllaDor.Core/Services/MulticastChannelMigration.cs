@@ -6,7 +6,7 @@ namespace AllaDor.Core.Services;
 /// <summary>将组播地址迁入组播频道表，并解除旧版分区直写字段。</summary>
 public static class MulticastChannelMigration
 {
-    public static bool Migrate(AppConfig config, BroadcastFileMediaDeliveryMode deliveryMode = BroadcastFileMediaDeliveryMode.Multicast)
+    public static bool Migrate(AppConfig config, BroadcastFileMediaDeliveryMode deliveryMode = BroadcastFileMediaDeliveryMode.Hotspot)
     {
         var changed = false;
 
@@ -123,7 +123,7 @@ public static class MulticastChannelMigration
     {
         return deliveryMode switch
         {
-            BroadcastFileMediaDeliveryMode.Multicast => HotspotZoneMulticastDefaults.HasValidMulticast(zone),
+            BroadcastFileMediaDeliveryMode.Hotspot => HotspotZoneMulticastDefaults.HasValidMulticast(zone),
             _ => ZoneMulticastDefaults.HasValidMulticast(zone)
         };
     }
@@ -132,7 +132,7 @@ public static class MulticastChannelMigration
     {
         return deliveryMode switch
         {
-            BroadcastFileMediaDeliveryMode.Multicast => HotspotMulticastChannelDefaults.HasValidMulticast(channel),
+            BroadcastFileMediaDeliveryMode.Hotspot => HotspotMulticastChannelDefaults.HasValidMulticast(channel),
             _ => MulticastChannelDefaults.HasValidMulticast(channel)
         };
     }
@@ -144,7 +144,7 @@ public static class MulticastChannelMigration
     {
         switch (deliveryMode)
         {
-            case BroadcastFileMediaDeliveryMode.Multicast:
+            case BroadcastFileMediaDeliveryMode.Hotspot:
                 HotspotMulticastChannelDefaults.AssignIfUnset(channel, all);
                 break;
             default:

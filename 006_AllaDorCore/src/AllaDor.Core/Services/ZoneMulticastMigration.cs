@@ -8,7 +8,7 @@ public static class ZoneMulticastMigration
 {
     public static bool MigrateMissingMulticastAddresses(
         AppConfig config,
-        BroadcastFileMediaDeliveryMode deliveryMode = BroadcastFileMediaDeliveryMode.Multicast)
+        BroadcastFileMediaDeliveryMode deliveryMode = BroadcastFileMediaDeliveryMode.Hotspot)
     {
         return MulticastChannelMigration.Migrate(config, deliveryMode);
     }

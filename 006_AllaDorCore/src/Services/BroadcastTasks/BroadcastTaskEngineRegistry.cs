@@ -12,7 +12,7 @@ internal static class BroadcastTaskEngineRegistry
         {
             return string.Equals(task.EmergencyType, "shout", StringComparison.OrdinalIgnoreCase)
                 ? BroadcastTaskEngineId.EmergencyShout
-                : BroadcastTaskEngineId.EmergencyAudio;
+                : BroadcastTaskEngineId.EmergencyMusic;
         }
 
         return task.Category.Trim().ToLowerInvariant() switch

@@ -102,7 +102,7 @@ internal static class SylaraL2CaptureDeviceResolver
     private static bool IsUsableDevice(LibPcapLiveDevice device)
     {
         if (device.Name.Contains("Loopback", StringComparison.OrdinalIgnoreCase)
-            || device.Description.Contains("Loopback", StringComparison.OrdinalIgnoreCase)
+            || device.Description?.Contains("Loopback", StringComparison.OrdinalIgnoreCase) == true
             || device.Name.Contains("NPF_Loopback", StringComparison.OrdinalIgnoreCase))
         {
             return false;

@@ -390,11 +390,11 @@ internal sealed class BroadcastTaskAutoStopService
                 originalDeadlineUtc,
                 parkedAtUtc,
                 DateTime.UtcNow);
-            BroadcastTaskRuntimeLog.AutoStopRestore(taskId, beforeExtend, originalDeadlineUtc, extended: true);
+            BroadcastTaskRuntimeLog.AutoStopRestore(taskId, beforeExtend, originalDeadlineUtc, extendedForPreemptPause: true);
         }
         else
         {
-            BroadcastTaskRuntimeLog.AutoStopRestore(taskId, originalDeadlineUtc, originalDeadlineUtc, extended: false);
+            BroadcastTaskRuntimeLog.AutoStopRestore(taskId, originalDeadlineUtc, originalDeadlineUtc, extendedForPreemptPause: false);
         }
 
         if (originalDeadlineUtc <= DateTime.UtcNow)

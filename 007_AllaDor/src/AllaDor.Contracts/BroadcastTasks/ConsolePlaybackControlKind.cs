@@ -1,0 +1,15 @@
+namespace AllaDor.Contracts.BroadcastTasks;
+
+/// <summary>控制台暂停 / 继续的结果类别。</summary>
+public enum ConsolePlaybackControlKind
+{
+    Success,
+    NoOp,
+    NotSupported,
+    InvalidState,
+    SendFailed,
+    Applied,
+    Unchanged,
+    Idle,
+    Blocked
+}

@@ -1,0 +1,9 @@
+namespace AllaDor.Contracts.BroadcastTasks;
+
+public enum ScheduledPlanStartOutcomeKind
+{
+    Started,
+    Blocked,
+    ConfigurationInvalid,
+    CoordinatorRejected
+}

@@ -1,0 +1,63 @@
+using AllaDor.Contracts.Models;
+using AllaDor.Contracts.Sip;
+using AllaDor.Sip;
+using SIPSorcery.SIP;
+using SIPSorcery.SIP.App;
+
+namespace AllaDor.Tests.Sip;
+
+public sealed class SipInboundCallServiceTests : IDisposable
+{
+    private readonly List<Terminal> _terminals = [new() { Id = "t1", Name = "门厅", SipExtension = "2001", IpAddress = "127.0.0.1" }];
+    private readonly SipInboundCallService _inbound;
+    private readonly BuiltInSipServerService _server;
+    private readonly SipTestPeer _terminal = new();
+    private readonly int _port = SipTestPeer.FreeUdpPort();
+    private bool _outboundBusy;
+
+    public SipInboundCallServiceTests()
+    {
+        _inbound = new SipInboundCallService(new SipInboundAudioHub(), () => _terminals, () => _outboundBusy);
+        _server = new BuiltInSipServerService(_inbound);
+        _server.Start(new SipRegistrarOptions { BindAddress = "127.0.0.1", Port = _port }, []);
+    }
+
+    [Fact]
+    public async Task ConsoleCall_RingsIsAnsweredAndHungUp()
+    {
+        var caller = new SIPUserAgent(_terminal.Transport, null);
+        var call = SipTestPeer.Call(caller, $"sip:0@127.0.0.1:{_port}", "2001");
+
+        await SipTestPeer.WaitUntil(() => _inbound.GetState().Ringing);
+        Assert.Equal(("2001", "门厅", "t1"), (_inbound.GetState().CallerExtension, _inbound.GetState().CallerDisplayName, _inbound.GetState().TerminalId));
+
+        await _inbound.AnswerAsync();
+        Assert.True(await call.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.True(_inbound.IsConnected && caller.IsCallActive);
+
+        await _inbound.HangupAsync();
+        Assert.False(_inbound.HasActiveCall);
+        await SipTestPeer.WaitUntil(() => !caller.IsCallActive);
+        Assert.Empty(_inbound.GetSnapshot().Missed);
+    }
+
+    [Fact]
+    public async Task ConsoleCall_WhileBroadcastingIsRefusedBusyAndListedAsMissed()
+    {
+        _outboundBusy = true;
+        var caller = new SIPUserAgent(_terminal.Transport, null);
+        SIPResponse? refusal = null;
+        caller.ClientCallFailed += (_, _, response) => refusal = response;
+
+        Assert.False(await SipTestPeer.Call(caller, $"sip:0@127.0.0.1:{_port}", "2001").WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(486, refusal?.StatusCode);
+        Assert.Equal("2001", Assert.Single(_inbound.GetSnapshot().Missed).CallerExtension);
+        Assert.False(_inbound.HasActiveCall);
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        _terminal.Dispose();
+    }
+}
