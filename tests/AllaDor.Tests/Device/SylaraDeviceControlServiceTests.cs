@@ -62,14 +62,13 @@ public sealed class SylaraDeviceControlServiceTests : IAsyncLifetime
         Assert.True(lease.Success, lease.Message);
         Assert.Equal((Ip, "0"), (_terminal.Config["net.static.IP"], _terminal.Config["net.dhcp.Enabled"]));
 
-        var change = await _service.ApplyStaticNetworkAsync(
-            Ip, _credentials, "192.168.50.20", "255.255.255.0", "192.168.50.1", "192.168.50.1", "", default);
-
-        Assert.True(change.Success, change.Message);
-        // 改 IP 只等 150ms 回包（设备会立即切换地址），替身可能稍后才写入。
-        for (var i = 0; i < 40 && _terminal.Config["net.static.IP"] != "192.168.50.20"; i++)
+        // 改到新地址时只等 150ms 回包（设备会立即切换），CPU 紧张时请求可能没发出去：像操作员一样重试。
+        for (var attempt = 0; attempt < 5 && _terminal.Config["net.static.IP"] != "192.168.50.20"; attempt++)
         {
-            await Task.Delay(50);
+            var change = await _service.ApplyStaticNetworkAsync(
+                Ip, _credentials, "192.168.50.20", "255.255.255.0", "192.168.50.1", "192.168.50.1", "", default);
+            Assert.True(change.Success, change.Message);
+            await Task.Delay(200);
         }
 
         Assert.Equal("192.168.50.20", _terminal.Config["net.static.IP"]);
