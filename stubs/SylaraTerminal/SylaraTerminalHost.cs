@@ -1,4 +1,4 @@
-// Stand-in for a Sylara terminal: the HTTP JSON API (POST /api/device, /api/config, /api/device_info, /api/upgrade;
+// Stand-in for a Sylara terminal: the HTTP JSON API (POST /api/device incl. stoptask/stopalltask/synctime, /api/config, /api/device_info, /api/upgrade;
 // with and without trailing slash; HTTP Basic auth) and the stored config values.
 using System.Net;
 using System.Text;
@@ -29,6 +29,14 @@ public sealed partial class SylaraTerminalHost : IAsyncDisposable
     }
 
     public int RebootCount { get; private set; }
+
+    /// <summary>收到的停止任务/校时指令（stoptask、stopalltask、synctime=时间）。</summary>
+    public IReadOnlyList<string> TaskCommands
+    {
+        get { lock (_taskCommands) return _taskCommands.ToList(); }
+    }
+
+    private readonly List<string> _taskCommands = [];
 
     /// <summary>当前保存的配置值（快照）。</summary>
     public IReadOnlyDictionary<string, string> Config
@@ -109,7 +117,7 @@ public sealed partial class SylaraTerminalHost : IAsyncDisposable
             var cmd = request?["type"]?["cmd"]?.GetValue<string>() ?? string.Empty;
             JsonObject? reply = path switch
             {
-                "/api/device" => HandleDevice(cmd),
+                "/api/device" => HandleDevice(cmd, request?["time"]?.ToString()),
                 "/api/config" => HandleConfig(cmd, request?["config"] as JsonObject),
                 "/api/device_info" => Reply("device_info", cmd, "info", Info(request?["info"] as JsonObject)),
                 _ => null
@@ -143,10 +151,14 @@ public sealed partial class SylaraTerminalHost : IAsyncDisposable
         }
     }
 
-    private JsonObject? HandleDevice(string cmd)
+    private JsonObject? HandleDevice(string cmd, string? time)
     {
         switch (cmd)
         {
+            case "stoptask" or "stopalltask" or "synctime":
+                lock (_taskCommands) _taskCommands.Add(cmd == "synctime" ? $"synctime={time}" : cmd);
+                _log($"{cmd} requested {time}");
+                break;
             case "reboot":
                 RebootCount++;
                 _log("reboot requested");

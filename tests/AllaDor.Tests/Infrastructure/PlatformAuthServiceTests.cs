@@ -18,7 +18,7 @@ public sealed class PlatformAuthServiceTests
         var login = await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", "admin123", "127.0.0.1"));
 
         Assert.NotNull(login);
-        Assert.Equal(["超级管理员"], login.User.Roles);
+        Assert.Equal(["Admin"], login.User.Roles);
         var jwt = new JwtOptions();
         var principal = new JwtSecurityTokenHandler().ValidateToken(login.AccessToken, new TokenValidationParameters
         {

@@ -26,7 +26,8 @@ public sealed class RenlelinAuthDbSeeder(
         var superAdmin = await roles.GetByCodeAsync(SuperAdminRoleCode, cancellationToken).ConfigureAwait(false);
         if (superAdmin is null)
         {
-            superAdmin = new Role { Code = SuperAdminRoleCode, Name = "超级管理员", CreatedBy = "system" };
+            // 角色名即令牌中的角色声明：TerminalsController 以 Roles = "Admin" 授权
+            superAdmin = new Role { Code = SuperAdminRoleCode, Name = "Admin", CreatedBy = "system" };
             await roles.AddAsync(superAdmin, cancellationToken).ConfigureAwait(false);
             await roles.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }

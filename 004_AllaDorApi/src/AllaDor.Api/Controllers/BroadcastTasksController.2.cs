@@ -13,7 +13,7 @@ namespace AllaDor.Api.Controllers;
 [ApiController]
 [Route("api/broadcast-tasks")]
 [Authorize]
-public sealed class BroadcastTasksController : ControllerBase
+public sealed partial class BroadcastTasksController : ControllerBase
 {
     private readonly BroadcastTaskService _tasks;
     private readonly IBroadcastTaskOrchestrator _orchestrator;

@@ -2,7 +2,7 @@ using AllaDor.Api.Common;
 using AllaDor.Contracts.Models;
 using AllaDor.Core.Services;
 using AllaDor.Playback;
-using AllaDor.Playback.Models;
+using AllaDor.Contracts.Logging;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
@@ -10,28 +10,14 @@ namespace AllaDor.Api.Controllers;
 
 public sealed record SetBroadcastTaskVolumeRequest(int Volume);
 
-[ApiController]
-[Route("api/broadcast-tasks")]
-[Authorize]
-public sealed class BroadcastTasksController : ControllerBase
+public sealed partial class BroadcastTasksController
 {
-    private BroadcastTaskService _tasks;
-
-    public BroadcastTasksController(BroadcastTaskService tasks)
-    {
-        _tasks = tasks;
-    }
-
     [HttpGet("active")]
-    public ActionResult<ApiResponse<IReadOnlyList<BroadcastRuntimeStatus>>> Active()
+    public ActionResult<ApiResponse<IReadOnlyList<BroadcastTaskRecord>>> Active()
     {
-        return Ok(ApiResponse<IReadOnlyList<BroadcastRuntimeStatus>>.Ok(_tasks.ListActiveStatuses()));
-    }
-
-    [HttpGet]
-    public ActionResult<ApiResponse<IReadOnlyList<BroadcastRuntimeStatus>>> List()
-    {
-        return Ok(ApiResponse<IReadOnlyList<BroadcastRuntimeStatus>>.Ok(_tasks.ListStatuses()));
+        _orchestrator.SyncRuntimeStatus();
+        var live = _orchestrator.GetLiveTaskIds().Select(_tasks.GetById).OfType<BroadcastTaskRecord>().ToList();
+        return Ok(ApiResponse<IReadOnlyList<BroadcastTaskRecord>>.Ok(live));
     }
 
     [HttpPost("{taskId:guid}/stop")]
@@ -40,17 +26,17 @@ public sealed class BroadcastTasksController : ControllerBase
         [FromQuery] string? reason,
         CancellationToken cancellationToken)
     {
-        await _tasks.StopAsync(taskId, reason ?? "API 停止任务", cancellationToken);
+        RenlelinFileLog.Info("Broadcast.Task", $"停止任务 {taskId:N}：{reason ?? "API 停止任务"}");
+        await _orchestrator.StopConfiguredTasksAsync([taskId.ToString("N")], cancellationToken);
         return Ok(ApiResponse<string>.Ok("ok"));
     }
 
     [HttpPost("{taskId:guid}/volume")]
-    public async Task<ActionResult<ApiResponse<string>>> SetVolume(
+    public ActionResult<ApiResponse<BroadcastTaskRecord>> SetVolume(
         Guid taskId,
         [FromBody] SetBroadcastTaskVolumeRequest request,
         CancellationToken cancellationToken)
     {
-        await _tasks.SetVolumeAsync(taskId, request.Volume, cancellationToken);
-        return Ok(ApiResponse<string>.Ok("ok"));
+        return SetVolume(taskId.ToString("N"), request, cancellationToken);
     }
 }

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using AllaDor.Api.Common;
-using AllaDor.Contracts.Channels;
 
 namespace AllaDor.Api.Controllers;
 

@@ -11,7 +11,7 @@ namespace AllaDor.Api.Controllers;
 [ApiController]
 [Route("api/terminals")]
 [Authorize]
-public sealed class TerminalsController : ControllerBase
+public sealed partial class TerminalsController : ControllerBase
 {
     private readonly TerminalService _terminals;
     private readonly ConfigPersistence _persistence;
@@ -235,6 +235,7 @@ public sealed class TerminalsController : ControllerBase
     }
 
     [HttpPut("{id}/volume")]
+    [HttpPost("{id}/set-volume")]
     public async Task<ActionResult<ApiResponse<Terminal>>> SetVolume(
         string id,
         [FromBody] SetTerminalVolumeRequest request,
@@ -298,6 +299,7 @@ public sealed class TerminalsController : ControllerBase
     }
 
     [HttpPut("{id}/handfree-volume")]
+    [HttpPost("{id}/set-handfree-volume")]
     public async Task<ActionResult<ApiResponse<Terminal>>> SetHandFreeVolume(
         string id,
         [FromBody] SetTerminalHandFreeVolumeRequest request,

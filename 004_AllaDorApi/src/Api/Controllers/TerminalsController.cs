@@ -13,81 +13,20 @@ using System.Net.Sockets;
 
 namespace AllaDor.Api.Controllers;
 
-[ApiController]
-[Route("api/terminals")]
-[Authorize]
-public sealed class TerminalsController(
-    ITerminalRegistryRepository terminalRepository,
-    ICommandExecutionRepository commandRepository,
-    ITerminalControlService terminalControlService,
-    IDeviceClient deviceClient,
-    IAuditLogRepository auditLogRepository,
-    IAudioAssetRepository audioAssetRepository) : ControllerBase
+public sealed partial class TerminalsController
 {
-    [HttpGet]
-    public Task<IReadOnlyList<TerminalDto>> GetAll(CancellationToken cancellationToken)
-        => terminalRepository.GetAllAsync(cancellationToken);
+    private ITerminalRegistryRepository terminalRepository => HttpContext.RequestServices.GetRequiredService<ITerminalRegistryRepository>();
+    private ICommandExecutionRepository commandRepository => HttpContext.RequestServices.GetRequiredService<ICommandExecutionRepository>();
+    private ITerminalControlService terminalControlService => HttpContext.RequestServices.GetRequiredService<ITerminalControlService>();
+    private IDeviceClient deviceClient => HttpContext.RequestServices.GetRequiredService<IDeviceClient>();
+    private IAuditLogRepository auditLogRepository => HttpContext.RequestServices.GetRequiredService<IAuditLogRepository>();
+    private IAudioAssetRepository audioAssetRepository => HttpContext.RequestServices.GetRequiredService<IAudioAssetRepository>();
 
     [HttpGet("{id}")]
     public async Task<ActionResult<TerminalDto>> GetById(string id, CancellationToken cancellationToken)
     {
         var result = await terminalRepository.GetByIdAsync(id, cancellationToken);
         return result is null ? NotFound() : Ok(result);
-    }
-
-    [HttpPost]
-    [Authorize(Roles = "Admin")]
-    public async Task<ActionResult<TerminalDto>> Create([FromBody] CreateTerminalRequest request, CancellationToken cancellationToken)
-    {
-        try
-        {
-            var created = await terminalRepository.CreateAsync(
-                new Terminal(Guid.NewGuid().ToString("N"), request.Name, request.IpAddress, request.Model, request.MacAddress, request.FirmwareVersion, TerminalStatus.Offline),
-                request.Username,
-                request.Password,
-                request.HttpPort,
-                request.ZoneId,
-                normalizedSipLineIndex(request.SipLineIndex),
-                isOnline: false,
-                cancellationToken);
-            return CreatedAtAction(nameof(GetById), new { id = created.Id }, created);
-        }
-        catch (InvalidOperationException exception)
-        {
-            return BadRequest(new { message = exception.Message });
-        }
-    }
-
-    [HttpPut("{id}")]
-    [Authorize(Roles = "Admin")]
-    public async Task<ActionResult<TerminalDto>> Update(string id, [FromBody] UpdateTerminalRequest request, CancellationToken cancellationToken)
-    {
-        try
-        {
-            var updated = await terminalRepository.UpdateAsync(
-                id,
-                new Terminal(
-                    id,
-                    request.Name,
-                    request.IpAddress,
-                    request.Model,
-                    request.MacAddress,
-                    request.FirmwareVersion,
-                    TerminalStatus.Offline,
-                    request.Username.Trim(),
-                    request.Password,
-                    request.HttpPort,
-                    request.SipExtension.Trim(),
-                    request.SipPassword.Trim(),
-                    normalizedSipLineIndex(request.SipLineIndex),
-                    request.ZoneId),
-                cancellationToken);
-            return updated is null ? NotFound() : Ok(updated);
-        }
-        catch (InvalidOperationException exception)
-        {
-            return BadRequest(new { message = exception.Message });
-        }
     }
 
     [HttpPost("{id}/stop-task")]
@@ -128,44 +67,6 @@ public sealed class TerminalsController(
         return Ok(BuildResult(true, $"已向终端 {terminal.Id} 发送停止全部场景指令。"));
     }
 
-    [HttpPost("{id}/set-volume")]
-    [Authorize(Roles = "Admin")]
-    public async Task<ActionResult<TerminalCommandResultDto>> SetVolume(string id, [FromBody] SetTerminalVolumeRequest request, CancellationToken cancellationToken)
-    {
-        var (terminal, baseUrl, result) = await TryLoadTerminalAsync(id, cancellationToken);
-        if (terminal is null || baseUrl is null)
-        {
-            return result!;
-        }
-
-        if (!terminalControlService.IsEnabled(terminal))
-        {
-            return Ok(BuildResult(true, $"终端 {terminal.Id} 当前设备型号未启用设置本地音量请求。"));
-        }
-
-        await terminalControlService.SetVolumeAsync(terminal, baseUrl, request.Volume, cancellationToken);
-        return Ok(BuildResult(true, $"已向终端 {terminal.Id} 发送设置本地音量指令。"));
-    }
-
-    [HttpPost("{id}/set-handfree-volume")]
-    [Authorize(Roles = "Admin")]
-    public async Task<ActionResult<TerminalCommandResultDto>> SetHandFreeVolume(string id, [FromBody] SetTerminalHandFreeVolumeRequest request, CancellationToken cancellationToken)
-    {
-        var (terminal, baseUrl, result) = await TryLoadTerminalAsync(id, cancellationToken);
-        if (terminal is null || baseUrl is null)
-        {
-            return result!;
-        }
-
-        if (!terminalControlService.IsEnabled(terminal))
-        {
-            return Ok(BuildResult(true, $"终端 {terminal.Id} 当前设备型号未启用设置免提音量请求。"));
-        }
-
-        await terminalControlService.SetHandFreeVolumeAsync(terminal, baseUrl, request.Level, cancellationToken);
-        return Ok(BuildResult(true, $"已向终端 {terminal.Id} 发送设置免提音量指令。"));
-    }
-
     [HttpPost("{id}/sync-time")]
     [Authorize(Roles = "Admin")]
     public async Task<ActionResult<TerminalCommandResultDto>> SyncTime(string id, CancellationToken cancellationToken)
@@ -183,47 +84,6 @@ public sealed class TerminalsController(
 
         await terminalControlService.SyncTimeAsync(terminal, baseUrl, cancellationToken);
         return Ok(BuildResult(true, $"已向终端 {terminal.Id} 发送校准时间指令"));
-    }
-
-    [HttpPost("{id}/ping")]
-    [Authorize(Roles = "Admin")]
-    public async Task<ActionResult<TerminalPingResultDto>> Ping(string id, CancellationToken cancellationToken)
-    {
-        var (terminal, baseUrl, result) = await TryLoadTerminalAsync(id, cancellationToken);
-        if (terminal is null || baseUrl is null)
-        {
-            return result!;
-        }
-
-        if (!IPAddress.TryParse(baseUrl.Host, out var address))
-        {
-            return BadRequest(new { message = "终端 IP 地址无效" });
-        }
-
-        var stopwatch = Stopwatch.StartNew();
-        using var ping = new Ping();
-        var reply = await ping.SendPingAsync(address, 1000);
-        stopwatch.Stop();
-        if (reply.Status == IPStatus.Success)
-        {
-            return Ok(new TerminalPingResultDto(true, IpAddress: baseUrl.Host, Method: "ICMP", ElapsedMilliseconds: (int)stopwatch.ElapsedMilliseconds, Detail: $"来自 {reply.Address?.ToString() ?? address.ToString()} 的回复: 字节=32 时间={stopwatch.ElapsedMilliseconds}ms TTL={reply.Options?.Ttl ?? 0}"));
-        }
-
-        using var client = new TcpClient();
-        var connectTask = client.ConnectAsync(address, 8080);
-        var delayTask = Task.Delay(1000, cancellationToken);
-        var completedTask = await Task.WhenAny(connectTask, delayTask);
-        stopwatch.Stop();
-        var fallbackSuccess = completedTask == connectTask && client.Connected;
-        return Ok(new TerminalPingResultDto(fallbackSuccess, IpAddress: baseUrl.Host, Method: "ICMP 超时，已尝试 8080 端口", ElapsedMilliseconds: (int)stopwatch.ElapsedMilliseconds, Detail: fallbackSuccess ? "已建立业务端口连接" : $"{reply.Status}; 业务端口连接失败"));
-    }
-
-    [HttpDelete("{id}")]
-    [Authorize(Roles = "Admin")]
-    public async Task<IActionResult> Delete(string id, CancellationToken cancellationToken)
-    {
-        var deleted = await terminalRepository.DeleteAsync(id, cancellationToken);
-        return deleted ? NoContent() : NotFound();
     }
 
     [HttpGet("{id}/commands")]
@@ -333,7 +193,7 @@ public sealed class TerminalsController(
         }
 
         var validItems = items
-            .Where(item => terminalIdMap.ContainsKey(item.Id))
+            .Where(item => terminalIdMap.TryGetValue(item.Id, out var ip) && ip == item.IpAddress.Trim())
             .Select(item => new
             {
                 Item = item,
@@ -816,10 +676,10 @@ public sealed class TerminalsController(
 
 public sealed record CreateTerminalRequest(
     string Name,
-    string IpAddress,
-    string Model,
-    string MacAddress,
-    string FirmwareVersion,
+    string? IpAddress,
+    string? Model,
+    string? MacAddress,
+    string? FirmwareVersion,
     string Username = "admin",
     string Password = "admin",
     int HttpPort = 80,
@@ -834,16 +694,16 @@ public sealed record SetTerminalHandFreeVolumeRequest(int Level);
 
 public sealed record UpdateTerminalRequest(
     string Name,
-    string IpAddress,
-    string ZoneId,
-    string Model,
-    string MacAddress,
-    string FirmwareVersion,
-    string Username,
-    string Password,
+    string? IpAddress,
+    string? ZoneId,
+    string? Model,
+    string? MacAddress,
+    string? FirmwareVersion,
+    string? Username,
+    string? Password,
     int HttpPort,
-    string SipExtension,
-    string SipPassword,
+    string? SipExtension,
+    string? SipPassword,
     int SipLineIndex);
 
 public sealed record TerminalPingResultDto(bool Reachable, string Method, int ElapsedMilliseconds, string Detail, string IpAddress);

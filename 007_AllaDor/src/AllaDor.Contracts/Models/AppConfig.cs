@@ -1,3 +1,5 @@
+using AllaDor.Contracts.Terminals;
+
 namespace AllaDor.Contracts.Models;
 
 /// <summary>整份业务配置（以一个 camelCase JSON 文档持久化）。</summary>
@@ -25,4 +27,13 @@ public sealed class AppConfig
     public SipServerSettings SipServer { get; set; } = new();
 
     public NetworkSettings? Network { get; set; }
+
+    /// <summary>终端指令记录（最新在前）。</summary>
+    public List<CommandExecutionDto> TerminalCommands { get; set; } = new();
+
+    public List<AuditLogDto> AuditLogs { get; set; } = new();
+
+    public List<TerminalAudioBindingDto> TerminalAudioBindings { get; set; } = new();
+
+    public List<TerminalTypedAccountDto> TerminalTypedAccounts { get; set; } = new();
 }

@@ -41,7 +41,7 @@ public sealed class RenlelinApplicationHost : IDisposable
             BroadcastRecordService,
             ScheduleNotifications,
             saveConfig,
-            () => MulticastPlaybackOptions.DeliveryMode == Contracts.Playback.BroadcastFileMediaDeliveryMode.Multicast);
+            () => MulticastPlaybackOptions.DeliveryMode == Contracts.Playback.BroadcastFileMediaDeliveryMode.Hotspot);
         BroadcastTaskOrchestrator = new AllaDor.Core.Services.BroadcastTasks.BroadcastTaskOrchestrator(_broadcastTaskPlayService);
         LocalFollowLifecycleWiring.Wire(LoopbackRelay, BroadcastTaskOrchestrator);
     }

@@ -76,6 +76,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(sp => sp.GetRequiredService<RenlelinApplicationHost>().DeviceDiscoveryService);
         services.AddSingleton<ISylaraDeviceControlService>(sp => sp.GetRequiredService<RenlelinApplicationHost>().DeviceControlService);
         services.AddSingleton(sp => sp.GetRequiredService<RenlelinApplicationHost>().SipRegistrarCoordinator);
+        services.AddSingleton<IDesktopConsoleShortcutSync, DesktopConsoleShortcutSync>();
         services.AddSingleton(sp => new PlatformNetworkService(
             sp.GetRequiredService<IDeviceDiscoveryService>(),
             sp.GetRequiredService<ISipBroadcastCaller>(),
@@ -102,6 +103,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ConfigPersistence>();
         services.AddSingleton<JwtTokenValidator>();
         services.AddSingleton<LogsExportService>();
+        services.AddTerminalRegistryServices();
 
         services.AddHostedService<RenlelinBackgroundHostedService>();
         return services;
