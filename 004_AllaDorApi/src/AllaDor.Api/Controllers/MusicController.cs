@@ -30,7 +30,7 @@ public sealed class MusicController : ControllerBase
 
     [HttpGet("list")]
     public ActionResult<ApiResponse<IReadOnlyList<AudioSource>>> List()
-        => Ok(ApiResponse<IReadOnlyList<AudioSource>>.Ok(_sources.GetByType(SourceType.Music)
+        => Ok(ApiResponse<IReadOnlyList<AudioSource>>.Ok(_sources.GetAll().Where(source => source.SourceType is SourceType.Music or SourceType.File)
             .Where(source => !string.Equals(source.MusicScope, "library", StringComparison.OrdinalIgnoreCase))
             .ToList()));
 
@@ -147,7 +147,7 @@ public sealed class MusicController : ControllerBase
                 return null;
             }
 
-            var validIds = _sources.GetByType(SourceType.Music)
+            var validIds = _sources.GetAll().Where(source => source.SourceType is SourceType.Music or SourceType.File)
                 .Select(item => item.Id)
                 .ToHashSet();
 

@@ -72,7 +72,7 @@ public sealed class SourceService
             {
                 var track = GetById(id);
                 if (track is not null
-                    && track.SourceType == SourceType.AudioFile
+                    && track.SourceType is (SourceType.Music or SourceType.File)
                     && !string.IsNullOrWhiteSpace(track.ConnectionInfo)
                     && File.Exists(track.ConnectionInfo))
                 {
