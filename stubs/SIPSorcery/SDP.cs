@@ -51,6 +51,7 @@ public sealed class SDP
 public sealed class RTPHeader
 {
     public int PayloadType { get; internal set; }
+    public uint Timestamp { get; internal set; }
 }
 
 public sealed class RTPPacket
@@ -67,6 +68,7 @@ public sealed class RTPPacket
         if (offset > end) return null;
         var packet = new RTPPacket { Payload = data[offset..end].ToArray() };
         packet.Header.PayloadType = data[1] & 0x7F;
+        packet.Header.Timestamp = (uint)(data[4] << 24 | data[5] << 16 | data[6] << 8 | data[7]);
         return packet;
     }
 }

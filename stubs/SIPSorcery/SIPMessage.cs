@@ -198,6 +198,7 @@ public sealed class SIPHeader
         var head = end < 0 ? text : text[..end];
         body = end < 0 ? null : text[(end + sepLength)..];
         var lines = new List<string>();
+        var hasLength = false;
         foreach (var line in head.Replace("\r\n", "\n").Split('\n'))
         {
             if (line.Length > 0 && (line[0] == ' ' || line[0] == '\t') && lines.Count > 0) lines[^1] += " " + line.Trim();
@@ -224,14 +225,14 @@ public sealed class SIPHeader
                     break;
                 case "contact": h.Contact = h.Contact is null ? value : h.Contact + ", " + value; break;
                 case "expires": h.Expires = int.TryParse(value, out var e) ? e : -1; break;
-                case "content-length": h.ContentLength = int.TryParse(value, out var l) ? l : 0; break;
+                case "content-length": hasLength = true; h.ContentLength = int.TryParse(value, out var l) ? l : 0; break;
                 case "content-type": h.ContentType = value; break;
                 case "user-agent": h.UserAgent = value; break;
                 default: h.Unknown.Add($"{name}: {value}"); break;
             }
         }
 
-        if (body is not null && h.ContentLength < body.Length) body = body[..h.ContentLength];
+        if (body is not null && hasLength && h.ContentLength < body.Length) body = body[..h.ContentLength];
         return lines[0].Trim();
     }
 

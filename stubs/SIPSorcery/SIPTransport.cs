@@ -3,7 +3,6 @@
 // request retransmissions are absorbed by resending the last response.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 
@@ -78,8 +77,11 @@ public sealed class SIPTransport
         await channel.Socket.SendToAsync(Encoding.UTF8.GetBytes(text), SocketFlags.None, remote).ConfigureAwait(false);
     }
 
-    internal void AddClientTx(SIPRequest request, Action<SIPResponse> onResponse) =>
+    internal void AddClientTx(SIPRequest request, Action<SIPResponse> onResponse)
+    {
+        Sweep();
         _clientTx[TxKey(request.Header, request.MethodText)] = (DateTime.UtcNow, onResponse);
+    }
 
     /// <summary>The address the channel is reached at from <paramref name="remote"/> (route lookup when bound to Any).</summary>
     internal IPEndPoint LocalEndPointFor(IPEndPoint remote)
@@ -88,17 +90,8 @@ public sealed class SIPTransport
         return local.Address.Equals(IPAddress.Any) ? new IPEndPoint(RouteAddress(remote.Address), local.Port) : local;
     }
 
-    internal static IPAddress RouteAddress(IPAddress? remote)
+    private static IPAddress RouteAddress(IPAddress remote)
     {
-        if (remote is null || remote.Equals(IPAddress.Any))
-        {
-            return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(u => u.Address))
-                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
-                ?? IPAddress.Loopback;
-        }
-
         using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         probe.Connect(remote, 9);
         return ((IPEndPoint)probe.LocalEndPoint!).Address;
@@ -152,7 +145,7 @@ public sealed class SIPTransport
 
         var isAck = request.Method == SIPMethodsEnum.ACK;
         var key = TxKey(request.Header, isAck ? "INVITE" : request.MethodText);
-        if (_serverTx.TryGetValue(key, out var server))
+        if (_serverTx.TryGetValue(key, out var server) && !(isAck && server.Last?.StatusCode is >= 200 and < 300))
         {
             if (!isAck && server.Last is not null) _ = SendResponseAsync(server.Last);
             return;

@@ -105,7 +105,7 @@ public sealed class SIPUserAgent : ISIPClientUserAgent
         invite.Header.Contact = $"<sip:{from.URI.User}@{local}>";
         invite.Header.Unknown.AddRange(descriptor.CustomHeaders ?? []);
         invite.Header.ContentType = descriptor.ContentType ?? "application/sdp";
-        invite.Body = descriptor.Content ?? mediaSession.CreateOffer(local.Address).ToString();
+        invite.Body = (descriptor.Content ?? mediaSession.CreateOffer(local.Address).ToString()).Replace("IN IP4 0.0.0.0", $"IN IP4 {local.Address}");
         var result = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         lock (_sync)
         {
@@ -151,11 +151,19 @@ public sealed class SIPUserAgent : ISIPClientUserAgent
             return;
         }
 
-        if (dialogue is null) return;
+        var orphan = dialogue is null; // cancelled before any provisional: confirm the late 2xx, then end it
+        dialogue ??= new SIPDialogue
+            { CallId = invite.Header.CallId, LocalField = invite.Header.From.ToString(), RemoteTarget = invite.URI, CSeq = invite.Header.CSeq };
         dialogue.RemoteField = response.Header.To.ToString();
         dialogue.RemoteTarget = SIPHeader.ContactURI(response.Header.Contact) ?? dialogue.RemoteTarget;
         _ack = dialogue.NewRequest(_transport, SIPMethodsEnum.ACK, invite.Header.CSeq);
         _ = _transport.SendRequestAsync(_ack);
+        if (orphan)
+        {
+            SendBye(dialogue);
+            return;
+        }
+
         var offerAnswered = SDP.ParseSDPDescription(response.Body) is { } answer && _media!.SetRemoteDescription(answer);
         IsCallActive = true;
         if (_cancelled || !offerAnswered)
@@ -216,11 +224,16 @@ public sealed class SIPUserAgent : ISIPClientUserAgent
             return;
         }
 
+        SendBye(dialogue);
+        End(raiseHungup, "hangup");
+    }
+
+    private void SendBye(SIPDialogue dialogue)
+    {
         var bye = dialogue.NewRequest(_transport, SIPMethodsEnum.BYE);
         var answered = false;
         _transport.AddClientTx(bye, _ => answered = true);
         _ = RetransmitAsync(() => _transport.SendRequestAsync(bye), () => answered, null);
-        End(raiseHungup, "hangup");
     }
 
     public SIPServerUserAgent AcceptCall(SIPRequest inviteRequest)

@@ -99,7 +99,7 @@ public sealed class VoIPMediaSession
 
     private SDP Describe(IPAddress? connectionAddress, List<int> formats) => new()
     {
-        Address = connectionAddress ?? (_bind.Equals(IPAddress.Any) ? SIPTransport.RouteAddress(null) : _bind),
+        Address = connectionAddress ?? _bind, // Any: the user agent puts in its address toward the peer
         Port = ((IPEndPoint)_socket.LocalEndPoint!).Port,
         Formats = formats
     };

@@ -43,9 +43,6 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
 
     public IReadOnlyList<string> CurrentTerminalIds { get { lock (_sync) return _currentTerminalIds; } }
 
-    /// <summary>最近一次喊话通话摘要或失败原因。</summary>
-    public string LastStatusDetail { get; private set; } = string.Empty;
-
     /// <summary>向终端发起实时通话（首路接通即返回，其余后台继续接通）。</summary>
     public async Task StartAsync(IReadOnlyList<string> terminalIds, CancellationToken cancellationToken = default)
     {
@@ -65,15 +62,8 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
             .ConfigureAwait(false);
         if (!result.Success)
         {
-            LastStatusDetail = "喊话失败：" + string.Join("；", result.Failures);
             await _sipCaller.HangupLiveCallsAsync(cancellationToken).ConfigureAwait(false);
-            throw new InvalidOperationException(LastStatusDetail);
-        }
-
-        LastStatusDetail = result.FormatConnectedSummary("喊话已接通");
-        if (resolved.MissingErrors.Count > 0)
-        {
-            LastStatusDetail += $"；跳过未注册 {resolved.MissingErrors.Count} 台";
+            throw new InvalidOperationException("喊话失败：" + string.Join("；", result.Failures));
         }
 
         lock (_sync)
@@ -94,13 +84,12 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
                 return;
             }
 
-            _frameAssembler.Append(pcm16le);
-            while (_frameAssembler.TryTakeFrame(_frame))
+            _frameAssembler.AppendFrames(pcm16le, _frame, frame =>
             {
                 var samples = new short[FrameBytes / 2];
-                Buffer.BlockCopy(_frame, 0, samples, 0, FrameBytes);
+                Buffer.BlockCopy(frame, 0, samples, 0, FrameBytes);
                 _sipCaller.PushLivePcm8kMono(samples);
-            }
+            });
         }
     }
 
@@ -119,7 +108,6 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
             _frameAssembler.Reset();
         }
 
-        LastStatusDetail = string.Empty;
         await _sipCaller.HangupLiveCallsAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -105,9 +105,8 @@ public sealed class ApiProgramTests(ApiHost host) : IClassFixture<ApiHost>
         Assert.Contains("\"started\"", Encoding.UTF8.GetString(reply, 0, received.Count));
         Assert.True(terminal.IsCallActive);
 
-        var tone = Enumerable.Range(0, 160).SelectMany(i => BitConverter.GetBytes((short)(Math.Sin(i * Math.PI / 10) * 8000))).ToArray();
-        for (var i = 0; i < 25; i++)
-            await socket.SendAsync(tone, WebSocketMessageType.Binary, true, CancellationToken.None);
+        var tone = Enumerable.Range(0, 160 * 25).SelectMany(i => BitConverter.GetBytes((short)(Math.Sin(i * Math.PI / 10) * 8000))).ToArray();
+        await socket.SendAsync(tone, WebSocketMessageType.Binary, true, CancellationToken.None);
         await SipTestPeer.WaitUntil(() => packets.Count(p => p.Payload.Any(b => b is not (0xFF or 0x7F))) >= 20);
         Assert.All(packets, p => Assert.Equal(0, p.Header.PayloadType));
 

@@ -52,9 +52,11 @@ public sealed class BroadcastTaskPipelineTests : IDisposable
         Assert.Equal([t2.Id], _p.Coordinator.GetActivelyHeldTerminalIdsForSession(low.Id));
         var denied = await _p.Orchestrator.StartConfiguredTaskAsync(_p.AddTask("music", 40, t2).Id);
         Assert.True(denied.Rejected, denied.Message);
+        await _p.Orchestrator.PauseConfiguredTasksAsync([low.Id]);
+        Assert.Equal([low.Id], _p.Sip.PausedFileSessionIds);
 
         _p.Sip.CompleteFile(emergency.Id);
-        await BroadcastPipeline.WaitUntil(() => _p.Coordinator.IsSessionActive(low.Id) && low.Status == "running");
+        await BroadcastPipeline.WaitUntil(() => !_p.Coordinator.IsSessionAwaitingPreemptResume(low.Id) && low.Status == "running");
 
         Assert.Equal(["call " + low.Id, "suspend " + low.Id, "call " + emergency.Id, "resume " + low.Id], _p.Sip.Log);
         Assert.Equal([low.Id], restored);

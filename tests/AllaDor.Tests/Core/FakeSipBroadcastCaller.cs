@@ -2,7 +2,7 @@ using AllaDor.Contracts.Sip;
 
 namespace AllaDor.Tests.Core;
 
-/// <summary>SIP 呼叫层替身：终端均即时接通；记录文件会话的呼叫、抢占挂起、恢复与挂断（不收发报文）。</summary>
+/// <summary>SIP 呼叫层替身：终端均即时接通；记录文件会话的呼叫、抢占挂起、恢复与挂断（不收发报文）。播出链走不到的成员抛 NotSupportedException。</summary>
 internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
 {
     private readonly object _sync = new();
@@ -18,160 +18,89 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
     public event Action<string>? FileSessionPlaybackCompleted;
     public Func<string, bool>? TryContinueAfterFileEof { get; set; }
 
-    public string[] ExtensionsOf(string sessionId)
-    {
-        lock (_sync) return _files.GetValueOrDefault(sessionId) ?? [];
-    }
+    public string[] ExtensionsOf(string id) => Sync(() => _files.GetValueOrDefault(id) ?? []);
 
     /// <summary>模拟文件播完挂机。</summary>
-    public void CompleteFile(string sessionId)
+    public void CompleteFile(string id)
     {
-        lock (_sync) _files.Remove(sessionId);
-        FileSessionPlaybackCompleted?.Invoke(sessionId);
+        Locked(() => _files.Remove(id));
+        FileSessionPlaybackCompleted?.Invoke(id);
     }
 
-    private void Record(string entry)
+    private T Sync<T>(Func<T> action)
     {
-        lock (_sync) Log.Add(entry);
+        lock (_sync) return action();
     }
 
-    private static SipBroadcastCallResult Connected(int count) => new() { RequestedCount = count, ConnectedCount = count };
+    private Task Locked(Action change)
+    {
+        lock (_sync) change();
+        return Task.CompletedTask;
+    }
+
+    private Task Record(string entry, Action? change = null) => Locked(() => { change?.Invoke(); Log.Add(entry); });
+
+    private static NotSupportedException No => new();
+
+    private static Task<SipBroadcastCallResult> Connected(int count) =>
+        Task.FromResult(new SipBroadcastCallResult { RequestedCount = count, ConnectedCount = count });
 
     public Task<SipBroadcastCallResult> CallAndPlayAsync(IEnumerable<SipBroadcastTarget> targets, string pcm8kMonoRawPath,
-        CancellationToken cancellationToken = default, string? fileSessionId = null, bool hangupBeforeStart = true, bool loopFilePlayback = false)
+        CancellationToken cancellationToken, string? id, bool hangupBeforeStart, bool loopFilePlayback)
     {
         var extensions = targets.Select(t => t.Extension).ToArray();
-        lock (_sync) _files[fileSessionId!] = extensions;
-        Record("call " + fileSessionId);
-        return Task.FromResult(Connected(extensions.Length));
+        Record("call " + id, () => _files[id!] = extensions);
+        return Connected(extensions.Length);
     }
 
     public Task<SipBroadcastCallResult> CallAndTalkAsync(IEnumerable<SipBroadcastTarget> targets,
-        CancellationToken cancellationToken = default, bool hangupOthersFirst = true, bool returnWhenFirstConnected = false)
+        CancellationToken cancellationToken, bool hangupOthersFirst, bool returnWhenFirstConnected)
     {
-        LiveExtensions = targets.Select(t => t.Extension).ToArray();
-        Record("talk");
-        return Task.FromResult(Connected(LiveExtensions.Length));
+        Record("talk", () => LiveExtensions = targets.Select(t => t.Extension).ToArray());
+        return Connected(LiveExtensions.Length);
     }
 
-    public Task HangupLiveCallsAsync(CancellationToken cancellationToken = default)
-    {
-        LiveExtensions = [];
-        Record("hangup-live");
-        return Task.CompletedTask;
-    }
+    public Task HangupLiveCallsAsync(CancellationToken cancellationToken) => Record("hangup-live", () => LiveExtensions = []);
 
-    public Task SuspendFileSessionForPreemptionAsync(string fileSessionId, IEnumerable<string> extensions, CancellationToken cancellationToken = default)
-    {
-        lock (_sync) _suspended.Add(fileSessionId);
-        Record("suspend " + fileSessionId);
-        return Task.CompletedTask;
-    }
+    public Task SuspendFileSessionForPreemptionAsync(string id, IEnumerable<string> extensions, CancellationToken cancellationToken) =>
+        Record("suspend " + id, () => _suspended.Add(id));
 
-    public Task ResumeFileSessionAsync(string fileSessionId)
-    {
-        bool wasSuspended;
-        lock (_sync)
-        {
-            _paused.Remove(fileSessionId);
-            wasSuspended = _suspended.Remove(fileSessionId);
-        }
+    public Task ResumeFileSessionAsync(string id) =>
+        Sync(() => { _paused.Remove(id); return _suspended.Remove(id); }) ? Record("resume " + id) : Task.CompletedTask;
 
-        if (wasSuspended)
-            Record("resume " + fileSessionId);
-        return Task.CompletedTask;
-    }
+    public Task HangupPlaybackSessionAsync(string id, CancellationToken cancellationToken) =>
+        Record("hangup " + id, () => { _files.Remove(id); _suspended.Remove(id); });
 
-    public Task HangupPlaybackSessionAsync(string fileSessionId, CancellationToken cancellationToken = default)
-    {
-        lock (_sync)
-        {
-            _files.Remove(fileSessionId);
-            _suspended.Remove(fileSessionId);
-        }
+    public Task HangupAllAsync() => Locked(() => { _files.Clear(); LiveExtensions = []; });
 
-        Record("hangup " + fileSessionId);
-        return Task.CompletedTask;
-    }
-
-    public bool IsFileSessionActive(string fileSessionId)
-    {
-        lock (_sync) return _files.ContainsKey(fileSessionId);
-    }
-
-    public bool IsFileSessionPreemptSuspended(string fileSessionId)
-    {
-        lock (_sync) return _suspended.Contains(fileSessionId);
-    }
-
-    public bool IsFileExtensionConnected(string fileSessionId, string extension) => ExtensionsOf(fileSessionId).Contains(extension);
-
-    public bool IsFileSessionPaused(string fileSessionId)
-    {
-        lock (_sync) return _paused.Contains(fileSessionId);
-    }
-
-    public IReadOnlyList<string> PausedFileSessionIds
-    {
-        get { lock (_sync) return _paused.ToArray(); }
-    }
-
-    public Task PauseFileSessionAsync(string fileSessionId)
-    {
-        lock (_sync) _paused.Add(fileSessionId);
-        return Task.CompletedTask;
-    }
-
-    public bool IsFilePlaybackPaused { get; private set; }
-
-    public Task PauseFilePlaybackAsync()
-    {
-        IsFilePlaybackPaused = true;
-        return Task.CompletedTask;
-    }
-
-    public Task ResumeFilePlaybackAsync()
-    {
-        IsFilePlaybackPaused = false;
-        return Task.CompletedTask;
-    }
-
-    public bool HasActiveCalls
-    {
-        get { lock (_sync) return _files.Count > 0 || LiveExtensions.Length > 0; }
-    }
-
-    public Task HangupAllAsync()
-    {
-        lock (_sync) _files.Clear();
-        LiveExtensions = [];
-        return Task.CompletedTask;
-    }
-
-    public Task<SipBroadcastCallResult> ReconnectFileSessionAsync(string fileSessionId, IEnumerable<SipBroadcastTarget> targets,
-        CancellationToken cancellationToken = default) => Task.FromResult(Connected(targets.Count()));
-
-    public bool TryReplaceFileSessionPcm(string fileSessionId, string pcm8kMonoRawPath, bool loopFilePlayback = false) => true;
-    public bool IsFileSessionLegRecoveryPending(string fileSessionId) => false;
-    public Task ReconcileFilePlaybackSessionAsync(string fileSessionId, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    public bool IsFileSessionActive(string id) => Sync(() => _files.ContainsKey(id));
+    public bool IsFileSessionPreemptSuspended(string id) => Sync(() => _suspended.Contains(id));
+    public bool IsFileExtensionConnected(string id, string extension) => ExtensionsOf(id).Contains(extension);
+    public bool IsFileSessionPaused(string id) => Sync(() => _paused.Contains(id));
+    public IReadOnlyList<string> PausedFileSessionIds => Sync(() => _paused.ToArray());
+    public Task PauseFileSessionAsync(string id) => Locked(() => _paused.Add(id));
+    public Task PauseFilePlaybackAsync() => Task.CompletedTask;
+    public Task ResumeFilePlaybackAsync() => Task.CompletedTask;
+    public bool IsFileSessionLegRecoveryPending(string id) => false;
+    public bool IsFileSessionBorrowRestoreInProgress(string id) => false;
+    public Task ReconcileFilePlaybackSessionAsync(string id, CancellationToken cancellationToken) => Task.CompletedTask;
     public void WarmUpTransport() { }
-    public Task RebindTransportAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task PauseLiveExtensionsForPreemptionAsync(IEnumerable<string> extensions, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public Task ResumeLiveExtensionsFromPreemptionAsync(IEnumerable<string> extensions, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public void PushLivePcm8kMono(short[] samples) { }
-    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    public bool AnyLiveExtensionsActive(IEnumerable<string> extensions) => LiveExtensions.Intersect(extensions).Any();
-    public bool IsFileSessionBorrowRestoreInProgress(string fileSessionId) => false;
-    public void SetFileSessionOutputLevel(string fileSessionId, int level1to9) { }
-    public void PassthroughFileSessionGain(string fileSessionId) { }
+    public void SetFileSessionOutputLevel(string id, int level1to9) { }
     public void SetLiveOutputLevel(int level1to9) { }
-    public void PassthroughLiveGain() { }
-
-    public Task NotifyHotspotMusicMulticastStartAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets,
-        string hotspotDomain = SipHotspotProtocol.DefaultDomain, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-    public Task NotifyHotspotMusicMulticastStopAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets,
-        string hotspotDomain = SipHotspotProtocol.DefaultDomain, CancellationToken cancellationToken = default) => Task.CompletedTask;
-
     public void Dispose() { }
+
+    public bool IsFilePlaybackPaused => throw No;
+    public bool HasActiveCalls => throw No;
+    public Task<SipBroadcastCallResult> ReconnectFileSessionAsync(string id, IEnumerable<SipBroadcastTarget> targets, CancellationToken ct) => throw No;
+    public bool TryReplaceFileSessionPcm(string id, string pcm8kMonoRawPath, bool loopFilePlayback) => throw No;
+    public Task RebindTransportAsync(CancellationToken ct) => throw No;
+    public Task PauseLiveExtensionsForPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
+    public Task ResumeLiveExtensionsFromPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
+    public void PushLivePcm8kMono(short[] samples) => throw No;
+    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
+    public bool AnyLiveExtensionsActive(IEnumerable<string> extensions) => throw No;
+    public void PassthroughFileSessionGain(string id) => throw No;
+    public void PassthroughLiveGain() => throw No;
+    public Task NotifyHotspotMusicMulticastStartAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;
+    public Task NotifyHotspotMusicMulticastStopAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;
 }

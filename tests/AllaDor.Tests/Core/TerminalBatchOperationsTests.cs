@@ -1,6 +1,7 @@
 using AllaDor.Contracts.Models;
 using AllaDor.Core.Services;
 using AllaDor.Device.Control;
+using AllaDor.Sip;
 using AllaDor.Tests.Device;
 using SylaraTerminal;
 
@@ -8,9 +9,8 @@ namespace AllaDor.Tests.Core;
 
 public sealed class TerminalBatchOperationsTests : IAsyncLifetime
 {
-    private const string Ip = "127.0.0.21";
+    private const string Ip = "127.0.0.1";
     private readonly AppState _state = new();
-    private readonly FakeSipRegistrar _registrar = new();
     private SylaraTerminalHost _device = null!;
     private Terminal _online = null!;
     private Terminal _silent = null!;
@@ -23,7 +23,7 @@ public sealed class TerminalBatchOperationsTests : IAsyncLifetime
         _silent = new Terminal { Name = "silent", IpAddress = Ip, HttpPort = SylaraTerminalFixture.FreeTcpPort(Ip), Password = "admin", SipExtension = "3002", SipPassword = "pw" };
         _state.Config.Terminals.AddRange([_online, _silent]);
         _state.Config.SipServer = new SipServerSettings { UseBuiltInServer = false, ServerHost = "127.0.0.1", ServerPort = 5060 };
-        var coordinator = new SipRegistrarCoordinator(_registrar);
+        var coordinator = new SipRegistrarCoordinator(new BuiltInSipServerService());
         coordinator.Bind(_state);
         _ops = new TerminalBatchOperations(new SylaraDeviceControlService(), new TerminalService(_state), coordinator, () => _state.Config.SipServer, () => { });
         return Task.CompletedTask;

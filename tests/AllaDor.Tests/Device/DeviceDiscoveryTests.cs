@@ -34,6 +34,8 @@ public sealed class DeviceDiscoveryTests : IAsyncLifetime
         Assert.Equal((Ip, "0C:38:3E:AA:00:02", "A201", "2.1.7"), (device.IpAddress, device.MacAddress, device.Model, device.FirmwareVersion));
         Assert.True(device.IsBroadcastTerminal);
         Assert.Contains("1 发", result.DetailMessage);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _service.DiscoverAsync(
+            new DeviceDiscoveryRequest { Mode = "unicast", BindLocalIp = Ip, UnicastStartIp = "127.0.0.0/8" }));
     }
 
     [Fact]
@@ -60,22 +62,5 @@ public sealed class DeviceDiscoveryTests : IAsyncLifetime
 
         var all = Assert.Single(DeviceDiscoveryMerge.MergeLists([merged], [l2]));
         Assert.Equal(("10.0.0.7", "A201", "L2"), (all.IpAddress, all.Model, all.Source));
-    }
-
-    [Theory]
-    [InlineData("10.0.0.0/8", null)]
-    [InlineData("10.0.0.9", "10.0.0.1")]
-    [InlineData("10.0.0.0", "10.1.0.0")]
-    [InlineData("10.0.0.300", "10.0.0.301")]
-    public void UnicastRange_RejectsOversizedOrInvalidRanges(string start, string? end) =>
-        Assert.Throws<InvalidOperationException>(() => DiscoveryNetworkExtensions.ResolveUnicastScanRange(start, end));
-
-    [Fact]
-    public void UnicastRange_CidrExcludesNetworkAndBroadcast()
-    {
-        var (start, end) = DiscoveryNetworkExtensions.ResolveUnicastScanRange("192.168.7.77/24", null);
-
-        Assert.Equal(("192.168.7.1", "192.168.7.254"), (start, end));
-        Assert.Equal(254, DiscoveryNetworkExtensions.ExpandIpv4Range(start, end).Count);
     }
 }

@@ -53,6 +53,7 @@ public sealed class PcmuRtpMulticastFanoutTests : IDisposable
             Assert.Equal(0x80, p[0]);
             Assert.Equal(i == 0 ? 0x80 : 0x00, p[1]);
             Assert.Equal((ushort)(Seq(packets[0]) + i), Seq(p));
+            Assert.Equal(Ts(packets[0]) + 160u * (uint)i, Ts(p));
             Assert.All(p[12..], b => Assert.Equal(MuLawEncoder.LinearToMuLawSample((short)(new short[] { 500, -1000, 1500 }[i % 3])), b));
         }
 
@@ -128,4 +129,6 @@ public sealed class PcmuRtpMulticastFanoutTests : IDisposable
     }
 
     private static ushort Seq(byte[] packet) => (ushort)(packet[2] << 8 | packet[3]);
+
+    private static uint Ts(byte[] packet) => (uint)(packet[4] << 24 | packet[5] << 16 | packet[6] << 8 | packet[7]);
 }

@@ -39,6 +39,7 @@ public sealed class SipBroadcastCallerTests
         var received = packets.ToArray();
         Assert.True(received.Length >= 25, $"frames={received.Length}");
         Assert.All(received, p => Assert.Equal((0, 160), (p.Header.PayloadType, p.Payload.Length)));
+        Assert.Equal(received.Select((_, i) => received[0].Header.Timestamp + 160u * (uint)i), received.Select(p => p.Header.Timestamp));
         var decoded = received.Take(25).SelectMany(p => p.Payload).Select(MuLawToLinear).ToArray();
         for (var i = 0; i < pcm.Length; i++)
             Assert.InRange(decoded[i] - pcm[i], -(Math.Abs(pcm[i]) / 16 + 16), Math.Abs(pcm[i]) / 16 + 16);

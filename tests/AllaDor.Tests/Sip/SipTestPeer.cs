@@ -1,5 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using SIPSorcery.Media;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
@@ -38,6 +41,34 @@ internal sealed class SipTestPeer : IDisposable
     public static Task<bool> Call(SIPUserAgent agent, string uri, string extension) =>
         agent.Call(new SIPCallDescriptor(null, null, uri, $"<sip:{extension}@127.0.0.1>", uri, null, null, null,
             SIPCallDirection.Out, null, null, null), CreateMedia(), 0);
+
+    /// <summary>以分机身份向 127.0.0.1:<paramref name="port"/> 发一次 REGISTER（有密码时附 Digest 应答），返回回复原文。</summary>
+    public static async Task<string> Register(UdpClient terminal, int port, string extension, string realm, int cseq, string? password = null, string nonce = "")
+    {
+        var uri = $"sip:127.0.0.1:{port}";
+        var auth = password is null ? "" :
+            $"Authorization: Digest username=\"{extension}\", realm=\"{realm}\", nonce=\"{nonce}\", uri=\"{uri}\", " +
+            $"response=\"{Md5($"{Md5($"{extension}:{realm}:{password}")}:{nonce}:00000001:c1:auth:{Md5("REGISTER:" + uri)}")}\", " +
+            "qop=auth, nc=00000001, cnonce=\"c1\"\r\n";
+        var text = $"REGISTER {uri} SIP/2.0\r\nVia: SIP/2.0/UDP 127.0.0.1:{((IPEndPoint)terminal.Client.LocalEndPoint!).Port};branch=z9hG4bK{Guid.NewGuid():N};rport\r\n" +
+                   $"From: <sip:{extension}@127.0.0.1>;tag=t1\r\nTo: <sip:{extension}@127.0.0.1>\r\nCall-ID: reg-{extension}\r\nCSeq: {cseq} REGISTER\r\n" +
+                   $"Contact: <sip:{extension}@127.0.0.1:5060>\r\nExpires: 600\r\n{auth}Content-Length: 0\r\n\r\n";
+        await terminal.SendAsync(Encoding.UTF8.GetBytes(text), new IPEndPoint(IPAddress.Loopback, port));
+        var reply = await terminal.ReceiveAsync(new CancellationTokenSource(3000).Token);
+        return Encoding.UTF8.GetString(reply.Buffer);
+    }
+
+    /// <summary>取 401 挑战后带密码重发 REGISTER，返回最终回复。</summary>
+    public static async Task<string> RegisterWithDigest(int port, string extension, string password, string realm = "RENLELIN")
+    {
+        using var terminal = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var nonce = Nonce(await Register(terminal, port, extension, realm, 1));
+        return await Register(terminal, port, extension, realm, 2, password, nonce);
+    }
+
+    public static string Nonce(string challenge) => Regex.Match(challenge, "nonce=\"([^\"]+)\"").Groups[1].Value;
+
+    private static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
 
     public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 5000)
     {

@@ -65,7 +65,7 @@ internal static class SylaraVolumeOperations
         return Math.Clamp(1 + (int)Math.Round(clamped / 100.0 * 8.0, MidpointRounding.AwayFromZero), 1, 9);
     }
 
-    private static async Task<DeviceCommandResult> SetConfigAsync(
+    internal static async Task<DeviceCommandResult> SetConfigAsync(
         string ip,
         DeviceCredentials credentials,
         Dictionary<string, string> config,
@@ -95,7 +95,7 @@ internal static class SylaraVolumeOperations
         return attempt.Result ?? DeviceCommandResult.Fail("设备没有 /api/config。");
     }
 
-    private static SylaraDeviceApiAttempt Parse(System.Net.HttpStatusCode status, string body, string actionLabel)
+    internal static SylaraDeviceApiAttempt Parse(System.Net.HttpStatusCode status, string body, string actionLabel, string path = "/api/config")
     {
         if (status is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
         {
@@ -105,7 +105,7 @@ internal static class SylaraVolumeOperations
         var trimmed = body.TrimStart();
         if (!trimmed.StartsWith("{", StringComparison.Ordinal))
         {
-            return SylaraDeviceApiAttempt.Unsupported("设备没有 /api/config JSON 接口。");
+            return SylaraDeviceApiAttempt.Unsupported($"设备没有 {path} JSON 接口。");
         }
 
         try
@@ -125,11 +125,11 @@ internal static class SylaraVolumeOperations
                 return SylaraDeviceApiAttempt.Failed(actionLabel + "失败：code=" + code);
             }
 
-            return SylaraDeviceApiAttempt.Ok(actionLabel + "已通过 /api/config 下发。");
+            return SylaraDeviceApiAttempt.Ok($"{actionLabel}已通过 {path} 下发。");
         }
         catch (JsonException ex)
         {
-            return SylaraDeviceApiAttempt.Unsupported("解析 /api/config 失败：" + ex.Message);
+            return SylaraDeviceApiAttempt.Unsupported($"解析 {path} 失败：" + ex.Message);
         }
     }
 }

@@ -1,17 +1,21 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using AllaDor.Contracts.Backup;
+using AllaDor.Contracts.Models;
 using AllaDor.Infrastructure.Persistence;
 
 namespace AllaDor.Infrastructure.Backup;
 
 /// <summary>
-/// SQLite 数据库文件的导出与恢复。恢复前自动把当前库备份到 backups 目录。
+/// SQLite 数据库文件的导出与恢复。恢复前自动把当前库备份到 backups 目录；恢复后把库中的业务配置交给 <see cref="ConfigRestored"/>。
 /// </summary>
-public sealed class PlatformBackupService(IDbContextFactory<RenlelinAuthDbContext> dbFactory)
+public sealed class PlatformBackupService(IDbContextFactory<RenlelinAuthDbContext> dbFactory, IAppConfigDocumentStore configStore)
 {
     private static readonly byte[] SqliteHeader = "SQLite format 3\0"u8.ToArray();
     private readonly SemaphoreSlim _gate = new(1, 1);
+
+    /// <summary>恢复完成后载入的配置文档（运行中的配置须随之替换，否则下次保存会写回旧配置）。</summary>
+    public event Action<AppConfig>? ConfigRestored;
 
     public BackupInfoDto GetInfo()
     {
@@ -84,6 +88,7 @@ public sealed class PlatformBackupService(IDbContextFactory<RenlelinAuthDbContex
                 CopyDatabase(dbPath, preRestorePath);
                 CopyDatabase(tempPath, dbPath);
                 SqliteConnection.ClearAllPools();
+                ConfigRestored?.Invoke(configStore.Load());
                 return new BackupImportResultDto
                 {
                     Message = "备份已恢复，请重启服务以加载恢复后的配置。",

@@ -36,6 +36,19 @@ public sealed class LivePcm8kFrameAssembler
         _count += pcm.Length;
     }
 
+    /// <summary>按帧大小分段追加，每段后取出凑满的整帧（单次大片段不丢数据）。</summary>
+    public void AppendFrames(ReadOnlySpan<byte> pcm, byte[] frame, Action<byte[]> onFrame)
+    {
+        for (var offset = 0; offset < pcm.Length; offset += FrameBytes)
+        {
+            Append(pcm.Slice(offset, Math.Min(FrameBytes, pcm.Length - offset)));
+            while (TryTakeFrame(frame))
+            {
+                onFrame(frame);
+            }
+        }
+    }
+
     /// <summary>凑满一整帧时取出。</summary>
     public bool TryTakeFrame(byte[] frame)
     {

@@ -47,6 +47,10 @@ public sealed class SipRegistrarCoordinator : IDisposable
                 return;
             }
 
+            // 未设自动启动：平台不拉起内置服务器；已在运行则照常同步。
+            if (!settings.AutoStart && !Registrar.IsRunning)
+                return;
+
             var options = new SipRegistrarOptions();
             if (settings.ListenPort > 0)
                 options.Port = settings.ListenPort;

@@ -111,14 +111,14 @@ public sealed class TerminalBatchOperations
         return outcomes;
     }
 
-    /// <summary>手动在线检测：先按 SIP 注册（心跳），未注册者再做网络探测。</summary>
+    /// <summary>手动在线检测：内置服务器运行时按 SIP 注册（心跳），否则做网络探测。</summary>
     public async Task<TerminalOnlineCheckResult> RefreshOnlineAsync(
         IReadOnlyList<Terminal> terminals,
         CancellationToken cancellationToken = default)
     {
         _sip.PruneExpiredRegistrations();
         _sip.SyncTerminalRegistrationStates();
-        var probes = terminals.Where(t => !t.SipRegistered).ToList();
+        var probes = _sip.Registrar.IsRunning ? [] : terminals.ToList();
         await RunAsync(probes, async (t, ct) =>
         {
             if (string.IsNullOrWhiteSpace(t.IpAddress))

@@ -46,7 +46,10 @@ public sealed class BroadcastTaskCoordinator : IBroadcastTaskCoordinator
 
     public long OccupancyRevision => Interlocked.Read(ref _revision);
 
-    public bool IsSessionActive(string sessionId) => Find(sessionId) is { Preempted.Count: 0 };
+    public bool IsSessionActive(string sessionId)
+    {
+        lock (_sync) return Find(sessionId)?.Held.Any() == true;
+    }
 
     public bool IsSessionAwaitingPreemptResume(string sessionId) => Find(sessionId) is { Preempted.Count: > 0 };
 
@@ -365,7 +368,8 @@ public sealed class BroadcastTaskCoordinator : IBroadcastTaskCoordinator
     {
         var id = sessionId.Trim();
         var session = Find(id);
-        if (session is null || session.Media != MediaBackend.File)
+        // 媒体层先注销再通知；同 Id 仍在册说明是已重开会话收到旧实例的迟到通知。
+        if (session is null || session.Media != MediaBackend.File || _playback.HasSession(id))
             return;
 
         // 挂起期间媒体层不会自然播完（暂停泵送 / SIP 保持），此时的结束通知不注销会话。

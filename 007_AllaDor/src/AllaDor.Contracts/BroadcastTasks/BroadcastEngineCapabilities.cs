@@ -7,8 +7,7 @@ public readonly record struct BroadcastEngineCapabilities(BroadcastMediaBackend 
 {
     public static BroadcastEngineCapabilities For(BroadcastTaskEngineId engine) => new(engine switch
     {
-        BroadcastTaskEngineId.Shout or BroadcastTaskEngineId.EmergencyShout
-            or BroadcastTaskEngineId.WebShout or BroadcastTaskEngineId.EmergencyBroadcast => BroadcastMediaBackend.ClientCapture,
+        BroadcastTaskEngineId.Shout or BroadcastTaskEngineId.EmergencyShout => BroadcastMediaBackend.ClientCapture,
         BroadcastTaskEngineId.Local => BroadcastMediaBackend.ServerLoopback,
         _ => BroadcastMediaBackend.Multicast
     });

@@ -8,8 +8,5 @@ public enum BroadcastTaskEngineId
     Shout,
     Local,
     EmergencyShout,
-    EmergencyAudio,
-    EmergencyMusic,
-    WebShout,
-    EmergencyBroadcast
+    EmergencyMusic
 }

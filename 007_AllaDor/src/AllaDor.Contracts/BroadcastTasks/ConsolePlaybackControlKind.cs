@@ -7,9 +7,5 @@ public enum ConsolePlaybackControlKind
     NoOp,
     NotSupported,
     InvalidState,
-    SendFailed,
-    Applied,
-    Unchanged,
-    Idle,
-    Blocked
+    SendFailed
 }

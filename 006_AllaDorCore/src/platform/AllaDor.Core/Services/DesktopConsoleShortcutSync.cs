@@ -18,7 +18,18 @@ public sealed class DesktopConsoleShortcutSync : IDesktopConsoleShortcutSync
             }
             .Where(f => f.Length > 0 && Directory.Exists(f))
             .Distinct(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in folders.SelectMany(f => Directory.EnumerateFiles(f, ShortcutPattern)))
+        string[] files;
+        try
+        {
+            files = folders.SelectMany(f => Directory.EnumerateFiles(f, ShortcutPattern)).ToArray();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            RenlelinFileLog.Warn("Network", $"Desktop shortcut sync failed: {ex.Message}");
+            return false;
+        }
+
+        foreach (var file in files)
         {
             try
             {

@@ -17,7 +17,7 @@ public sealed class ScheduleRunner : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly CancellationToken _stopping;
     private readonly object _sync = new();
-    /// <summary>已触发的时段键：taskId|yyyy-MM-dd|HH:mm。</summary>
+    /// <summary>已触发的时段键：taskId|yyyy-MM-dd|HH:mm:ss（时刻按解析值，8:00 与 08:00 同键）。</summary>
     private readonly HashSet<string> _firedKeys = new(StringComparer.Ordinal);
 
     public ScheduleRunner(
@@ -63,7 +63,8 @@ public sealed class ScheduleRunner : IDisposable
         {
             try
             {
-                await RunDueAsync(DateTime.Now).ConfigureAwait(false);
+                // 不等开播完成（各次开播由协调器串行）：慢的 SIP 建立不拖过后续时段的 45 秒到点窗口。
+                _ = RunDueAsync(DateTime.Now);
             }
             catch (Exception ex)
             {
@@ -136,7 +137,7 @@ public sealed class ScheduleRunner : IDisposable
 
     private async Task FireAsync(SchedulePlan plan, DateOnly day, string timeText)
     {
-        var triggerKey = $"{plan.Id}|{day:yyyy-MM-dd}|{timeText}";
+        var triggerKey = $"{plan.Id}|{day:yyyy-MM-dd}|{TimeOnly.Parse(timeText):HH:mm:ss}";
         lock (_sync)
         {
             if (!_firedKeys.Add(triggerKey))

@@ -22,20 +22,25 @@ internal static class SylaraDeviceCommandApi
         return SendAsync(ip, credentials, "reboot", "重启", cancellationToken);
     }
 
-    private static async Task<DeviceCommandResult> SendAsync(
+    /// <summary>POST /api/device 指令；<paramref name="time"/> 非空时一并下发（校时）。</summary>
+    internal static async Task<DeviceCommandResult> SendAsync(
         string ip,
         DeviceCredentials credentials,
         string command,
         string actionLabel,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        string? time = null)
     {
-        string json = JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>>
+        var body = new Dictionary<string, object>
         {
-            ["type"] = new()
+            ["type"] = new Dictionary<string, string>
             {
                 ["cmd"] = command
             }
-        });
+        };
+        if (time is not null)
+            body["time"] = time;
+        string json = JsonSerializer.Serialize(body);
 
         SylaraDeviceApiAttempt last = default;
         foreach (string path in new[] { "/api/device", "/api/device/" })

@@ -6,6 +6,7 @@ using AllaDor.Api.Services;
 using AllaDor.Contracts.BroadcastTasks;
 using AllaDor.Contracts.Playback;
 using AllaDor.Contracts.Sip;
+using AllaDor.Playback;
 
 namespace AllaDor.Api.Hosting;
 
@@ -72,6 +73,8 @@ public static class RenlelinWebSocketEndpoints
                 if (calls.IsConnected)
                     socket.SendPcm(samples);
             };
+            var uplink = new LivePcm8kFrameAssembler(1);
+            var uplinkFrame = new byte[uplink.FrameBytes];
             calls.SnapshotChanged += onSnapshot;
             audioHub.Pcm8kMonoPublished += onAudio;
             try
@@ -80,7 +83,7 @@ public static class RenlelinWebSocketEndpoints
                 while (await socket.ReceiveAsync(ct) is { } frame)
                 {
                     if (frame.Type == WebSocketMessageType.Binary)
-                        calls.PushUplinkPcm8kMono(MemoryMarshal.Cast<byte, short>(frame.Data.AsSpan(0, frame.Data.Length & ~1)));
+                        uplink.AppendFrames(frame.Data, uplinkFrame, f => calls.PushUplinkPcm8kMono(MemoryMarshal.Cast<byte, short>(f.AsSpan())));
                 }
             }
             finally

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using AllaDor.Api.Hosting;
+using AllaDor.Infrastructure.Backup;
 using AllaDor.Infrastructure.DependencyInjection;
 using AllaDor.Api.Services;
 using AllaDor.Core.Services;
@@ -44,6 +45,7 @@ public static class ServiceCollectionExtensions
                 () => documentStore.Save(host.AppState.Config),
                 new AppConfig(),
                 multicastPlaybackOptions);
+            sp.GetRequiredService<PlatformBackupService>().ConfigRestored += host.OnConfigLoaded;
             return host;
         });
         services.AddSingleton<ConfigStore>(sp => sp.GetRequiredService<RenlelinApplicationHost>().ConfigStore);

@@ -34,9 +34,9 @@ public static class BroadcastScheduledOverlapDepthPolicy
     }
 
     private static bool RunsOn(BroadcastTaskRecord task, int weekday, int monthDay) =>
-        string.Equals(task.ScheduleType, "daily", StringComparison.OrdinalIgnoreCase)
-            ? task.DaysOfMonth.Count == 0 || task.DaysOfMonth.Contains(monthDay)
-            : task.DaysOfWeek.Count == 0 || task.DaysOfWeek.Contains(weekday);
+        BroadcastScheduledTaskDayMasks.IsDaily(task.ScheduleType)
+            ? BroadcastScheduledTaskDayMasks.ExpandMonthDays(task.DaysOfMonth).Contains(monthDay)
+            : BroadcastScheduledTaskConflictWindows.ExpandWeekdays(task.DaysOfWeek).Contains(weekday);
 
     /// <summary>有效期区间两两相交的最大组：必含某条任务的起始日。</summary>
     private static int MaxOnOneDate(List<BroadcastTaskRecord> tasks) =>
@@ -45,9 +45,7 @@ public static class BroadcastScheduledOverlapDepthPolicy
             .DefaultIfEmpty(0)
             .Max();
 
-    private static DateOnly From(BroadcastTaskRecord task) =>
-        DateOnly.TryParse(task.ValidFrom?.Trim(), out var d) ? d : DateOnly.MinValue;
+    private static DateOnly From(BroadcastTaskRecord task) => BroadcastScheduledTaskConflictWindows.ParseDateOrMin(task.ValidFrom);
 
-    private static DateOnly To(BroadcastTaskRecord task) =>
-        DateOnly.TryParse(task.ValidTo?.Trim(), out var d) ? d : DateOnly.MaxValue;
+    private static DateOnly To(BroadcastTaskRecord task) => BroadcastScheduledTaskConflictWindows.ParseDateOrMax(task.ValidTo);
 }

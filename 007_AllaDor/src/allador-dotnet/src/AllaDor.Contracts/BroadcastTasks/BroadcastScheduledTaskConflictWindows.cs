@@ -79,7 +79,7 @@ internal static class BroadcastScheduledTaskConflictWindows
             : [task.PlayAt.Trim()];
     }
 
-    private static HashSet<int> ExpandWeekdays(IReadOnlyList<int> days)
+    internal static HashSet<int> ExpandWeekdays(IReadOnlyList<int> days)
     {
         if (days.Count == 0)
         {
@@ -89,12 +89,12 @@ internal static class BroadcastScheduledTaskConflictWindows
         return days.Where(d => d is >= 0 and <= 6).ToHashSet();
     }
 
-    private static DateOnly ParseDateOrMin(string? text) =>
+    internal static DateOnly ParseDateOrMin(string? text) =>
         string.IsNullOrWhiteSpace(text) || !DateOnly.TryParse(text.Trim(), out var d)
             ? DateOnly.MinValue
             : d;
 
-    private static DateOnly ParseDateOrMax(string? text) =>
+    internal static DateOnly ParseDateOrMax(string? text) =>
         string.IsNullOrWhiteSpace(text) || !DateOnly.TryParse(text.Trim(), out var d)
             ? DateOnly.MaxValue
             : d;

@@ -21,7 +21,7 @@ internal static class BroadcastScheduledTaskDayMasks
         return true;
     }
 
-    private static bool IsDaily(string? scheduleType) =>
+    internal static bool IsDaily(string? scheduleType) =>
         string.Equals(scheduleType, "daily", StringComparison.OrdinalIgnoreCase);
 
     private static bool MonthDaySetsOverlap(IReadOnlyList<int> left, IReadOnlyList<int> right)
@@ -31,7 +31,7 @@ internal static class BroadcastScheduledTaskDayMasks
         return leftSet.Overlaps(rightSet);
     }
 
-    private static HashSet<int> ExpandMonthDays(IReadOnlyList<int> days)
+    internal static HashSet<int> ExpandMonthDays(IReadOnlyList<int> days)
     {
         if (days.Count == 0)
         {
