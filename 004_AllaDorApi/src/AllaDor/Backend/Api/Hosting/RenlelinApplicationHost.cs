@@ -232,6 +232,7 @@ public sealed class RenlelinApplicationHost : IDisposable
     {
         _scheduleRunner?.Dispose();
         _captureService?.Dispose();
+        (LoopbackRelay as IDisposable)?.Dispose();
         _playbackService?.Dispose();
         _sipBroadcastCaller?.Dispose();
         SipStartupReconciler?.Stop();
