@@ -16,7 +16,7 @@ namespace AllaDor.Tests.Api;
 [Collection(SylaraTerminalFixture.Collection)]
 public sealed class TerminalsImportTests : IClassFixture<ApiHost>
 {
-    private const string Header = "设备ID,设备名称,设备IP,设备型号,MAC地址,固件版本,是否启用,账户名,密码,访问端口,音频名称,触发键,音量";
+    private const string Header = "设备ID,设备名称,设备IP,设备型号,MAC地址,固件版本,是否启用,账户名,密码,访问端口,音频名称,触发键,音量,账户编号";
     private readonly ApiHost _host;
 
     public TerminalsImportTests(ApiHost host)
@@ -34,11 +34,11 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
     {
         var client = await ClientAsync();
         var csv = string.Join('\n', Header,
-            "id,name,ipAddress,model,macAddress,firmwareVersion,isEnabled,username,password,httpPort,,,",
-            "T9,门厅二,127.0.0.1,A201,,,1,admin,admin,80,,,",
-            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15",
-            "C2,教室3,127.0.0.21,A201,,,1,admin,admin,80,,,",
-            "C3,教室4,127.0.0.23,A201,,,1,admin,admin,80,,,");
+            "id,name,ipAddress,model,macAddress,firmwareVersion,isEnabled,username,password,httpPort,,,,",
+            "T9,门厅二,127.0.0.1,A201,,,1,admin,admin,80,,,,",
+            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15,",
+            "C2,教室3,127.0.0.21,A201,,,1,admin,admin,80,,,,",
+            "C3,教室4,127.0.0.23,A201,,,1,admin,admin,80,,,,A7");
 
         var result = await ImportAsync(client, Encoding.UTF8.GetBytes(csv), "terminals.csv");
 
@@ -54,6 +54,8 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var imported = stored.Terminals.Single(t => t.IpAddress == "127.0.0.21");
         Assert.Contains(stored.Zones[0].TerminalIds, id => id == imported.Id);
         Assert.Equal(("上课铃", 15), stored.TerminalAudioBindings.Select(b => (b.AudioAssetId, b.Volume)).Single());
+        var typed = stored.TerminalTypedAccounts.Single();
+        Assert.Equal(("A7", stored.Terminals.Single(t => t.IpAddress == "127.0.0.23").Id), (typed.Id, typed.TerminalId));
 
         var export = await client.GetStringAsync("/api/terminals/export");
         Assert.Contains($"{imported.Id},教室1,127.0.0.21,A201", export);

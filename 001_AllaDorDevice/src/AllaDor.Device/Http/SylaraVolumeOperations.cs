@@ -81,8 +81,18 @@ internal static class SylaraVolumeOperations
         SylaraDeviceApiAttempt attempt = default;
         foreach (var path in new[] { "/api/config", "/api/config/" })
         {
-            var (status, body) = await SylaraOpenHttp.PostAsync(
-                ip, credentials, path, json, cancellationToken).ConfigureAwait(false);
+            System.Net.HttpStatusCode status;
+            string body;
+            try
+            {
+                (status, body) = await SylaraOpenHttp.PostAsync(
+                    ip, credentials, path, json, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested && SylaraOpenHttp.IsConnectionDrop(ex))
+            {
+                return DeviceCommandResult.Fail("设备连接失败：" + ex.Message);
+            }
+
             attempt = Parse(status, body, actionLabel);
             SylaraDeviceWebLogger.Info(
                 $"Volume POST {path} cmd=set status={(int)status} supported={attempt.Supported} ok={attempt.Result.Success}");

@@ -423,7 +423,8 @@ public sealed partial class TerminalsController
                     ["isEnabled"] = GetStringValue(values, "isEnabled"),
                     ["username"] = GetStringValue(values, "username"),
                     ["password"] = GetStringValue(values, "password"),
-                    ["httpPort"] = GetStringValue(values, "httpPort")
+                    ["httpPort"] = GetStringValue(values, "httpPort"),
+                    ["accountId"] = GetStringValue(values, "accountId")
                 };
 
                 return (id, ipAddress, row);
