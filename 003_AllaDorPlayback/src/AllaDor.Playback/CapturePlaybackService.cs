@@ -57,6 +57,7 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
             _getRegistrations());
         resolved.EnsureHasTargets("没有可呼叫的终端。SIP 配置只需下发一次；若从未配置过，请到「区域管理」点一次「自动配置 SIP 注册」。");
 
+        _sipCaller.PassthroughLiveGain();
         var result = await _sipCaller
             .CallAndTalkAsync(resolved.Targets, cancellationToken, hangupOthersFirst: true, returnWhenFirstConnected: true)
             .ConfigureAwait(false);
@@ -108,6 +109,7 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
             _frameAssembler.Reset();
         }
 
+        _sipCaller.PassthroughLiveGain();
         await _sipCaller.HangupLiveCallsAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -35,6 +35,21 @@ public sealed class BroadcastTaskPipelineTests : IDisposable
     }
 
     [Fact]
+    public async Task ConsoleStopAfterPause_LeavesNeitherPlayingNorPaused_AndTheNextTrackPauses()
+    {
+        string[] terminalIds = [_p.Terminals[0].Id];
+        Assert.True((await _p.Orchestrator.StartManualPlaybackAsync(_p.Tone.Id, terminalIds)).Started);
+        Assert.Equal(ConsolePlaybackControlKind.Success, (await _p.Orchestrator.TryPauseGlobalFilePlaybackAsync()).Kind);
+
+        await _p.Orchestrator.StopActivePlaybackAsync();
+
+        var idle = _p.Orchestrator.GetConsolePlaybackSnapshot(false);
+        Assert.False(idle.IsPlaying || idle.IsPaused);
+        Assert.True((await _p.Orchestrator.StartManualPlaybackAsync(_p.Tone.Id, terminalIds)).Started);
+        Assert.Equal(ConsolePlaybackControlKind.Success, (await _p.Orchestrator.TryPauseGlobalFilePlaybackAsync()).Kind);
+    }
+
+    [Fact]
     public async Task HigherPriorityPreemptsOverlap_LowerResumesWhenItEnds_EqualPriorityIsDenied()
     {
         var (t1, t2) = (_p.Terminals[0], _p.Terminals[1]);

@@ -87,6 +87,7 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
     public void WarmUpTransport() { }
     public void SetFileSessionOutputLevel(string id, int level1to9) { }
     public void SetLiveOutputLevel(int level1to9) { }
+    public void PassthroughLiveGain() { }
     public void Dispose() { }
 
     public bool IsFilePlaybackPaused => throw No;
@@ -100,7 +101,6 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
     public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
     public bool AnyLiveExtensionsActive(IEnumerable<string> extensions) => throw No;
     public void PassthroughFileSessionGain(string id) => throw No;
-    public void PassthroughLiveGain() => throw No;
     public Task NotifyHotspotMusicMulticastStartAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;
     public Task NotifyHotspotMusicMulticastStopAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;
 }

@@ -172,7 +172,7 @@ public sealed class BroadcastTaskCoordinator : IBroadcastTaskCoordinator
                 await StopMediaAsync(session.Id, session.Media, cancellationToken).ConfigureAwait(false);
             }
 
-            if (_playback.IsPlaying)
+            if (_playback.IsPlaying || _playback.IsPaused)
                 await _playback.StopAsync(cancellationToken).ConfigureAwait(false);
         }
         finally
