@@ -11,16 +11,7 @@ public sealed class ScheduleRunnerTests
         using var p = new BroadcastPipeline();
         var slot = DateTime.Now.AddHours(3);
         var at = slot.Date + new TimeSpan(slot.Hour, slot.Minute, 10);
-        var task = p.Tasks.Add(new BroadcastTaskRecord
-        {
-            Name = "早操",
-            Category = "scheduled",
-            SourceId = p.Tone.Id,
-            TerminalIds = [p.Terminals[0].Id],
-            StartTimes = [at.ToString("HH:mm")],
-            EndTime = at.AddMinutes(30).ToString("HH:mm"),
-            DaysOfWeek = [(int)at.DayOfWeek]
-        });
+        var task = AddScheduled(p, "早操", at, at.ToString("HH:mm"));
         using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
         var triggered = new List<string>();
         runner.ScheduleTriggered += triggered.Add;
@@ -38,4 +29,47 @@ public sealed class ScheduleRunnerTests
         await runner.RunDueAsync(at.AddSeconds(20));
         Assert.Equal(["call " + task.Id], p.Sip.Log);
     }
+
+    [Fact]
+    public async Task WakeJustBeforeASlot_SleepsOnlyUntilIt_AndFiresItThen()
+    {
+        using var p = new BroadcastPipeline();
+        var at = DateTime.Now.Date.AddDays(1) + new TimeSpan(9, 0, 0);
+        var task = AddScheduled(p, "课间", at, "09:00:00");
+        using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
+
+        var wake = runner.RunTurn(at.AddMilliseconds(-1));
+        Assert.Empty(p.Sip.Log);
+        Assert.Equal(ScheduleDueTiming.MinWakeDelay, wake);
+
+        runner.RunTurn(at.AddMilliseconds(-1) + wake);
+        await BroadcastPipeline.WaitUntil(() => p.Sip.ExtensionsOf(task.Id).Length > 0);
+    }
+
+    [Fact]
+    public async Task SavingATaskSecondsAhead_WakesTheSleepingRunner_SoItStartsOnTime()
+    {
+        using var p = new BroadcastPipeline();
+        using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
+        await Task.Delay(200);
+        var at = DateTime.Now.AddSeconds(2);
+        var task = AddScheduled(p, "下课", at, at.ToString("HH:mm:ss"));
+
+        runner.CatchUpAfterSave(task.Id);
+
+        await BroadcastPipeline.WaitUntil(() => p.Sip.ExtensionsOf(task.Id).Length > 0);
+        Assert.True(runner.HasTriggeredToday(task.Id));
+    }
+
+    private static BroadcastTaskRecord AddScheduled(BroadcastPipeline p, string name, DateTime at, string startTime) =>
+        p.Tasks.Add(new BroadcastTaskRecord
+        {
+            Name = name,
+            Category = "scheduled",
+            SourceId = p.Tone.Id,
+            TerminalIds = [p.Terminals[0].Id],
+            StartTimes = [startTime],
+            EndTime = at.AddMinutes(30).ToString("HH:mm"),
+            DaysOfWeek = [(int)at.DayOfWeek]
+        });
 }

@@ -17,6 +17,8 @@ public sealed class ScheduleRunner : IDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly CancellationToken _stopping;
     private readonly object _sync = new();
+    /// <summary>保存后唤醒调度循环，按新计划重算下次到点。</summary>
+    private readonly SemaphoreSlim _wake = new(0);
     /// <summary>已触发的时段键：taskId|yyyy-MM-dd|HH:mm:ss（时刻按解析值，8:00 与 08:00 同键）。</summary>
     private readonly HashSet<string> _firedKeys = new(StringComparer.Ordinal);
 
@@ -40,7 +42,11 @@ public sealed class ScheduleRunner : IDisposable
 
     public void CatchUpAllEnabled() => _ = CatchUpAsync(DateTime.Now, null);
 
-    public void CatchUpAfterSave(string taskId) => _ = CatchUpAsync(DateTime.Now, taskId);
+    public void CatchUpAfterSave(string taskId)
+    {
+        _ = CatchUpAsync(DateTime.Now, taskId);
+        _wake.Release();
+    }
 
     public bool HasTriggeredToday(string taskId)
     {
@@ -61,26 +67,32 @@ public sealed class ScheduleRunner : IDisposable
     {
         while (true)
         {
+            var delay = RunTurn(DateTime.Now);
             try
             {
-                // 不等开播完成（各次开播由协调器串行）：慢的 SIP 建立不拖过后续时段的 45 秒到点窗口。
-                _ = RunDueAsync(DateTime.Now);
-            }
-            catch (Exception ex)
-            {
-                RenlelinFileLog.Warn("Schedule", "调度循环异常：" + ex.Message);
-            }
-
-            try
-            {
-                await Task.Delay(ScheduleDueTiming.ComputeWakeDelay(DateTime.Now, NextTargets(DateTime.Now)), cancellationToken)
-                    .ConfigureAwait(false);
+                await _wake.WaitAsync(delay, cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
                 return;
             }
         }
+    }
+
+    /// <summary>调度循环的一轮：以同一时刻 <paramref name="nowLocal"/> 触发到点时段并计算下次唤醒间隔。</summary>
+    internal TimeSpan RunTurn(DateTime nowLocal)
+    {
+        try
+        {
+            // 不等开播完成（各次开播由协调器串行）：慢的 SIP 建立不拖过后续时段的 45 秒到点窗口。
+            _ = RunDueAsync(nowLocal);
+        }
+        catch (Exception ex)
+        {
+            RenlelinFileLog.Warn("Schedule", "调度循环异常：" + ex.Message);
+        }
+
+        return ScheduleDueTiming.ComputeWakeDelay(nowLocal, NextTargets(nowLocal));
     }
 
     private List<(SchedulePlan Plan, DateOnly Day, string Time)> FindDue(DateTime nowLocal, string? taskId, bool catchUp)
