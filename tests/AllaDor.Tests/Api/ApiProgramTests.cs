@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 
 namespace AllaDor.Tests.Api;
 
@@ -88,13 +87,7 @@ public sealed class ApiProgramTests(ApiHost host) : IClassFixture<ApiHost>
         var transport = new SIPTransport();
         transport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Loopback, 5060)));
         var packets = new ConcurrentQueue<RTPPacket>();
-        var terminal = new SIPUserAgent(transport, null, true);
-        terminal.OnIncomingCall += async (ua, request) =>
-        {
-            var media = SipTestPeer.CreateMedia();
-            media.OnRtpPacketReceived += (_, _, packet) => packets.Enqueue(packet);
-            await ua.Answer(ua.AcceptCall(request), media);
-        };
+        var terminal = SipTestPeer.AnsweringTerminal(transport, packets);
 
         var socket = await host.Server.CreateWebSocketClient()
             .ConnectAsync(new Uri($"ws://localhost/api/shout/ws?access_token={await host.LoginAsync()}"), CancellationToken.None);

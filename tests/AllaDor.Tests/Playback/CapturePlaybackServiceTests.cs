@@ -8,7 +8,6 @@ using AllaDor.Tests.Device;
 using AllaDor.Tests.Sip;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 
 namespace AllaDor.Tests.Playback;
 
@@ -22,13 +21,7 @@ public sealed class CapturePlaybackServiceTests
         var transport = new SIPTransport();
         transport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Loopback, 5060)));
         var packets = new ConcurrentQueue<RTPPacket>();
-        var agent = new SIPUserAgent(transport, null, true);
-        agent.OnIncomingCall += async (ua, request) =>
-        {
-            var media = SipTestPeer.CreateMedia();
-            media.OnRtpPacketReceived += (_, _, packet) => packets.Enqueue(packet);
-            await ua.Answer(ua.AcceptCall(request), media);
-        };
+        var agent = SipTestPeer.AnsweringTerminal(transport, packets);
         var terminal = new Terminal { Name = "t1", IpAddress = "127.0.0.1", SipExtension = "2001", SipPassword = "pw" };
         SipActiveRegistration[] registrations = [];
         using var caller = new SipBroadcastCaller();
@@ -48,16 +41,9 @@ public sealed class CapturePlaybackServiceTests
             caller.PushLivePcm8kMono((short[])frame.Clone());
         await SipTestPeer.WaitUntil(() => packets.Count(p => p.Payload.Any(b => b is not (0xFF or 0x7F))) >= 20);
 
-        var peak = packets.SelectMany(p => p.Payload).Max(code => Math.Abs((int)MuLawToLinear(code)));
+        var peak = packets.SelectMany(p => p.Payload).Max(code => Math.Abs((int)SipTestPeer.MuLawToLinear(code)));
         Assert.InRange(peak, 7000, 9000);
         await caller.HangupLiveCallsAsync(CancellationToken.None);
         transport.Shutdown();
-    }
-
-    private static short MuLawToLinear(byte code)
-    {
-        code = (byte)~code;
-        var magnitude = (((code & 0x0F) << 3) + 0x84) << ((code & 0x70) >> 4);
-        return (short)((code & 0x80) != 0 ? 0x84 - magnitude : magnitude - 0x84);
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using AllaDor.Contracts.Sip;
 using AllaDor.Sip;
 using SIPSorcery.Net;
-using SIPSorcery.SIP.App;
 
 namespace AllaDor.Tests.Sip;
 
@@ -19,13 +18,7 @@ public sealed class SipBroadcastCallerTests
 
         using var terminal = new SipTestPeer();
         var packets = new ConcurrentQueue<RTPPacket>();
-        var agent = new SIPUserAgent(terminal.Transport, null, true);
-        agent.OnIncomingCall += async (ua, request) =>
-        {
-            var media = SipTestPeer.CreateMedia();
-            media.OnRtpPacketReceived += (_, _, packet) => packets.Enqueue(packet);
-            await ua.Answer(ua.AcceptCall(request), media);
-        };
+        var agent = SipTestPeer.AnsweringTerminal(terminal.Transport, packets);
 
         using var caller = new SipBroadcastCaller();
         var completed = new TaskCompletionSource<string>();
@@ -40,17 +33,10 @@ public sealed class SipBroadcastCallerTests
         Assert.True(received.Length >= 25, $"frames={received.Length}");
         Assert.All(received, p => Assert.Equal((0, 160), (p.Header.PayloadType, p.Payload.Length)));
         Assert.Equal(received.Select((_, i) => received[0].Header.Timestamp + 160u * (uint)i), received.Select(p => p.Header.Timestamp));
-        var decoded = received.Take(25).SelectMany(p => p.Payload).Select(MuLawToLinear).ToArray();
+        var decoded = received.Take(25).SelectMany(p => p.Payload).Select(SipTestPeer.MuLawToLinear).ToArray();
         for (var i = 0; i < pcm.Length; i++)
             Assert.InRange(decoded[i] - pcm[i], -(Math.Abs(pcm[i]) / 16 + 16), Math.Abs(pcm[i]) / 16 + 16);
         await SipTestPeer.WaitUntil(() => !agent.IsCallActive);
         File.Delete(path);
-    }
-
-    private static short MuLawToLinear(byte code)
-    {
-        code = (byte)~code;
-        var magnitude = (((code & 0x0F) << 3) + 0x84) << ((code & 0x70) >> 4);
-        return (short)((code & 0x80) != 0 ? 0x84 - magnitude : magnitude - 0x84);
     }
 }

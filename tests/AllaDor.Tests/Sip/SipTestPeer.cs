@@ -1,9 +1,11 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using SIPSorcery.Media;
+using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using SIPSorcery.Sys;
@@ -36,6 +38,27 @@ internal sealed class SipTestPeer : IDisposable
             BindAddress = IPAddress.Loopback,
             RtpPortRange = new PortRange(41000, 41199)
         }) { AcceptRtpFromAny = true };
+
+    /// <summary>在 <paramref name="transport"/> 上自动接听来电的终端；收到的 RTP 放入 <paramref name="packets"/>。</summary>
+    public static SIPUserAgent AnsweringTerminal(SIPTransport transport, ConcurrentQueue<RTPPacket> packets)
+    {
+        var agent = new SIPUserAgent(transport, null, true);
+        agent.OnIncomingCall += async (ua, request) =>
+        {
+            var media = CreateMedia();
+            media.OnRtpPacketReceived += (_, _, packet) => packets.Enqueue(packet);
+            await ua.Answer(ua.AcceptCall(request), media);
+        };
+        return agent;
+    }
+
+    /// <summary>G.711 µ-law 码字解码为 16 bit 线性样本。</summary>
+    public static short MuLawToLinear(byte code)
+    {
+        code = (byte)~code;
+        var magnitude = (((code & 0x0F) << 3) + 0x84) << ((code & 0x70) >> 4);
+        return (short)((code & 0x80) != 0 ? 0x84 - magnitude : magnitude - 0x84);
+    }
 
     /// <summary>以分机 <paramref name="extension"/> 的身份呼叫 <paramref name="uri"/>。</summary>
     public static Task<bool> Call(SIPUserAgent agent, string uri, string extension) =>
