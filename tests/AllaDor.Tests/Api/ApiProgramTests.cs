@@ -11,6 +11,7 @@ using AllaDor.Tests.Sip;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
 
@@ -34,6 +35,8 @@ public sealed class ApiHost : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(ContentRoot);
 
+    protected override IHost CreateHost(IHostBuilder builder) => new StoppedByItsEntryPoint(base.CreateHost(builder));
+
     public async Task<string> LoginAsync()
     {
         var response = await CreateClient().PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "admin123" });
@@ -47,6 +50,28 @@ public sealed class ApiHost : WebApplicationFactory<Program>
         base.Dispose(disposing);
         if (Directory.Exists(ContentRoot))
             Directory.Delete(ContentRoot, true);
+    }
+
+    /// <summary>
+    /// 程序入口的 app.Run() 在停止请求后自己停止并释放宿主；工厂释放时若再调一次 StopAsync，托管服务会被停两次，
+    /// 第二次保存配置时服务容器可能已被入口释放。故这里只请求停止，并等入口那一次停完。
+    /// </summary>
+    private sealed class StoppedByItsEntryPoint(IHost host) : IHost
+    {
+        public IServiceProvider Services => host.Services;
+
+        public Task StartAsync(CancellationToken cancellationToken = default) => host.StartAsync(cancellationToken);
+
+        public Task StopAsync(CancellationToken cancellationToken = default)
+        {
+            var lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
+            var stopped = new TaskCompletionSource();
+            lifetime.ApplicationStopped.Register(() => stopped.TrySetResult());
+            lifetime.StopApplication();
+            return stopped.Task;
+        }
+
+        public void Dispose() => host.Dispose();
     }
 }
 
