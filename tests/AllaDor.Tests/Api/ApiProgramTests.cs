@@ -45,6 +45,13 @@ public sealed class ApiHost : WebApplicationFactory<Program>
         return body.RootElement.GetProperty("data").GetProperty("accessToken").GetString()!;
     }
 
+    public async Task<HttpClient> AuthorizedClientAsync()
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await LoginAsync());
+        return client;
+    }
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
@@ -95,8 +102,7 @@ public sealed class ApiProgramTests(ApiHost host) : IClassFixture<ApiHost>
     [Fact]
     public async Task LegacyJsonConfig_IsImportedIntoTheDatabaseOnceAndMigrated()
     {
-        var client = host.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await host.LoginAsync());
+        var client = await host.AuthorizedClientAsync();
         var terminals = await client.GetFromJsonAsync<JsonElement>("/api/terminals");
         Assert.Equal("门厅", terminals.GetProperty("data")[0].GetProperty("name").GetString());
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AllaDor.Api.Services;
@@ -15,8 +14,7 @@ public sealed class TerminalsControllerTests(ApiHost host) : IClassFixture<ApiHo
     [Fact]
     public async Task Create_OfADeviceThatDoesNotAnswer_SavesIt_AndVolumeReportsTheDeviceFailure()
     {
-        var client = host.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await host.LoginAsync());
+        var client = await host.AuthorizedClientAsync();
 
         var created = await client.PostAsJsonAsync("/api/terminals", new { name = "关机终端", ipAddress = "127.0.0.60" });
         Assert.Equal(HttpStatusCode.OK, created.StatusCode);

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -32,7 +31,7 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
     [Fact]
     public async Task ImportCsv_AddsNewTerminals_ReportsDuplicatesAndTemplateRow_AndExportListsThem()
     {
-        var client = await ClientAsync();
+        var client = await _host.AuthorizedClientAsync();
         var csv = string.Join('\n', Header,
             "id,name,ipAddress,model,macAddress,firmwareVersion,isEnabled,username,password,httpPort,,,,",
             "T9,门厅二,127.0.0.1,A201,,,1,admin,admin,80,,,,",
@@ -66,7 +65,7 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
     [Fact]
     public async Task ImportXlsx_AddsTerminals_AndStopTaskStopAllSyncTimeReachTheTerminalAndAreListed()
     {
-        var client = await ClientAsync();
+        var client = await _host.AuthorizedClientAsync();
         using var xlsx = new MemoryStream();
         xlsx.SaveAs(new[] { "X1|广场1|127.0.0.31", "X2|广场2|127.0.0.32" }.Select(row => row.Split('|')).Select(f => new Dictionary<string, object>
         {
@@ -100,7 +99,7 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
     [Fact]
     public async Task Import_RefusesUnsupportedType_CountOutside1To1000_DuplicateIds_AndFilesWithoutNewTerminals()
     {
-        var client = await ClientAsync();
+        var client = await _host.AuthorizedClientAsync();
         Assert.Equal("仅支持 CSV 或 Excel 文件", (await ImportAsync(client, "a"u8.ToArray(), "terminals.txt")).Body.GetProperty("message").GetString());
 
         var tooMany = string.Join('\n', Enumerable.Range(0, 1002).Select(i => $"N{i},n,127.1.{i / 250}.{i % 250 + 1}"));
@@ -115,13 +114,6 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var sameId = await ImportAsync(client, Encoding.UTF8.GetBytes("id,name,ipAddress\nE1,e1,127.0.0.41\nE1,e2,127.0.0.42"), "same-id.csv");
         Assert.Equal("终端编码已存在: E1", Assert.Single(sameId.Body.GetProperty("errors").EnumerateArray()).GetString());
         Assert.Equal(["e1"], _host.Services.GetRequiredService<ConfigPersistence>().Config.Terminals.Where(t => t.IpAddress == "127.0.0.41").Select(t => t.Name));
-    }
-
-    private async Task<HttpClient> ClientAsync()
-    {
-        var client = _host.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await _host.LoginAsync());
-        return client;
     }
 
     private static async Task<(HttpStatusCode Status, JsonElement Body)> ImportAsync(HttpClient client, byte[] content, string fileName)

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using AllaDor.Api.Services;
@@ -15,7 +14,7 @@ public sealed class ZonesControllerTests(ApiHost host) : IClassFixture<ApiHost>
     [Fact]
     public async Task CreateZoneAndChildren_AssignTerminal_ListShowsTheTree_AndMulticastGoesToTheZoneChannel()
     {
-        var client = await ClientAsync();
+        var client = await host.AuthorizedClientAsync();
         var rootId = (await DataAsync(await client.PostAsJsonAsync("/api/zones", new { name = "教学楼", parentId = "" }))).GetProperty("id").GetString();
         var floors = await DataAsync(await client.PostAsJsonAsync("/api/zones/batch", new { names = new[] { "一层", "二层" }, parentId = rootId }));
         var floorId = floors[0].GetProperty("id").GetString();
@@ -34,17 +33,10 @@ public sealed class ZonesControllerTests(ApiHost host) : IClassFixture<ApiHost>
     [Fact]
     public async Task CreateUnderUnknownParent_IsRefused()
     {
-        var client = await ClientAsync();
+        var client = await host.AuthorizedClientAsync();
         var reply = await client.PostAsJsonAsync("/api/zones", new { name = "操场", parentId = "missing" });
         Assert.Equal(HttpStatusCode.BadRequest, reply.StatusCode);
         Assert.Equal("上级分区不存在。", (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
-    }
-
-    private async Task<HttpClient> ClientAsync()
-    {
-        var client = host.CreateClient();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await host.LoginAsync());
-        return client;
     }
 
     private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
