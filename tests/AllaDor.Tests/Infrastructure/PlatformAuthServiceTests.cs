@@ -4,6 +4,8 @@ using System.Text;
 using AllaDor.Contracts.Auth;
 using AllaDor.Infrastructure.Auth;
 using AllaDor.Infrastructure.Options;
+using AllaDor.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 
 namespace AllaDor.Tests.Infrastructure;
@@ -55,5 +57,16 @@ public sealed class PlatformAuthServiceTests
 
         Assert.Null(await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", "admin123", null)));
         Assert.NotNull(await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", "new-pass", null)));
+    }
+
+    [Fact]
+    public async Task Login_AfterRoleSoftDeleted_TokenCarriesNoRoleClaim()
+    {
+        using var host = await InfrastructureTestHost.StartAsync();
+        await host.RunAsync<RenlelinAuthDbContext>(db => db.Roles.ExecuteUpdateAsync(s => s.SetProperty(r => r.IsDeleted, true)));
+
+        var login = await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", "admin123", null));
+
+        Assert.DoesNotContain(new JwtSecurityTokenHandler().ReadJwtToken(login!.AccessToken).Claims, c => c.Type == ClaimTypes.Role);
     }
 }

@@ -40,7 +40,7 @@ public sealed class JwtTokenService : ITokenService
         };
 
         claims.AddRange(user.UserRoles
-            .Where(x => x.Role is not null && !x.IsDeleted)
+            .Where(x => x.Role is not null && !x.IsDeleted && !x.Role.IsDeleted)
             .Select(x => new Claim(ClaimTypes.Role, x.Role!.Name)));
 
         // Добавляем права пользователя как отдельные claims
