@@ -60,6 +60,17 @@ public sealed class PlatformAuthServiceTests
     }
 
     [Fact]
+    public async Task ChangeMyPassword_KeepsSurroundingSpaces()
+    {
+        using var host = await InfrastructureTestHost.StartAsync();
+        var adminId = (await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", "admin123", null)))!.User.Id;
+
+        await host.RunAsync<PlatformAuthService>(auth => auth.ChangeMyPasswordAsync(adminId, "admin123", " new pass "));
+
+        Assert.NotNull(await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("admin", " new pass ", null)));
+    }
+
+    [Fact]
     public async Task Login_AfterRoleSoftDeleted_TokenCarriesNoRoleClaim()
     {
         using var host = await InfrastructureTestHost.StartAsync();

@@ -40,4 +40,16 @@ public sealed class PlatformUserAdminServiceTests
             host.RunAsync<PlatformUserAdminService>(users => users.DeleteAsync(admin.Id, other.Id)));
         Assert.Equal("不能删除默认管理员。", ex.Message);
     }
+
+    [Fact]
+    public async Task CreateAndResetPassword_KeepSurroundingSpaces()
+    {
+        using var host = await InfrastructureTestHost.StartAsync();
+        var created = await host.RunAsync<PlatformUserAdminService, PlatformUserDto>(users => users.CreateAsync(
+            new CreatePlatformUserRequest { Username = "operator", Password = " op pass ", IsEnabled = true, RoleCodes = [] }, "admin"));
+        Assert.NotNull(await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("operator", " op pass ", null)));
+
+        await host.RunAsync<PlatformUserAdminService>(users => users.ResetPasswordAsync(created.Id, " reset pass ", "admin"));
+        Assert.NotNull(await host.RunAsync<PlatformAuthService, LoginResultDto?>(auth => auth.LoginAsync("operator", " reset pass ", null)));
+    }
 }

@@ -62,7 +62,7 @@ public sealed class PlatformAuthService(
             throw new InvalidOperationException("当前密码错误。");
         }
 
-        var password = (newPassword ?? string.Empty).Trim();
+        var password = newPassword ?? string.Empty;
         if (string.IsNullOrWhiteSpace(password))
         {
             throw new InvalidOperationException("新密码不能为空。");

@@ -39,7 +39,7 @@ public sealed class PlatformUserAdminService(
     {
         var username = request.Username.Trim();
         var displayName = string.IsNullOrWhiteSpace(request.DisplayName) ? username : request.DisplayName.Trim();
-        var password = request.Password.Trim();
+        var password = request.Password;
         if (username.Length is < 2 or > 64)
         {
             throw new InvalidOperationException("用户名长度须为 2–64。");
@@ -124,7 +124,7 @@ public sealed class PlatformUserAdminService(
         var user = await users.GetByIdAsync(userId, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException("用户不存在。");
 
-        var password = newPassword.Trim();
+        var password = newPassword;
         if (string.IsNullOrWhiteSpace(password))
         {
             throw new InvalidOperationException("新密码不能为空。");
