@@ -109,8 +109,7 @@ public sealed class AppConfigDocumentStore : IAppConfigDocumentStore
             var conn = db.Database.GetDbConnection().ConnectionString;
             if (!string.IsNullOrWhiteSpace(conn) && conn.Contains("Data Source=", StringComparison.OrdinalIgnoreCase))
             {
-                var parts = conn.Split("Data Source=");
-                var raw = parts[^1].Split(';')[0].Trim();
+                var raw = conn[(conn.LastIndexOf("Data Source=", StringComparison.OrdinalIgnoreCase) + "Data Source=".Length)..].Split(';')[0].Trim();
                 if (!string.IsNullOrWhiteSpace(raw))
                 {
                     _storageLabel = Path.GetFullPath(raw);
