@@ -1,5 +1,7 @@
+using System.Xml.Linq;
 using AllaDor.Contracts.Devices;
 using AllaDor.Device.Control;
+using AllaDor.Device.Http;
 using SylaraTerminal;
 
 namespace AllaDor.Tests.Device;
@@ -53,6 +55,17 @@ public sealed class SylaraDeviceControlServiceTests : IAsyncLifetime
         Assert.False(line1.RegEnabled);
         Assert.Null(line1.Extension);
         Assert.False((await _service.ConfigureSipAsync(Ip, _credentials, registration with { Password = "" }, default)).Success);
+    }
+
+    [Fact]
+    public void SipLineXmlBody_KeepsAmpersandAndAngleBracketValues()
+    {
+        var xml = SylaraSipConfigBuilder.BuildXmlServiceBody(
+            new SipLineRegistration { Extension = "8001", Password = "a&b<c", DisplayName = "R&D", ServerHost = "127.0.0.1" });
+
+        var items = XDocument.Parse(xml).Root!.Elements("Item").Select(e => e.Value).ToArray();
+        Assert.Contains("sip.line.1.RegPswd = a&b<c", items);
+        Assert.Contains("sip.line.1.DisplayName = R&D", items);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Security;
 using AllaDor.Contracts.Devices;
 
 namespace AllaDor.Device.Http;
@@ -93,14 +94,14 @@ internal static class SylaraSipConfigBuilder
             items.Add($"<Item>{disablePrefix}.RegPswd = </Item>");
         }
 
-        items.Add($"<Item>{prefix}.PhoneNumber = {ext}</Item>");
-        items.Add($"<Item>{prefix}.DisplayName = {displayName}</Item>");
-        items.Add($"<Item>{prefix}.RegAddr = {host}</Item>");
+        items.Add($"<Item>{prefix}.PhoneNumber = {SecurityElement.Escape(ext)}</Item>");
+        items.Add($"<Item>{prefix}.DisplayName = {SecurityElement.Escape(displayName)}</Item>");
+        items.Add($"<Item>{prefix}.RegAddr = {SecurityElement.Escape(host)}</Item>");
         items.Add($"<Item>{prefix}.RegPort = {port}</Item>");
         items.Add($"<Item>{prefix}.ProxyAddr = </Item>");
         items.Add($"<Item>{prefix}.ProxyPort = 5060</Item>");
-        items.Add($"<Item>{prefix}.RegUser = {authUser}</Item>");
-        items.Add($"<Item>{prefix}.RegPswd = {registration.Password}</Item>");
+        items.Add($"<Item>{prefix}.RegUser = {SecurityElement.Escape(authUser)}</Item>");
+        items.Add($"<Item>{prefix}.RegPswd = {SecurityElement.Escape(registration.Password)}</Item>");
         items.Add($"<Item>{prefix}.RegTTL = {ttl}</Item>");
         items.Add($"<Item>{prefix}.RegEnabled = 1</Item>");
 
