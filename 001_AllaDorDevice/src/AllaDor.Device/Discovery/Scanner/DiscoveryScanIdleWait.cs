@@ -20,7 +20,7 @@ internal static class DiscoveryScanIdleWait
         var budgetMs = Math.Clamp(maxScanMilliseconds, 6000, 20000);
         var deadline = DateTime.UtcNow.AddMilliseconds(budgetMs);
 
-        while (DateTime.UtcNow < deadline && !cancellationToken.IsCancellationRequested)
+        while (DateTime.UtcNow < deadline && !cancellationToken.IsCancellationRequested && !sendTask.IsFaulted && !sendTask.IsCanceled)
         {
             var sendCompletedUtcTicks = TryGetSendCompletedTicks(sendTask);
             if (sendCompletedUtcTicks > 0
