@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using AllaDor.Api.Hosting;
 using AllaDor.Infrastructure.Persistence;
 using AllaDor.Tests.Device;
 using AllaDor.Tests.Sip;
@@ -110,6 +111,18 @@ public sealed class ApiProgramTests(ApiHost host) : IClassFixture<ApiHost>
         Assert.Equal("t1", Assert.Single(stored.Terminals).Id);
         Assert.Contains(stored.MulticastChannels, channel => channel.Id == "default");
         Assert.True(File.Exists(Path.Combine(host.ContentRoot, "Data", "renlelin.json.migrated.bak")));
+    }
+
+    [Fact]
+    public void AppHostDisposedBeforeItsConfigIsLoaded_LeavesThePersistedConfigFile()
+    {
+        var path = Path.Combine(host.ContentRoot, "Data", "early-stop.json");
+        File.WriteAllText(path, "{\"terminals\":[{\"id\":\"t9\"}]}");
+        var appHost = new RenlelinApplicationHost();
+        appHost.Initialize(path, () => { });
+        appHost.Dispose();
+        Assert.Equal("{\"terminals\":[{\"id\":\"t9\"}]}", File.ReadAllText(path));
+        new RenlelinApplicationHost().Dispose();
     }
 
     [Fact]

@@ -238,7 +238,8 @@ public sealed class RenlelinApplicationHost : IDisposable
         SipStartupReconciler?.Stop();
         TerminalPresenceMonitor?.Dispose();
         SipRegistrarCoordinator?.Dispose();
-        ConfigStore.Save(AppState.Config);
+        if (_configLoaded)
+            ConfigStore.Save(AppState.Config);
     }
 
     private Action _saveConfig = () => { };
