@@ -114,6 +114,9 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var sameId = await ImportAsync(client, Encoding.UTF8.GetBytes("id,name,ipAddress\nE1,e1,127.0.0.41\nE1,e2,127.0.0.42"), "same-id.csv");
         Assert.Equal("终端编码已存在: E1", Assert.Single(sameId.Body.GetProperty("errors").EnumerateArray()).GetString());
         Assert.Equal(["e1"], _host.Services.GetRequiredService<ConfigPersistence>().Config.Terminals.Where(t => t.IpAddress == "127.0.0.41").Select(t => t.Name));
+
+        var sameRow = await ImportAsync(client, Encoding.UTF8.GetBytes("id,name,ipAddress\nF1,f1,127.0.0.43\nF1,f2,127.0.0.43"), "same-row.csv");
+        Assert.Equal(["f1"], _host.Services.GetRequiredService<ConfigPersistence>().Config.Terminals.Where(t => t.IpAddress == "127.0.0.43").Select(t => t.Name));
     }
 
     private static async Task<(HttpStatusCode Status, JsonElement Body)> ImportAsync(HttpClient client, byte[] content, string fileName)

@@ -160,7 +160,7 @@ public sealed partial class TerminalsController
             return BadRequest(new { message = "请先创建可用广播分区后再导入" });
         }
 
-        var terminalIdMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var terminalIpMap = new Dictionary<TerminalBatchImportItem, string>(ReferenceEqualityComparer.Instance);
         foreach (var item in items)
         {
             var trimmedIpAddress = item.IpAddress.Trim();
@@ -182,22 +182,22 @@ public sealed partial class TerminalsController
                 continue;
             }
 
-            if (terminalIdMap.ContainsKey(item.Id) || existingTerminalIds.Contains(item.Id) || importedTerminalIds.Contains(item.Id))
+            if (!string.IsNullOrWhiteSpace(item.Id) && (existingTerminalIds.Contains(item.Id) || importedTerminalIds.Contains(item.Id)))
             {
                 duplicateMessages.Add($"终端编码已存在: {item.Id}");
                 continue;
             }
 
-            terminalIdMap[item.Id] = trimmedIpAddress;
+            terminalIpMap[item] = trimmedIpAddress;
             _ = importedTerminalIds.Add(item.Id);
         }
 
         var validItems = items
-            .Where(item => terminalIdMap.TryGetValue(item.Id, out var ip) && ip == item.IpAddress.Trim())
+            .Where(terminalIpMap.ContainsKey)
             .Select(item => new
             {
                 Item = item,
-                runtime = new RuntimeTerminal(Guid.NewGuid().ToString("N"), item.Name.Trim(), terminalIdMap[item.Id], item.Model.Trim(), item.MacAddress.Trim(), item.FirmwareVersion.Trim(), TerminalStatus.Offline)
+                runtime = new RuntimeTerminal(Guid.NewGuid().ToString("N"), item.Name.Trim(), terminalIpMap[item], item.Model.Trim(), item.MacAddress.Trim(), item.FirmwareVersion.Trim(), TerminalStatus.Offline)
             })
             .ToList();
         if (validItems.Count == 0)
