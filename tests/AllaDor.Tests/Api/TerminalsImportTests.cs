@@ -35,7 +35,7 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var csv = string.Join('\n', Header,
             "id,name,ipAddress,model,macAddress,firmwareVersion,isEnabled,username,password,httpPort,,,,",
             "T9,门厅二,127.0.0.1,A201,,,1,admin,admin,80,,,,",
-            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15,",
+            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15,A5",
             "C2,教室3,127.0.0.21,A201,,,1,admin,admin,80,,,,",
             "C3,教室4,127.0.0.23,A201,,,1,admin,admin,80,,,,A7");
 
@@ -52,9 +52,9 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var stored = _host.Services.GetRequiredService<IAppConfigDocumentStore>().Load();
         var imported = stored.Terminals.Single(t => t.IpAddress == "127.0.0.21");
         Assert.Contains(stored.Zones[0].TerminalIds, id => id == imported.Id);
-        Assert.Equal(("上课铃", 15), stored.TerminalAudioBindings.Select(b => (b.AudioAssetId, b.Volume)).Single());
-        var typed = stored.TerminalTypedAccounts.Single();
-        Assert.Equal(("A7", stored.Terminals.Single(t => t.IpAddress == "127.0.0.23").Id), (typed.Id, typed.TerminalId));
+        Assert.Equal(("上课铃", 15, "A5"), stored.TerminalAudioBindings.Select(b => (b.AudioAssetId, b.Volume, b.AccountId)).Single());
+        Assert.Equal([("A5", imported.Id), ("A7", stored.Terminals.Single(t => t.IpAddress == "127.0.0.23").Id)],
+            stored.TerminalTypedAccounts.Select(typed => (typed.Id, typed.TerminalId)));
 
         var export = await client.GetStringAsync("/api/terminals/export");
         Assert.Contains($"{imported.Id},教室1,127.0.0.21,A201", export);

@@ -224,8 +224,11 @@ public sealed partial class TerminalsController
         }
 
         var firstValidItem = validItems[0];
+        var firstAccountId = typedAccountId(firstValidItem.Item);
         var firstZoneId = ResolveItemZoneId(firstValidItem.Item, batchZoneResolver);
-        var firstStorageLocation = Path.Combine(audioRootPath, batchZoneResolver.DeviceDirectoryPath, $"{batchZoneResolver.TerminalDirectoryPath}-{batchZoneResolver.TerminalSequenceNo:0000}");
+        var firstStorageLocation = string.IsNullOrWhiteSpace(firstAccountId)
+            ? Path.Combine(audioRootPath, batchZoneResolver.DeviceDirectoryPath, $"{batchZoneResolver.TerminalDirectoryPath}-{batchZoneResolver.TerminalSequenceNo:0000}")
+            : typedStorageLocation(audioRootPath, firstValidItem.runtime.Id, firstValidItem.runtime.Id, firstAccountId, batchZoneResolver.TerminalSequenceNo);
         Directory.CreateDirectory(firstStorageLocation);
         var firstCreated = await terminalRepository.CreateAsync(
             firstValidItem.runtime,
@@ -240,6 +243,12 @@ public sealed partial class TerminalsController
             batchZoneResolver.TerminalSequenceNo,
             firstStorageLocation,
             cancellationToken);
+        if (!string.IsNullOrWhiteSpace(firstAccountId))
+        {
+            await audioAssetRepository.CreateTypedAccountAsync(
+                new TerminalTypedAccountDto(firstAccountId, firstCreated.Id, "normal", firstValidItem.Item.Username.Trim(), batchZoneResolver.TerminalSequenceNo, batchZoneResolver.DeviceDirectoryPath, Path.GetFileName(firstStorageLocation), DateTimeOffset.UtcNow),
+                cancellationToken);
+        }
         foreach (var recording in firstValidItem.Item.AssociatedRecordings)
         {
             await audioAssetRepository.CreateBindingAsync(
@@ -249,7 +258,8 @@ public sealed partial class TerminalsController
                     recording.AudioAssetId.Trim(),
                     recording.TriggerKey.Trim(),
                     normalizedVolume(recording.Volume),
-                    DateTimeOffset.UtcNow),
+                    DateTimeOffset.UtcNow,
+                    firstAccountId),
                 cancellationToken);
         }
 
