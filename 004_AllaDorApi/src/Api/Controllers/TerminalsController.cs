@@ -131,6 +131,10 @@ public sealed partial class TerminalsController
 
             return BadRequest(new { message = "导入文件格式无效" });
         }
+        finally
+        {
+            System.IO.File.Delete(filePath);
+        }
 
         if (items.Count == 0 || items.Count > 1000)
         {
