@@ -134,6 +134,14 @@ public sealed partial class TerminalsController : ControllerBase
             return NotFound(ApiErrorResponse.Fail("终端不存在。"));
         }
 
+        var ip = request.IpAddress?.Trim();
+        var ipDup = string.IsNullOrWhiteSpace(ip) ? null : _terminals.GetAll()
+            .FirstOrDefault(t => t.Id != id && string.Equals(t.IpAddress, ip, StringComparison.OrdinalIgnoreCase));
+        if (ipDup is not null)
+        {
+            return BadRequest(ApiErrorResponse.Fail($"IP {ip} 已存在设备「{ipDup.Name}」。"));
+        }
+
         var previousSipLine = existing.SipLineIndex;
         var wasLinesOccupied = existing.SipLinesOccupied;
         var sipLineIndex = NormalizeSipLineIndex(request.SipLineIndex);
