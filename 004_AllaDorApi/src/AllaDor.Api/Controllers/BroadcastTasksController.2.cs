@@ -85,7 +85,7 @@ public sealed partial class BroadcastTasksController : ControllerBase
             var volumeBefore = existing.Volume;
             var updated = _persistence.Run(_ =>
             {
-                task.Status = _orchestrator.ResolvePersistedStatus(task.Id, task.Status);
+                task.Status = _orchestrator.ResolvePersistedStatus(task.Id, existing.Status);
                 task.ScheduleTriggeredToday = null;
                 return _tasks.Update(task) ? task : null;
             });
