@@ -35,7 +35,7 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var csv = string.Join('\n', Header,
             "id,name,ipAddress,model,macAddress,firmwareVersion,isEnabled,username,password,httpPort,,,,",
             "T9,门厅二,127.0.0.1,A201,,,1,admin,admin,80,,,,",
-            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15,",
+            "C1,教室1,127.0.0.21,A201,,,1,admin,admin,80,上课铃,1,15,A5",
             "C2,教室3,127.0.0.21,A201,,,1,admin,admin,80,,,,",
             "C3,教室4,127.0.0.23,A201,,,1,admin,admin,80,,,,A7");
 
@@ -52,9 +52,9 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var stored = _host.Services.GetRequiredService<IAppConfigDocumentStore>().Load();
         var imported = stored.Terminals.Single(t => t.IpAddress == "127.0.0.21");
         Assert.Contains(stored.Zones[0].TerminalIds, id => id == imported.Id);
-        Assert.Equal(("上课铃", 15), stored.TerminalAudioBindings.Select(b => (b.AudioAssetId, b.Volume)).Single());
-        var typed = stored.TerminalTypedAccounts.Single();
-        Assert.Equal(("A7", stored.Terminals.Single(t => t.IpAddress == "127.0.0.23").Id), (typed.Id, typed.TerminalId));
+        Assert.Equal(("上课铃", 15, "A5"), stored.TerminalAudioBindings.Select(b => (b.AudioAssetId, b.Volume, b.AccountId)).Single());
+        Assert.Equal([("A5", imported.Id), ("A7", stored.Terminals.Single(t => t.IpAddress == "127.0.0.23").Id)],
+            stored.TerminalTypedAccounts.Select(typed => (typed.Id, typed.TerminalId)));
 
         var export = await client.GetStringAsync("/api/terminals/export");
         Assert.Contains($"{imported.Id},教室1,127.0.0.21,A201", export);
@@ -114,6 +114,9 @@ public sealed class TerminalsImportTests : IClassFixture<ApiHost>
         var sameId = await ImportAsync(client, Encoding.UTF8.GetBytes("id,name,ipAddress\nE1,e1,127.0.0.41\nE1,e2,127.0.0.42"), "same-id.csv");
         Assert.Equal("终端编码已存在: E1", Assert.Single(sameId.Body.GetProperty("errors").EnumerateArray()).GetString());
         Assert.Equal(["e1"], _host.Services.GetRequiredService<ConfigPersistence>().Config.Terminals.Where(t => t.IpAddress == "127.0.0.41").Select(t => t.Name));
+
+        var sameRow = await ImportAsync(client, Encoding.UTF8.GetBytes("id,name,ipAddress\nF1,f1,127.0.0.43\nF1,f2,127.0.0.43"), "same-row.csv");
+        Assert.Equal(["f1"], _host.Services.GetRequiredService<ConfigPersistence>().Config.Terminals.Where(t => t.IpAddress == "127.0.0.43").Select(t => t.Name));
     }
 
     private static async Task<(HttpStatusCode Status, JsonElement Body)> ImportAsync(HttpClient client, byte[] content, string fileName)

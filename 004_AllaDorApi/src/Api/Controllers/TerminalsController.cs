@@ -131,6 +131,10 @@ public sealed partial class TerminalsController
 
             return BadRequest(new { message = "导入文件格式无效" });
         }
+        finally
+        {
+            System.IO.File.Delete(filePath);
+        }
 
         if (items.Count == 0 || items.Count > 1000)
         {
@@ -160,7 +164,7 @@ public sealed partial class TerminalsController
             return BadRequest(new { message = "请先创建可用广播分区后再导入" });
         }
 
-        var terminalIdMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var terminalIpMap = new Dictionary<TerminalBatchImportItem, string>(ReferenceEqualityComparer.Instance);
         foreach (var item in items)
         {
             var trimmedIpAddress = item.IpAddress.Trim();
@@ -182,22 +186,22 @@ public sealed partial class TerminalsController
                 continue;
             }
 
-            if (terminalIdMap.ContainsKey(item.Id) || existingTerminalIds.Contains(item.Id) || importedTerminalIds.Contains(item.Id))
+            if (!string.IsNullOrWhiteSpace(item.Id) && (existingTerminalIds.Contains(item.Id) || importedTerminalIds.Contains(item.Id)))
             {
                 duplicateMessages.Add($"终端编码已存在: {item.Id}");
                 continue;
             }
 
-            terminalIdMap[item.Id] = trimmedIpAddress;
+            terminalIpMap[item] = trimmedIpAddress;
             _ = importedTerminalIds.Add(item.Id);
         }
 
         var validItems = items
-            .Where(item => terminalIdMap.TryGetValue(item.Id, out var ip) && ip == item.IpAddress.Trim())
+            .Where(terminalIpMap.ContainsKey)
             .Select(item => new
             {
                 Item = item,
-                runtime = new RuntimeTerminal(Guid.NewGuid().ToString("N"), item.Name.Trim(), terminalIdMap[item.Id], item.Model.Trim(), item.MacAddress.Trim(), item.FirmwareVersion.Trim(), TerminalStatus.Offline)
+                runtime = new RuntimeTerminal(Guid.NewGuid().ToString("N"), item.Name.Trim(), terminalIpMap[item], item.Model.Trim(), item.MacAddress.Trim(), item.FirmwareVersion.Trim(), TerminalStatus.Offline)
             })
             .ToList();
         if (validItems.Count == 0)
@@ -224,8 +228,11 @@ public sealed partial class TerminalsController
         }
 
         var firstValidItem = validItems[0];
+        var firstAccountId = typedAccountId(firstValidItem.Item);
         var firstZoneId = ResolveItemZoneId(firstValidItem.Item, batchZoneResolver);
-        var firstStorageLocation = Path.Combine(audioRootPath, batchZoneResolver.DeviceDirectoryPath, $"{batchZoneResolver.TerminalDirectoryPath}-{batchZoneResolver.TerminalSequenceNo:0000}");
+        var firstStorageLocation = string.IsNullOrWhiteSpace(firstAccountId)
+            ? Path.Combine(audioRootPath, batchZoneResolver.DeviceDirectoryPath, $"{batchZoneResolver.TerminalDirectoryPath}-{batchZoneResolver.TerminalSequenceNo:0000}")
+            : typedStorageLocation(audioRootPath, firstValidItem.runtime.Id, firstValidItem.runtime.Id, firstAccountId, batchZoneResolver.TerminalSequenceNo);
         Directory.CreateDirectory(firstStorageLocation);
         var firstCreated = await terminalRepository.CreateAsync(
             firstValidItem.runtime,
@@ -240,6 +247,12 @@ public sealed partial class TerminalsController
             batchZoneResolver.TerminalSequenceNo,
             firstStorageLocation,
             cancellationToken);
+        if (!string.IsNullOrWhiteSpace(firstAccountId))
+        {
+            await audioAssetRepository.CreateTypedAccountAsync(
+                new TerminalTypedAccountDto(firstAccountId, firstCreated.Id, "normal", firstValidItem.Item.Username.Trim(), batchZoneResolver.TerminalSequenceNo, batchZoneResolver.DeviceDirectoryPath, Path.GetFileName(firstStorageLocation), DateTimeOffset.UtcNow),
+                cancellationToken);
+        }
         foreach (var recording in firstValidItem.Item.AssociatedRecordings)
         {
             await audioAssetRepository.CreateBindingAsync(
@@ -249,7 +262,8 @@ public sealed partial class TerminalsController
                     recording.AudioAssetId.Trim(),
                     recording.TriggerKey.Trim(),
                     normalizedVolume(recording.Volume),
-                    DateTimeOffset.UtcNow),
+                    DateTimeOffset.UtcNow,
+                    firstAccountId),
                 cancellationToken);
         }
 
