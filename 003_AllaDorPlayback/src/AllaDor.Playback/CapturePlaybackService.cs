@@ -21,6 +21,7 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
     private readonly LivePcm8kFrameAssembler _frameAssembler = new(1);
     private readonly byte[] _frame = new byte[FrameBytes];
     private bool _capturing;
+    private int _stopCount;
     private IReadOnlyList<string> _currentTerminalIds = Array.Empty<string>();
 
     public CapturePlaybackService(
@@ -43,7 +44,7 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
 
     public IReadOnlyList<string> CurrentTerminalIds { get { lock (_sync) return _currentTerminalIds; } }
 
-    /// <summary>向终端发起实时通话（首路接通即返回，其余后台继续接通）。</summary>
+    /// <summary>向终端发起实时通话（首路接通即返回，其余后台继续接通）；接通前已被停止则挂断并抛出 <see cref="OperationCanceledException"/>。</summary>
     public async Task StartAsync(IReadOnlyList<string> terminalIds, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -57,6 +58,8 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
             _getRegistrations());
         resolved.EnsureHasTargets("没有可呼叫的终端。SIP 配置只需下发一次；若从未配置过，请到「区域管理」点一次「自动配置 SIP 注册」。");
 
+        int stopCount;
+        lock (_sync) stopCount = _stopCount;
         _sipCaller.PassthroughLiveGain();
         var result = await _sipCaller
             .CallAndTalkAsync(resolved.Targets, cancellationToken, hangupOthersFirst: true, returnWhenFirstConnected: true)
@@ -69,10 +72,18 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
 
         lock (_sync)
         {
-            _frameAssembler.Reset();
-            _capturing = true;
-            _currentTerminalIds = terminalIds.ToArray();
+            if (stopCount == _stopCount)
+            {
+                _frameAssembler.Reset();
+                _capturing = true;
+                _currentTerminalIds = terminalIds.ToArray();
+                return;
+            }
         }
+
+        // 接通期间已被停止：挂断刚接通的实时通话。
+        await _sipCaller.HangupLiveCallsAsync(CancellationToken.None).ConfigureAwait(false);
+        throw new OperationCanceledException("喊话已停止。");
     }
 
     /// <summary>推入 16 bit 小端 PCM（8 kHz 单声道，任意长度）；凑满 20 ms 即送入实时通话。</summary>
@@ -99,6 +110,7 @@ public sealed class CapturePlaybackService : ICaptureService, IDisposable
     {
         lock (_sync)
         {
+            _stopCount++;
             if (!_capturing)
             {
                 return;

@@ -8,6 +8,7 @@ using AllaDor.Tests.Device;
 using AllaDor.Tests.Sip;
 using SIPSorcery.Net;
 using SIPSorcery.SIP;
+using SIPSorcery.SIP.App;
 
 namespace AllaDor.Tests.Playback;
 
@@ -44,6 +45,36 @@ public sealed class CapturePlaybackServiceTests
         var peak = packets.SelectMany(p => p.Payload).Max(code => Math.Abs((int)SipTestPeer.MuLawToLinear(code)));
         Assert.InRange(peak, 7000, 9000);
         await caller.HangupLiveCallsAsync(CancellationToken.None);
+        transport.Shutdown();
+    }
+
+    [Fact]
+    public async Task StopWhileTheFirstCallConnects_HangsItUpAndStartFails()
+    {
+        var transport = new SIPTransport();
+        transport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(IPAddress.Loopback, 5060)));
+        var ringing = new TaskCompletionSource();
+        var answer = new TaskCompletionSource();
+        var agent = new SIPUserAgent(transport, null, true);
+        agent.OnIncomingCall += async (ua, request) =>
+        {
+            var call = ua.AcceptCall(request);
+            ringing.TrySetResult();
+            await answer.Task;
+            await ua.Answer(call, SipTestPeer.CreateMedia());
+        };
+        var terminal = new Terminal { Name = "t1", IpAddress = "127.0.0.1", SipExtension = "2001", SipPassword = "pw" };
+        using var caller = new SipBroadcastCaller();
+        using var capture = new CapturePlaybackService(caller, new SipInboundAudioHub(), () => [terminal], () => []);
+
+        var start = capture.StartAsync([terminal.Id]);
+        await ringing.Task;
+        await capture.StopAsync();
+        answer.SetResult();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => start);
+        Assert.False(capture.IsCapturing);
+        await SipTestPeer.WaitUntil(() => !agent.IsCallActive);
         transport.Shutdown();
     }
 }
