@@ -60,7 +60,15 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
         return Connected(LiveExtensions.Length);
     }
 
-    public Task HangupLiveCallsAsync(CancellationToken cancellationToken) => Record("hangup-live", () => LiveExtensions = []);
+    /// <summary>挂断实时通话前调用（如取消令牌）；之后与真实呼叫层一样先查令牌。</summary>
+    public Action? BeforeHangupLive { get; set; }
+
+    public Task HangupLiveCallsAsync(CancellationToken cancellationToken)
+    {
+        BeforeHangupLive?.Invoke();
+        cancellationToken.ThrowIfCancellationRequested();
+        return Record("hangup-live", () => LiveExtensions = []);
+    }
 
     public Task SuspendFileSessionForPreemptionAsync(string id, IEnumerable<string> extensions, CancellationToken cancellationToken) =>
         Record("suspend " + id, () => _suspended.Add(id));

@@ -1100,25 +1100,32 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
 
         StopLoopbackCapture();
         stopDiag.Mark("stopCapture");
-        await _sipCaller.HangupLiveCallsAsync(cancellationToken).ConfigureAwait(false);
-        stopDiag.Mark("hangupLive");
-
-        lock (_sync)
+        try
         {
-            _relaying = false;
-            _paused = false;
-            _currentTerminalIds = Array.Empty<string>();
-            _activeTaskSessionId = null;
-            _preemptedTerminalIds.Clear();
-            Interlocked.Exchange(ref _preemptSuspended, 0);
+            await _sipCaller.HangupLiveCallsAsync(cancellationToken).ConfigureAwait(false);
+            stopDiag.Mark("hangupLive");
+        }
+        finally
+        {
+            // 采集已停：挂断失败或被取消也复位状态并恢复扬声器。
+            lock (_sync)
+            {
+                _relaying = false;
+                _paused = false;
+                _currentTerminalIds = Array.Empty<string>();
+                _activeTaskSessionId = null;
+                _preemptedTerminalIds.Clear();
+                Interlocked.Exchange(ref _preemptSuspended, 0);
+            }
+
+            LastStatusDetail = string.Empty;
+
+            await Task.Delay(40).ConfigureAwait(false);
+            stopDiag.Mark("unmuteSettle40ms");
+            SyncSpeakerMute();
+            stopDiag.Mark("speakerRestore");
         }
 
-        LastStatusDetail = string.Empty;
-
-        await Task.Delay(40, cancellationToken).ConfigureAwait(false);
-        stopDiag.Mark("unmuteSettle40ms");
-        SyncSpeakerMute();
-        stopDiag.Mark("speakerRestore");
         stopDiag.End();
         if (wasFollow)
         {
