@@ -106,7 +106,7 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
     public Task PauseLiveExtensionsForPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
     public Task ResumeLiveExtensionsFromPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
     public void PushLivePcm8kMono(short[] samples) => throw No;
-    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
+    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => Task.CompletedTask;
     public bool AnyLiveExtensionsActive(IEnumerable<string> extensions) => throw No;
     public void PassthroughFileSessionGain(string id) => throw No;
     public Task NotifyHotspotMusicMulticastStartAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;

@@ -10,7 +10,7 @@ namespace AllaDor.Tests.Playback;
 public sealed class BroadcastPlaybackServiceTests
 {
     [Fact]
-    public async Task MulticastSession_UserPauseStopsRtp_AndOutlastsAPreemptHold()
+    public async Task MulticastSession_UserPauseStopsRtp_OutlastsAPreemptHold_AndEndsWithItsTerminals()
     {
         var dir = Directory.CreateTempSubdirectory("allador-mcast-").FullName;
         var mp3 = Path.Combine(dir, "tone-2s.mp3");
@@ -49,6 +49,14 @@ public sealed class BroadcastPlaybackServiceTests
         Silent();
         await playback.ResumeAsync();
         Flowing();
+
+        // 停止该会话的全部终端：组播会话随之结束。
+        string? ended = null;
+        playback.SessionEnded += id => ended = id;
+        await playback.StopTerminalsAsync(t);
+        Silent();
+        Assert.Equal("s1", ended);
+        Assert.False(playback.HasSession("s1"));
         await playback.StopAsync();
         Directory.Delete(dir, recursive: true);
     }
