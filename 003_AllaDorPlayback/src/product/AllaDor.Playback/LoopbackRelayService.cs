@@ -104,11 +104,10 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
         _playbackMute.EnsureMuted();
         diag.Mark("speakerMute");
 
-        await Task.Delay(40, cancellationToken).ConfigureAwait(false);
-        diag.Mark("muteSettle40ms");
-
         try
         {
+            await Task.Delay(40, cancellationToken).ConfigureAwait(false);
+            diag.Mark("muteSettle40ms");
             StartLoopbackCapture(diag);
         }
         catch
@@ -480,6 +479,7 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
         {
             await StartTalkSessionAsync(ids, CancellationToken.None, returnWhenFirstConnected: false)
                 .ConfigureAwait(false);
+            _firstRealFrame = true; // 每次接通的首个真实帧淡入
             SyncSpeakerMute();
             NotifyFollowCallStarted();
         }
@@ -649,11 +649,11 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
 
         _playbackMute.EnsureMuted();
         diag.Mark("speakerMute");
-        await Task.Delay(40, cancellationToken).ConfigureAwait(false);
-        diag.Mark("muteSettle40ms");
 
         try
         {
+            await Task.Delay(40, cancellationToken).ConfigureAwait(false);
+            diag.Mark("muteSettle40ms");
             StartLoopbackCapture(diag);
         }
         catch
@@ -739,11 +739,14 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
         }
 
         Interlocked.Exchange(ref _preemptSuspended, 1);
-        foreach (var id in terminalIds)
+        lock (_sync)
         {
-            if (!string.IsNullOrWhiteSpace(id))
+            foreach (var id in terminalIds)
             {
-                _preemptedTerminalIds.Add(id.Trim());
+                if (!string.IsNullOrWhiteSpace(id))
+                {
+                    _preemptedTerminalIds.Add(id.Trim());
+                }
             }
         }
 
@@ -782,11 +785,15 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
             return false;
         }
 
-        var playable = terminalIds
-            .Where(id => !string.IsNullOrWhiteSpace(id))
-            .Select(id => id.Trim())
-            .Where(id => _preemptedTerminalIds.Contains(id))
-            .ToArray();
+        string[] playable;
+        lock (_sync)
+        {
+            playable = terminalIds
+                .Where(id => !string.IsNullOrWhiteSpace(id))
+                .Select(id => id.Trim())
+                .Where(id => _preemptedTerminalIds.Contains(id))
+                .ToArray();
+        }
 
         if (playable.Length == 0)
         {
@@ -835,18 +842,18 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
 
         await _sipCaller.ResumeLiveExtensionsFromPreemptionAsync(extensions, cancellationToken).ConfigureAwait(false);
 
-        foreach (var id in playable)
-        {
-            _preemptedTerminalIds.Remove(id);
-        }
-
-        if (_preemptedTerminalIds.Count == 0)
-        {
-            Interlocked.Exchange(ref _preemptSuspended, 0);
-        }
-
         lock (_sync)
         {
+            foreach (var id in playable)
+            {
+                _preemptedTerminalIds.Remove(id);
+            }
+
+            if (_preemptedTerminalIds.Count == 0)
+            {
+                Interlocked.Exchange(ref _preemptSuspended, 0);
+            }
+
             _callActive = true;
             _paused = false;
         }
