@@ -60,7 +60,15 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
         return Connected(LiveExtensions.Length);
     }
 
-    public Task HangupLiveCallsAsync(CancellationToken cancellationToken) => Record("hangup-live", () => LiveExtensions = []);
+    /// <summary>挂断实时通话前调用（如取消令牌）；之后与真实呼叫层一样先查令牌。</summary>
+    public Action? BeforeHangupLive { get; set; }
+
+    public Task HangupLiveCallsAsync(CancellationToken cancellationToken)
+    {
+        BeforeHangupLive?.Invoke();
+        cancellationToken.ThrowIfCancellationRequested();
+        return Record("hangup-live", () => LiveExtensions = []);
+    }
 
     public Task SuspendFileSessionForPreemptionAsync(string id, IEnumerable<string> extensions, CancellationToken cancellationToken) =>
         Record("suspend " + id, () => _suspended.Add(id));
@@ -98,7 +106,7 @@ internal sealed class FakeSipBroadcastCaller : ISipBroadcastCaller
     public Task PauseLiveExtensionsForPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
     public Task ResumeLiveExtensionsFromPreemptionAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
     public void PushLivePcm8kMono(short[] samples) => throw No;
-    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => throw No;
+    public Task HangupExtensionsAsync(IEnumerable<string> extensions, CancellationToken ct) => Task.CompletedTask;
     public bool AnyLiveExtensionsActive(IEnumerable<string> extensions) => throw No;
     public void PassthroughFileSessionGain(string id) => throw No;
     public Task NotifyHotspotMusicMulticastStartAsync(IReadOnlyList<SipHotspotMusicNotifyTarget> targets, string domain, CancellationToken ct) => throw No;
