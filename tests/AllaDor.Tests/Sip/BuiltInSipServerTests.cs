@@ -33,4 +33,21 @@ public sealed class BuiltInSipServerTests
         Assert.Equal(("2001", "127.0.0.1", "t1"), (registration.Extension, registration.RemoteIp, registration.TerminalId));
         Assert.Same(registration, server.FindActiveRegistration("2001"));
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Register_PendingChallengeSurvivesAnotherUnauthenticatedRegister(bool socketRegistrar)
+    {
+        var port = SipTestPeer.FreeUdpPort();
+        using ISipRegistrarService server = socketRegistrar ? new BuiltInSipRegistrarService() : new BuiltInSipServerService();
+        server.Start(new SipRegistrarOptions { BindAddress = "127.0.0.1", Port = port },
+            [new SipAccountCredential { Extension = "2001", Password = "secret" }]);
+        using var terminal = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+
+        var nonce = SipTestPeer.Nonce(await SipTestPeer.Register(terminal, port, "2001", "RENLELIN", 1));
+        Assert.StartsWith("SIP/2.0 401", await SipTestPeer.Register(other, port, "2001", "RENLELIN", 1));
+        Assert.StartsWith("SIP/2.0 200", await SipTestPeer.Register(terminal, port, "2001", "RENLELIN", 2, "secret", nonce));
+    }
 }

@@ -332,8 +332,9 @@ public sealed class BuiltInSipRegistrarService : ISipRegistrarService, IDisposab
 
     private void ChallengeUnauthorized(string username, SipMessage message, IPEndPoint remote, string reason)
     {
-        var nonce = SipDigestAuthenticator.CreateNonce();
-        _nonces[username] = nonce;
+        var nonce = _accounts.ContainsKey(username)
+            ? _nonces.GetOrAdd(username, _ => SipDigestAuthenticator.CreateNonce())
+            : SipDigestAuthenticator.CreateNonce();
         var response = BuildResponse(message, 401, "Unauthorized");
         response.Headers["WWW-Authenticate"] =
             $"Digest realm=\"{_options.Realm}\", nonce=\"{nonce}\", algorithm=MD5, qop=\"auth\"";

@@ -304,8 +304,9 @@ public sealed class BuiltInSipServerService : ISipRegistrarService, IDisposable
 
     private void ChallengeUnauthorized(string username, SipMessage message, IPEndPoint remote, string reason)
     {
-        var nonce = SipDigestAuthenticator.CreateNonce();
-        _nonces[username] = nonce;
+        var nonce = _accounts.ContainsKey(username)
+            ? _nonces.GetOrAdd(username, _ => SipDigestAuthenticator.CreateNonce())
+            : SipDigestAuthenticator.CreateNonce();
         var response = BuildResponse(message, 401, "Unauthorized");
         response.Headers["WWW-Authenticate"] =
             $"Digest realm=\"{_options.Realm}\", nonce=\"{nonce}\", algorithm=MD5, qop=\"auth\"";
