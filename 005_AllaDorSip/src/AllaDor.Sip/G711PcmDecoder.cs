@@ -50,10 +50,10 @@ internal static class G711PcmDecoder
         short sample = exponent switch
         {
             0 => (short)((mantissa << 4) + 8),
-            1 => (short)(((mantissa << 3) + 0x108) << 1),
-            _ => (short)(((mantissa << 3) + 0x108) << (exponent - 1))
+            1 => (short)((mantissa << 4) + 0x108),
+            _ => (short)(((mantissa << 4) + 0x108) << (exponent - 1))
         };
 
-        return sign != 0 ? (short)-sample : sample;
+        return sign != 0 ? sample : (short)-sample;
     }
 }

@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using AllaDor.Contracts.Models;
 using AllaDor.Contracts.Sip;
 using AllaDor.Sip;
@@ -9,6 +13,7 @@ namespace AllaDor.Tests.Sip;
 public sealed class SipInboundCallServiceTests : IDisposable
 {
     private readonly List<Terminal> _terminals = [new() { Id = "t1", Name = "门厅", SipExtension = "2001", IpAddress = "127.0.0.1" }];
+    private readonly SipInboundAudioHub _hub = new();
     private readonly SipInboundCallService _inbound;
     private readonly BuiltInSipServerService _server;
     private readonly SipTestPeer _terminal = new();
@@ -17,7 +22,7 @@ public sealed class SipInboundCallServiceTests : IDisposable
 
     public SipInboundCallServiceTests()
     {
-        _inbound = new SipInboundCallService(new SipInboundAudioHub(), () => _terminals, () => _outboundBusy);
+        _inbound = new SipInboundCallService(_hub, () => _terminals, () => _outboundBusy);
         _server = new BuiltInSipServerService(_inbound);
         _server.Start(new SipRegistrarOptions { BindAddress = "127.0.0.1", Port = _port }, []);
     }
@@ -53,6 +58,28 @@ public sealed class SipInboundCallServiceTests : IDisposable
         Assert.Equal(486, refusal?.StatusCode);
         Assert.Equal("2001", Assert.Single(_inbound.GetSnapshot().Missed).CallerExtension);
         Assert.False(_inbound.HasActiveCall);
+    }
+
+    [Fact]
+    public async Task ConsoleCall_PublishesTheCallersALawAudioDecoded()
+    {
+        var heard = new ConcurrentQueue<short[]>();
+        _hub.Pcm8kMonoPublished += heard.Enqueue;
+        var caller = new SIPUserAgent(_terminal.Transport, null);
+        string? answer = null;
+        caller.ClientCallAnswered += (_, response) => answer = response.Body;
+        var call = SipTestPeer.Call(caller, $"sip:0@127.0.0.1:{_port}", "2001");
+        await SipTestPeer.WaitUntil(() => _inbound.GetState().Ringing);
+        await _inbound.AnswerAsync();
+        Assert.True(await call.WaitAsync(TimeSpan.FromSeconds(5)));
+
+        using var rtp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var rtpPort = int.Parse(Regex.Match(answer!, @"m=audio (\d+)").Groups[1].Value);
+        await rtp.SendAsync(new byte[] { 0x80, 8, 0, 1, 0, 0, 0, 160, 0, 0, 0, 1, 0xD5, 0xC5, 0xAA, 0x2A },
+            new IPEndPoint(IPAddress.Loopback, rtpPort));
+        await SipTestPeer.WaitUntil(() => !heard.IsEmpty);
+        Assert.Equal(new short[] { 8, 264, 32256, -32256 }, heard.Single());
+        await _inbound.HangupAsync();
     }
 
     public void Dispose()
