@@ -2169,7 +2169,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             new AudioEncoder(false, false),
             new AudioSourceOptions { AudioSource = AudioSourcesEnum.None });
         source.RestrictFormats(format =>
-            format.Codec == AudioCodecsEnum.PCMU || format.Codec == AudioCodecsEnum.PCMA);
+            format.Codec == AudioCodecsEnum.PCMU);
         return source;
     }
 
@@ -2197,7 +2197,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             new AudioEncoder(false, false),
             new AudioSourceOptions { AudioSource = AudioSourcesEnum.None });
         audioSource.RestrictFormats(format =>
-            format.Codec == AudioCodecsEnum.PCMU || format.Codec == AudioCodecsEnum.PCMA);
+            format.Codec == AudioCodecsEnum.PCMU);
         return CompleteInviteAsync(
             target,
             audioSource,

@@ -228,7 +228,7 @@ public sealed class SipInboundCallService : ISipInboundCallService, IDisposable
             AudioSource = AudioSourcesEnum.None,
         });
         audioSource.RestrictFormats(format =>
-            format.Codec == AudioCodecsEnum.PCMU || format.Codec == AudioCodecsEnum.PCMA);
+            format.Codec == AudioCodecsEnum.PCMU);
 
         var mediaSession = LiveMediaSession.Create(audioSource, null);
         mediaSession.OnRtpPacketReceived += (_, mediaType, rtpPacket) =>
