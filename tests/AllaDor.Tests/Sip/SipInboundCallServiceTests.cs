@@ -19,10 +19,11 @@ public sealed class SipInboundCallServiceTests : IDisposable
     private readonly SipTestPeer _terminal = new();
     private readonly int _port = SipTestPeer.FreeUdpPort();
     private bool _outboundBusy;
+    private SipActiveRegistration? _registration;
 
     public SipInboundCallServiceTests()
     {
-        _inbound = new SipInboundCallService(_hub, () => _terminals, () => _outboundBusy);
+        _inbound = new SipInboundCallService(_hub, () => _terminals, () => _outboundBusy, null, _ => _registration);
         _server = new BuiltInSipServerService(_inbound);
         _server.Start(new SipRegistrarOptions { BindAddress = "127.0.0.1", Port = _port }, []);
     }
@@ -80,6 +81,23 @@ public sealed class SipInboundCallServiceTests : IDisposable
         await SipTestPeer.WaitUntil(() => !heard.IsEmpty);
         Assert.Equal(new short[] { 8, 264, 32256, -32256 }, heard.Single());
         await _inbound.HangupAsync();
+    }
+
+    [Fact]
+    public async Task PeerCall_WhileAnotherRingsTheCalleeIsRefusedBusy()
+    {
+        using var callee = new SipTestPeer();
+        var invites = 0;
+        callee.Transport.SIPTransportRequestReceived += (_, _, _) => Task.FromResult(Interlocked.Increment(ref invites));
+        _registration = new SipActiveRegistration { Extension = "2002", Contact = $"<sip:2002@127.0.0.1:{callee.Port}>" };
+        _ = SipTestPeer.Call(new SIPUserAgent(_terminal.Transport, null), $"sip:2002@127.0.0.1:{_port}", "2001");
+        await SipTestPeer.WaitUntil(() => invites == 1);
+
+        var second = new SIPUserAgent(_terminal.Transport, null);
+        SIPResponse? refusal = null;
+        second.ClientCallFailed += (_, _, response) => refusal = response;
+        Assert.False(await SipTestPeer.Call(second, $"sip:2002@127.0.0.1:{_port}", "2003").WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal((486, 1), (refusal?.StatusCode, invites));
     }
 
     public void Dispose()

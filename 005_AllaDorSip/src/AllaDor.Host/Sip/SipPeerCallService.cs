@@ -19,6 +19,7 @@ public sealed class SipPeerCallService
     private readonly object _sync = new();
     private SIPTransport? _transport;
     private ActivePeerCall? _active;
+    private bool _connecting;
 
     public SipPeerCallService(
         Func<IReadOnlyList<Terminal>> getTerminals,
@@ -79,15 +80,22 @@ public sealed class SipPeerCallService
 
         lock (_sync)
         {
-            if (_active != null)
+            if (_active != null || _connecting)
             {
                 SendResponse(req, SIPResponseStatusCodesEnum.BusyHere);
                 return true;
             }
+
+            _connecting = true;
         }
 
         if (_transport is null)
         {
+            lock (_sync)
+            {
+                _connecting = false;
+            }
+
             SendResponse(req, SIPResponseStatusCodesEnum.InternalServerError);
             return true;
         }
@@ -122,6 +130,15 @@ public sealed class SipPeerCallService
             if (!answered || !outboundUa.IsCallActive)
             {
                 Log($"Peer callee no answer called={calledUser}");
+                try
+                {
+                    outboundUa.Cancel();
+                }
+                catch
+                {
+                    // ignore
+                }
+
                 try
                 {
                     serverUa.Reject(SIPResponseStatusCodesEnum.BusyHere);
@@ -218,6 +235,13 @@ public sealed class SipPeerCallService
 
             CloseMedia(mediaA, mediaB, audioA, audioB);
             return true;
+        }
+        finally
+        {
+            lock (_sync)
+            {
+                _connecting = false;
+            }
         }
     }
 
