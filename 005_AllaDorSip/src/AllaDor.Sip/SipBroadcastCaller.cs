@@ -552,6 +552,10 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
                     || !existing.IsLive
                     || !existing.UserAgent.IsCallActive)
                 .ToList();
+            await HangupExtensionsAsync(
+                    list.Where(target => _calls.ContainsKey(target.Extension)).Select(target => target.Extension),
+                    cancellationToken)
+                .ConfigureAwait(false);
         }
         EnsureTransport();
         LogTalkStage("ensureTransport");
@@ -2776,7 +2780,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
         var failures = new ConcurrentBag<string>();
         var connected = 0;
         var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var parallelGate = new SemaphoreSlim(InviteParallelism, InviteParallelism);
+        var parallelGate = new SemaphoreSlim(InviteParallelism, InviteParallelism);
 
         var inviteTasks = list.Select(async target =>
         {
@@ -2822,6 +2826,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
         var all = Task.WhenAll(inviteTasks);
         _ = all.ContinueWith(t =>
             {
+                parallelGate.Dispose();
                 if (t.IsFaulted)
                 {
                     Log($"CallAndTalk background invite fault: {t.Exception?.GetBaseException().Message}");

@@ -1,7 +1,12 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using AllaDor.Contracts.Sip;
 using AllaDor.Sip;
 using SIPSorcery.Net;
+using SIPSorcery.SIP;
 
 namespace AllaDor.Tests.Sip;
 
@@ -38,5 +43,43 @@ public sealed class SipBroadcastCallerTests
             Assert.InRange(decoded[i] - pcm[i], -(Math.Abs(pcm[i]) / 16 + 16), Math.Abs(pcm[i]) / 16 + 16);
         await SipTestPeer.WaitUntil(() => !agent.IsCallActive);
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task CallAndTalk_WithoutHangingUpOthersEndsTheTargetsFileCallBeforeTalking()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, new byte[320 * 500]);
+        using var terminal = new SipTestPeer();
+        SipTestPeer.AnsweringTerminal(terminal.Transport, new ConcurrentQueue<RTPPacket>());
+        var requests = new ConcurrentQueue<(SIPMethodsEnum, string)>();
+        terminal.Transport.SIPRequestInTraceEvent += (_, _, request) => requests.Enqueue((request.Method, request.Header.CallId));
+        using var caller = new SipBroadcastCaller();
+        SipBroadcastTarget[] targets = [new() { Extension = "2001", DestinationUri = $"sip:2001@127.0.0.1:{terminal.Port}" }];
+
+        Assert.Equal(1, (await caller.CallAndPlayAsync(targets, path, fileSessionId: "s1")).ConnectedCount);
+        var fileCall = requests.First().Item2;
+        Assert.Equal(1, (await caller.CallAndTalkAsync(targets, hangupOthersFirst: false)).ConnectedCount);
+        await SipTestPeer.WaitUntil(() => requests.Contains((SIPMethodsEnum.BYE, fileCall)));
+        await Task.Delay(1000);
+        Assert.True(caller.AnyLiveExtensionsActive(["2001"]));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task CallAndTalk_FirstReadyStillInvitesTargetsBeyondTheParallelLimit()
+    {
+        var terminals = Enumerable.Range(0, 14).Select(_ => new SipTestPeer()).ToArray();
+        var agents = terminals.Select((t, i) =>
+            SipTestPeer.AnsweringTerminal(t.Transport, new ConcurrentQueue<RTPPacket>(), i is 0 or 13 ? 0 : 1500)).ToArray();
+        var caller = new SipBroadcastCaller();
+
+        var result = await caller.CallAndTalkAsync(terminals.Select((t, i) =>
+            new SipBroadcastTarget { Extension = $"{2001 + i}", DestinationUri = $"sip:{2001 + i}@127.0.0.1:{t.Port}" }),
+            returnWhenFirstConnected: true);
+        Assert.True(result.ConnectedCount >= 1);
+        await SipTestPeer.WaitUntil(() => agents[13].IsCallActive);
+        caller.Dispose();
+        foreach (var terminal in terminals) terminal.Dispose();
     }
 }

@@ -39,12 +39,13 @@ internal sealed class SipTestPeer : IDisposable
             RtpPortRange = new PortRange(41000, 41199)
         }) { AcceptRtpFromAny = true };
 
-    /// <summary>在 <paramref name="transport"/> 上自动接听来电的终端；收到的 RTP 放入 <paramref name="packets"/>。</summary>
-    public static SIPUserAgent AnsweringTerminal(SIPTransport transport, ConcurrentQueue<RTPPacket> packets)
+    /// <summary>在 <paramref name="transport"/> 上自动接听（可延迟 <paramref name="answerDelayMs"/>）来电的终端；收到的 RTP 放入 <paramref name="packets"/>。</summary>
+    public static SIPUserAgent AnsweringTerminal(SIPTransport transport, ConcurrentQueue<RTPPacket> packets, int answerDelayMs = 0)
     {
         var agent = new SIPUserAgent(transport, null, true);
         agent.OnIncomingCall += async (ua, request) =>
         {
+            await Task.Delay(answerDelayMs);
             var media = CreateMedia();
             media.OnRtpPacketReceived += (_, _, packet) => packets.Enqueue(packet);
             await ua.Answer(ua.AcceptCall(request), media);
