@@ -19,7 +19,7 @@ internal static class SipHotspotMcastDynamicNotifyBuilder
         var vol = Math.Clamp(target.PhoneVolume, 0, 9);
         var priority = Math.Clamp(target.Priority, 1, 15);
         var mcEntry = string.IsNullOrWhiteSpace(target.McEntryName)
-            ? Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString(CultureInfo.InvariantCulture)
+            ? DefaultEntryName(mcHost, mcPort)
             : target.McEntryName.Trim();
 
         var body = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
@@ -44,7 +44,7 @@ internal static class SipHotspotMcastDynamicNotifyBuilder
         var vol = Math.Clamp(target.PhoneVolume, 0, 9);
         var priority = Math.Clamp(target.Priority, 1, 15);
         var mcEntry = string.IsNullOrWhiteSpace(target.McEntryName)
-            ? Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString(CultureInfo.InvariantCulture)
+            ? DefaultEntryName(mcHost, mcPort)
             : target.McEntryName.Trim();
 
         var body = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +
@@ -54,6 +54,18 @@ internal static class SipHotspotMcastDynamicNotifyBuilder
                    "</action>";
 
         return BuildEnvelope(localIp, localSipPort, clientId, domain, body);
+    }
+
+    /// <summary>未指定条目名时按组播地址取固定的 10 位名，START 与 END 指向同一条目。</summary>
+    private static string DefaultEntryName(string mcHost, int mcPort)
+    {
+        var hash = 0u;
+        foreach (var ch in $"{mcHost}:{mcPort}")
+        {
+            hash = unchecked(hash * 31 + ch);
+        }
+
+        return (1_000_000_000L + hash).ToString(CultureInfo.InvariantCulture);
     }
 
     private static string BuildEnvelope(

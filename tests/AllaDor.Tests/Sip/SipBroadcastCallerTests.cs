@@ -82,4 +82,21 @@ public sealed class SipBroadcastCallerTests
         caller.Dispose();
         foreach (var terminal in terminals) terminal.Dispose();
     }
+
+    [Fact]
+    public async Task HotspotNotify_StopNamesTheEntryTheStartNamed()
+    {
+        using var device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var target = new SipHotspotMusicNotifyTarget("127.0.0.1", "239.1.1.1", 5004,
+            DeviceSipPort: ((IPEndPoint)device.Client.LocalEndPoint!).Port);
+        using var caller = new SipBroadcastCaller();
+        async Task<string> EntryName() => Regex.Match(Encoding.UTF8.GetString(
+            (await device.ReceiveAsync(new CancellationTokenSource(3000).Token)).Buffer), "mcEntry name=\"(\\d+)\"").Groups[1].Value;
+
+        await caller.NotifyHotspotMusicMulticastStartAsync([target]);
+        var started = await EntryName();
+        await caller.NotifyHotspotMusicMulticastStopAsync([target]);
+        Assert.Equal(started, await EntryName());
+        Assert.NotEmpty(started);
+    }
 }
