@@ -2416,6 +2416,19 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             Log($"INVITE answered ext={target.Extension}, {(isLive ? "live talk ready" : "file playback active")}");
             return InviteOneResult.Success;
         }
+        catch
+        {
+            try
+            {
+                mediaSession.Close("failed");
+            }
+            catch
+            {
+                // ignore
+            }
+
+            throw;
+        }
         finally
         {
             userAgent.ClientCallFailed -= onCallFailed;

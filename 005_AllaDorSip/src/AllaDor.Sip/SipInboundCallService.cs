@@ -251,6 +251,7 @@ public sealed class SipInboundCallService : ISipInboundCallService, IDisposable
             {
                 if (!ReferenceEquals(_active, call))
                 {
+                    try { if (_active is null && call.UserAgent.IsCallActive) call.UserAgent.Hangup(); } catch { /* ignore */ }
                     try { mediaSession.Close("stale-answer"); } catch { /* ignore */ }
                     return;
                 }
@@ -264,6 +265,12 @@ public sealed class SipInboundCallService : ISipInboundCallService, IDisposable
             RaiseStateChanged();
             RaiseSnapshotChanged();
             Log("Inbound call active callId=" + call.CallId);
+        }
+        catch
+        {
+            try { mediaSession.Close("answer-failed"); } catch { /* ignore */ }
+            await EndActiveCallAsync("answer-failed", countAsMissedIfRinging: true).ConfigureAwait(false);
+            throw;
         }
         finally
         {
@@ -395,11 +402,10 @@ public sealed class SipInboundCallService : ISipInboundCallService, IDisposable
                 break;
             }
 
-            if (!string.IsNullOrWhiteSpace(ip)
+            if (match is null && !string.IsNullOrWhiteSpace(ip)
                 && string.Equals(t.IpAddress?.Trim(), ip, StringComparison.Ordinal))
             {
                 match = t;
-                break;
             }
         }
 

@@ -145,7 +145,7 @@ public sealed class BuiltInSipRegistrarService : ISipRegistrarService, IDisposab
         {
             if (!SipRegistrationExpiry.IsActive(kvp.Value, now, max))
             {
-                if (_registrations.TryRemove(kvp.Key, out _))
+                if (_registrations.TryRemove(kvp))
                 {
                     pruned.Add(kvp.Key);
                     RegistrationChanged?.Invoke(this, new SipRegistrationChangedEventArgs
