@@ -552,6 +552,10 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
                     || !existing.IsLive
                     || !existing.UserAgent.IsCallActive)
                 .ToList();
+            await HangupExtensionsAsync(
+                    list.Where(target => _calls.ContainsKey(target.Extension)).Select(target => target.Extension),
+                    cancellationToken)
+                .ConfigureAwait(false);
         }
         EnsureTransport();
         LogTalkStage("ensureTransport");
@@ -2169,7 +2173,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             new AudioEncoder(false, false),
             new AudioSourceOptions { AudioSource = AudioSourcesEnum.None });
         source.RestrictFormats(format =>
-            format.Codec == AudioCodecsEnum.PCMU || format.Codec == AudioCodecsEnum.PCMA);
+            format.Codec == AudioCodecsEnum.PCMU);
         return source;
     }
 
@@ -2197,7 +2201,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             new AudioEncoder(false, false),
             new AudioSourceOptions { AudioSource = AudioSourcesEnum.None });
         audioSource.RestrictFormats(format =>
-            format.Codec == AudioCodecsEnum.PCMU || format.Codec == AudioCodecsEnum.PCMA);
+            format.Codec == AudioCodecsEnum.PCMU);
         return CompleteInviteAsync(
             target,
             audioSource,
@@ -2411,6 +2415,19 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
 
             Log($"INVITE answered ext={target.Extension}, {(isLive ? "live talk ready" : "file playback active")}");
             return InviteOneResult.Success;
+        }
+        catch
+        {
+            try
+            {
+                mediaSession.Close("failed");
+            }
+            catch
+            {
+                // ignore
+            }
+
+            throw;
         }
         finally
         {
@@ -2776,7 +2793,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
         var failures = new ConcurrentBag<string>();
         var connected = 0;
         var first = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var parallelGate = new SemaphoreSlim(InviteParallelism, InviteParallelism);
+        var parallelGate = new SemaphoreSlim(InviteParallelism, InviteParallelism);
 
         var inviteTasks = list.Select(async target =>
         {
@@ -2822,6 +2839,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
         var all = Task.WhenAll(inviteTasks);
         _ = all.ContinueWith(t =>
             {
+                parallelGate.Dispose();
                 if (t.IsFaulted)
                 {
                     Log($"CallAndTalk background invite fault: {t.Exception?.GetBaseException().Message}");

@@ -154,7 +154,7 @@ public sealed class BuiltInSipServerService : ISipRegistrarService, IDisposable
         {
             if (!SipRegistrationExpiry.IsActive(kvp.Value, now, max))
             {
-                if (_registrations.TryRemove(kvp.Key, out _))
+                if (_registrations.TryRemove(kvp))
                 {
                     pruned.Add(kvp.Key);
                     RegistrationChanged?.Invoke(this, new SipRegistrationChangedEventArgs
@@ -304,8 +304,9 @@ public sealed class BuiltInSipServerService : ISipRegistrarService, IDisposable
 
     private void ChallengeUnauthorized(string username, SipMessage message, IPEndPoint remote, string reason)
     {
-        var nonce = SipDigestAuthenticator.CreateNonce();
-        _nonces[username] = nonce;
+        var nonce = _accounts.ContainsKey(username)
+            ? _nonces.GetOrAdd(username, _ => SipDigestAuthenticator.CreateNonce())
+            : SipDigestAuthenticator.CreateNonce();
         var response = BuildResponse(message, 401, "Unauthorized");
         response.Headers["WWW-Authenticate"] =
             $"Digest realm=\"{_options.Realm}\", nonce=\"{nonce}\", algorithm=MD5, qop=\"auth\"";
