@@ -9,7 +9,8 @@ public sealed class ScheduleRunnerTests
     public async Task FiresEnabledTaskAtItsTimeOnItsDay_NotOnAnotherDay()
     {
         using var p = new BroadcastPipeline();
-        var slot = DateTime.Now.AddHours(3);
+        // 自动停播按真实时钟算当日窗口：时段取此刻的钟点、放在明天（调度器自己的循环今天不触发它）。
+        var slot = DateTime.Now.AddDays(1);
         var at = slot.Date + new TimeSpan(slot.Hour, slot.Minute, 10);
         var task = AddScheduled(p, "早操", at, at.ToString("HH:mm"));
         using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
@@ -34,8 +35,9 @@ public sealed class ScheduleRunnerTests
     public async Task WakeJustBeforeASlot_SleepsOnlyUntilIt_AndFiresItThen()
     {
         using var p = new BroadcastPipeline();
-        var at = DateTime.Now.Date.AddDays(1) + new TimeSpan(9, 0, 0);
-        var task = AddScheduled(p, "课间", at, "09:00:00");
+        var now = DateTime.Now.AddDays(1);
+        var at = now.Date + new TimeSpan(now.Hour, now.Minute, now.Second);
+        var task = AddScheduled(p, "课间", at, at.ToString("HH:mm:ss"));
         using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
 
         var wake = runner.RunTurn(at.AddMilliseconds(-1));
