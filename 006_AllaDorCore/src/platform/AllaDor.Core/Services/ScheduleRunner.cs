@@ -86,13 +86,13 @@ public sealed class ScheduleRunner : IDisposable
         {
             // 不等开播完成（各次开播由协调器串行）：慢的 SIP 建立不拖过后续时段的 45 秒到点窗口。
             _ = RunDueAsync(nowLocal);
+            return ScheduleDueTiming.ComputeWakeDelay(nowLocal, NextTargets(nowLocal));
         }
         catch (Exception ex)
         {
             RenlelinFileLog.Warn("Schedule", "调度循环异常：" + ex.Message);
+            return ScheduleDueTiming.MaxWakeDelay;
         }
-
-        return ScheduleDueTiming.ComputeWakeDelay(nowLocal, NextTargets(nowLocal));
     }
 
     private List<(SchedulePlan Plan, DateOnly Day, string Time)> FindDue(DateTime nowLocal, string? taskId, bool catchUp)
