@@ -30,10 +30,10 @@ internal sealed class BroadcastPipeline : IDisposable
         var capture = new CapturePlaybackService(Sip, new SipInboundAudioHub(), getTerminals, getRegistrations);
         var loopback = new LoopbackRelayService(Sip, getTerminals, getRegistrations);
         Coordinator = new BroadcastTaskCoordinator(_playback, capture, loopback);
-        var play = new BroadcastTaskPlayService(Tasks, new SourceService(State), terminals, getRegistrations,
+        Play = new BroadcastTaskPlayService(Tasks, new SourceService(State), terminals, getRegistrations,
             new SylaraDeviceControlService(), Coordinator, loopback, _playback, capture,
             new BroadcastRecordService(State, () => { }), Notifications, () => { });
-        Orchestrator = new BroadcastTaskOrchestrator(play);
+        Orchestrator = new BroadcastTaskOrchestrator(Play);
     }
 
     public AppState State { get; } = new();
@@ -43,6 +43,7 @@ internal sealed class BroadcastPipeline : IDisposable
     public AudioSource Tone { get; }
     public BroadcastTaskService Tasks { get; }
     public BroadcastTaskCoordinator Coordinator { get; }
+    public BroadcastTaskPlayService Play { get; }
     public BroadcastTaskOrchestrator Orchestrator { get; }
 
     public BroadcastTaskRecord AddTask(string category, int priority, params Terminal[] terminals) =>

@@ -1,6 +1,7 @@
 using AllaDor.Contracts.BroadcastTasks;
 using AllaDor.Contracts.Models;
 using AllaDor.Contracts.Playback;
+using AllaDor.Core.Services.BroadcastTasks;
 
 namespace AllaDor.Tests.Core;
 
@@ -76,6 +77,24 @@ public sealed class BroadcastTaskPipelineTests : IDisposable
         Assert.Equal(["call " + low.Id, "suspend " + low.Id, "call " + emergency.Id, "resume " + low.Id], _p.Sip.Log);
         Assert.Equal([low.Id], restored);
         Assert.Equal(("running", "idle"), (low.Status, emergency.Status));
+    }
+
+    [Fact]
+    public async Task PreemptPauseOutlastingTheAutoStopDeadline_ExtendsItOnResume_InsteadOfStoppingAtOnce()
+    {
+        var low = _p.AddTask("music", 40, _p.Terminals[0]);
+        var emergency = _p.AddTask("emergency", 0, _p.Terminals[0]);
+        Assert.True((await _p.Orchestrator.StartConfiguredTaskAsync(low.Id)).Started);
+        ((IBroadcastTaskPlayHost)_p.Play).ScheduleAutoStopForTask(low.Id, BroadcastKind.Music, low.Name, null, 1, null);
+        Assert.True((await _p.Orchestrator.StartConfiguredTaskAsync(emergency.Id)).Started);
+
+        await Task.Delay(1500);
+        _p.Sip.CompleteFile(emergency.Id);
+        await BroadcastPipeline.WaitUntil(() => _p.Sip.Log.Contains("resume " + low.Id));
+        await Task.Delay(300);
+
+        Assert.True(_p.Orchestrator.IsTaskLive(low.Id));
+        await BroadcastPipeline.WaitUntil(() => _p.Sip.Log.Contains("hangup " + low.Id));
     }
 
     [Fact]

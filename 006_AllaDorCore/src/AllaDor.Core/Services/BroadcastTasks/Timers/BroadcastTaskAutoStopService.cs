@@ -378,7 +378,7 @@ internal sealed class BroadcastTaskAutoStopService
 
         if (hadParkedMark)
         {
-            if (originalDeadlineUtc <= DateTime.UtcNow)
+            if (originalDeadlineUtc <= parkedAtUtc)
             {
                 BroadcastTaskRuntimeLog.AutoStopDeferred(taskId, "restored_deadline_already_passed");
                 _ = StopTaskSessionAsync(taskId);
