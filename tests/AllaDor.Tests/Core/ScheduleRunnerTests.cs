@@ -63,6 +63,28 @@ public sealed class ScheduleRunnerTests
         Assert.True(runner.HasTriggeredToday(task.Id));
     }
 
+    [Fact]
+    public async Task TasksDeletedAndAddedWhileTheLoopTurns_NeverEndTheLoop()
+    {
+        using var p = new BroadcastPipeline();
+        var at = DateTime.Now.AddDays(1);
+        var task = AddScheduled(p, "午休", at, at.ToString("HH:mm"));
+        using var runner = new ScheduleRunner(p.Tasks, p.Orchestrator, p.Notifications);
+        var until = DateTime.UtcNow.AddMilliseconds(500);
+        var saves = Task.Factory.StartNew(() =>
+        {
+            while (DateTime.UtcNow < until)
+            {
+                p.Tasks.Remove(task.Id);
+                p.Tasks.Add(task);
+            }
+        }, TaskCreationOptions.LongRunning);
+
+        while (DateTime.UtcNow < until)
+            Assert.True(runner.RunTurn(at.AddHours(1)) > TimeSpan.Zero);
+        await saves;
+    }
+
     private static BroadcastTaskRecord AddScheduled(BroadcastPipeline p, string name, DateTime at, string startTime) =>
         p.Tasks.Add(new BroadcastTaskRecord
         {
