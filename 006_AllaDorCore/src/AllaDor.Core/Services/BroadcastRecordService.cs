@@ -66,7 +66,10 @@ public sealed class BroadcastRecordService
                 || (row.Message?.Contains(kw, StringComparison.OrdinalIgnoreCase) ?? false));
         }
 
-        return list.Take(cap).ToList();
+        lock (_sync)
+        {
+            return list.Take(cap).ToList();
+        }
     }
 
     private void Insert(BroadcastPlaybackRecord record)
