@@ -117,8 +117,8 @@ internal static class BroadcastTaskScheduleMapper
             .Where(t => !string.IsNullOrWhiteSpace(t))
             .Select(t => t.Trim())
             .Where(t => TimeOnly.TryParse(t, out _))
-            .Distinct(StringComparer.Ordinal)
-            .OrderBy(t => t, StringComparer.Ordinal)
+            .DistinctBy(t => TimeOnly.Parse(t))
+            .OrderBy(t => TimeOnly.Parse(t))
             .ToList();
         if (times.Count > 0)
             return times;
