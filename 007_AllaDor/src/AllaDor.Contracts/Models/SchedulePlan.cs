@@ -75,8 +75,8 @@ public sealed class SchedulePlan
             .Where(t => !string.IsNullOrWhiteSpace(t))
             .Select(t => t!.Trim())
             .Where(t => TimeOnly.TryParse(t, out _))
-            .Distinct(StringComparer.Ordinal)
-            .OrderBy(t => t, StringComparer.Ordinal)
+            .DistinctBy(t => TimeOnly.Parse(t))
+            .OrderBy(t => TimeOnly.Parse(t))
             .ToList();
 
     private static bool TryParseDate(string? text, out DateOnly date)
