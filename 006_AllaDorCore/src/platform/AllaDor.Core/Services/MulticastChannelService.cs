@@ -128,7 +128,7 @@ public sealed class MulticastChannelService
                 continue;
 
             var channel = GetById(channelId);
-            if (channel is null || channel.IsSystem)
+            if (channel is null || channel.IsSystem || string.Equals(channel.Id, "default", StringComparison.Ordinal))
                 continue;
 
             _appState.Config.MulticastChannels.RemoveAll(c =>
