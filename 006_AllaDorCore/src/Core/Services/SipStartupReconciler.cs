@@ -36,7 +36,8 @@ public sealed class SipStartupReconciler
     {
         _cts?.Cancel();
         _cts = new CancellationTokenSource();
-        _ = Task.Run(() => RunAsync(_cts.Token));
+        var token = _cts.Token;
+        _ = Task.Run(() => RunAsync(token));
     }
 
     public void Stop()
