@@ -18,31 +18,32 @@ public sealed class DiscoveryBulkCommandService
         IReadOnlyList<string> ips,
         DeviceCredentials credentials,
         CancellationToken cancellationToken = default) =>
-        RunAsync(ips, ip => _deviceControl.RebootAsync(ip, credentials, cancellationToken));
+        RunAsync(ips, ip => _deviceControl.RebootAsync(ip, credentials, cancellationToken), cancellationToken);
 
     public Task<IReadOnlyList<DiscoveryBulkCommandResult>> FactoryResetAsync(
         IReadOnlyList<string> ips,
         DeviceCredentials credentials,
         CancellationToken cancellationToken = default) =>
-        RunAsync(ips, ip => _deviceControl.FactoryResetAsync(ip, credentials, cancellationToken));
+        RunAsync(ips, ip => _deviceControl.FactoryResetAsync(ip, credentials, cancellationToken), cancellationToken);
 
     public Task<IReadOnlyList<DiscoveryBulkCommandResult>> ChangePasswordAsync(
         IReadOnlyList<string> ips,
         DeviceCredentials credentials,
         string newPassword,
         CancellationToken cancellationToken = default) =>
-        RunAsync(ips, ip => _deviceControl.ChangeWebPasswordAsync(ip, credentials, newPassword, cancellationToken));
+        RunAsync(ips, ip => _deviceControl.ChangeWebPasswordAsync(ip, credentials, newPassword, cancellationToken), cancellationToken);
 
     public Task<IReadOnlyList<DiscoveryBulkCommandResult>> UpgradeAsync(
         IReadOnlyList<string> ips,
         DeviceCredentials credentials,
         string firmwarePath,
         CancellationToken cancellationToken = default) =>
-        RunAsync(ips, ip => _deviceControl.UpgradeFirmwareAsync(ip, credentials, firmwarePath, cancellationToken));
+        RunAsync(ips, ip => _deviceControl.UpgradeFirmwareAsync(ip, credentials, firmwarePath, cancellationToken), cancellationToken);
 
     private static async Task<IReadOnlyList<DiscoveryBulkCommandResult>> RunAsync(
         IReadOnlyList<string> ips,
-        Func<string, Task<DeviceCommandResult>> action)
+        Func<string, Task<DeviceCommandResult>> action,
+        CancellationToken cancellationToken)
     {
         var normalized = NormalizeIps(ips);
         if (normalized.Count == 0)
@@ -63,7 +64,7 @@ public sealed class DiscoveryBulkCommandService
                     Message = cmd.Message
                 });
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 results.Add(new DiscoveryBulkCommandResult
                 {
