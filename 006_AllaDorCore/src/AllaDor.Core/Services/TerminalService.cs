@@ -92,8 +92,14 @@ public sealed class TerminalService
     /// <summary>从发现结果导入（按 IP 去重）。</summary>
     public IReadOnlyList<Terminal> ImportDiscovered(IEnumerable<Terminal> discovered)
     {
+        var items = discovered.ToList();
+        EnsureCanAdd(items
+            .Where(item => !string.IsNullOrWhiteSpace(item.IpAddress))
+            .Select(item => item.IpAddress)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Count(ip => !_appState.Config.Terminals.Any(t => string.Equals(t.IpAddress, ip, StringComparison.OrdinalIgnoreCase))));
         var added = new List<Terminal>();
-        foreach (var item in discovered)
+        foreach (var item in items)
         {
             if (string.IsNullOrWhiteSpace(item.IpAddress))
             {
