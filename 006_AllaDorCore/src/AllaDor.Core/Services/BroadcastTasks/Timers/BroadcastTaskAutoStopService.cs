@@ -46,20 +46,35 @@ internal sealed class BroadcastTaskAutoStopService
 
     public void NotifyPlaybackPaused()
     {
-        foreach (var taskId in _autoStops.Keys.ToArray())
+        lock (_sync)
         {
-            ParkForPause(taskId, extendDeadlineOnResume: false);
+            foreach (var taskId in _autoStops.Keys.ToArray())
+            {
+                ParkForPause(taskId, extendDeadlineOnResume: false);
+            }
         }
     }
 
     public void NotifyPlaybackResumed()
     {
-        foreach (var taskId in _pausedAutoStopDeadlines.Keys.ToArray())
+        string[] pausedIds;
+        lock (_sync)
+        {
+            pausedIds = _pausedAutoStopDeadlines.Keys.ToArray();
+        }
+
+        foreach (var taskId in pausedIds)
         {
             RestoreAfterResume(taskId);
         }
 
-        foreach (var (taskId, state) in _autoStops.ToArray())
+        KeyValuePair<string, AutoStopState>[] armed;
+        lock (_sync)
+        {
+            armed = _autoStops.ToArray();
+        }
+
+        foreach (var (taskId, state) in armed)
         {
             if (state.DeadlineUtc - DateTime.UtcNow <= TimeSpan.Zero)
             {
@@ -149,11 +164,11 @@ internal sealed class BroadcastTaskAutoStopService
 
     private void RestartTimer(string taskId, DateTime deadlineUtc)
     {
-        ClearTaskState(taskId, clearWallClockMark: false);
         var cts = new CancellationTokenSource();
 
         lock (_sync)
         {
+            ClearTaskState(taskId, clearWallClockMark: false);
             _autoStops[taskId] = new AutoStopState
             {
                 DeadlineUtc = deadlineUtc,
