@@ -164,9 +164,9 @@ END";
         {
             return JsonSerializer.Deserialize<AppConfig>(json, JsonOptions) ?? new();
         }
-        catch
+        catch (Exception ex)
         {
-            return new AppConfig();
+            throw new InvalidDataException($"数据库中的配置无法解析（{ex.Message}）", ex);
         }
     }
 
@@ -182,9 +182,9 @@ END";
             var content = File.ReadAllText(path);
             return JsonSerializer.Deserialize<AppConfig>(content, JsonOptions) ?? new AppConfig();
         }
-        catch
+        catch (Exception ex)
         {
-            return new AppConfig();
+            throw new InvalidDataException($"配置文件无法读取：{path}（{ex.Message}）", ex);
         }
     }
 
