@@ -124,11 +124,6 @@ public sealed partial class TerminalsController
         }
         catch (InvalidOperationException)
         {
-            if (System.IO.File.Exists(filePath))
-            {
-                System.IO.File.Delete(filePath);
-            }
-
             return BadRequest(new { message = "导入文件格式无效" });
         }
         finally
@@ -138,11 +133,6 @@ public sealed partial class TerminalsController
 
         if (items.Count == 0 || items.Count > 1000)
         {
-            if (System.IO.File.Exists(filePath))
-            {
-                System.IO.File.Delete(filePath);
-            }
-
             return BadRequest(new { message = "导入数量需在 1 到 1000 条之间" });
         }
 
@@ -206,11 +196,6 @@ public sealed partial class TerminalsController
             .ToList();
         if (validItems.Count == 0)
         {
-            if (System.IO.File.Exists(filePath))
-            {
-                System.IO.File.Delete(filePath);
-            }
-
             return BadRequest(new { message = "未找到可导入的有效终端数据", errors = duplicateMessages });
         }
 
@@ -219,11 +204,6 @@ public sealed partial class TerminalsController
         var batchZoneResolver = await terminalRepository.CreateZoneResolverAsync("import_terminal", batchZoneId, cancellationToken);
         if (batchZoneResolver is null)
         {
-            if (System.IO.File.Exists(filePath))
-            {
-                System.IO.File.Delete(filePath);
-            }
-
             return BadRequest(new { message = "导入分区无效" });
         }
 
