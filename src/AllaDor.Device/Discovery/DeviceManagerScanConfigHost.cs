@@ -142,8 +142,7 @@ internal sealed class DeviceManagerScanConfigHost : IAsyncDisposable
             "Connection: keep-alive\r\nKeep-Alive: timeout=5\r\n" +
             $"Content-Length: {body.Length}\r\n" +
             "\r\n";
-        var headerBytes = Encoding.ASCII.GetBytes(header);
-        await stream.WriteAsync(headerBytes).ConfigureAwait(false);
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(header)).ConfigureAwait(false);
         if (!body.IsEmpty)
         {
             await stream.WriteAsync(body).ConfigureAwait(false);
@@ -155,9 +154,8 @@ internal sealed class DeviceManagerScanConfigHost : IAsyncDisposable
     /// </summary>
     private static string BuildScanConfigBody(string pnpIp, int pnpPort)
     {
-        var versionNum = BuildVoipConfigVersionSuffix();
         return
-            $"<<VOIP CONFIG FILE>>Version:2.000{versionNum}\n" +
+            $"<<VOIP CONFIG FILE>>Version:2.000{BuildVoipConfigVersionSuffix()}\n" +
             "            <AUTOUPDATE CONFIG MODULE>\n" +
             "            Download CommonConf:0\n" +
             $"            PNP IP             :{pnpIp}\n" +

@@ -62,8 +62,7 @@ internal sealed class SylaraOtaMultipartBodyContent : HttpContent
         CancellationToken cancellationToken)
     {
         _sentBytes = 0;
-        var head = BuildHead();
-        await WriteBytesAsync(stream, head, cancellationToken).ConfigureAwait(false);
+        await WriteBytesAsync(stream, BuildHead(), cancellationToken).ConfigureAwait(false);
 
         await using var file = new FileStream(
             _filePath,
@@ -81,8 +80,7 @@ internal sealed class SylaraOtaMultipartBodyContent : HttpContent
             Interlocked.Add(ref _sentBytes, read);
         }
 
-        var tail = BuildTail();
-        await WriteBytesAsync(stream, tail, cancellationToken).ConfigureAwait(false);
+        await WriteBytesAsync(stream, BuildTail(), cancellationToken).ConfigureAwait(false);
     }
 
     private byte[] BuildHead()
