@@ -147,7 +147,7 @@ internal static partial class SylaraSipConfigApi
         string command,
         CancellationToken cancellationToken)
     {
-        SylaraDeviceApiAttempt last = default!;
+        SylaraDeviceApiAttempt last = default;
         foreach (string path in new[] { "/api/config", "/api/config/" })
         {
             (HttpStatusCode status, string body) = await SylaraOpenHttp.PostAsync(
