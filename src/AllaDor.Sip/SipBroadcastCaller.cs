@@ -19,7 +19,7 @@ namespace AllaDor.Sip;
 public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
 {
     public const int MaxBroadcastTargets = 50;
-    public const string DefaultHotspotDomain = "1.hotspot";
+    public const string DefaultHotspotDomain = SipHotspotProtocol.DefaultDomain;
     private const int InviteParallelism = 12;
     private const int FileInviteTimeoutSeconds = 3;
     private readonly ConcurrentDictionary<string, byte> _extensionBorrowReconnectBusy = new(StringComparer.Ordinal);
@@ -28,7 +28,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
     private const int FileRestoreInviteTimeoutSeconds = 10;
     private const int LiveInviteTimeoutSeconds = 20;
     private const int LiveInviteFirstReadyTimeoutSeconds = 5;
-    private const int OutboundSipPort = 15060;
+    private const int OutboundSipPort = SipHotspotProtocol.ServerPort;
     private readonly object _sync = new();
     private readonly ConcurrentDictionary<string, ActiveCall> _calls =
         new(StringComparer.Ordinal);
@@ -64,7 +64,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
     private volatile bool _filePlaybackPaused;
     private int _filePumpLogTickCounter;
     private readonly ConcurrentDictionary<string, float> _fileSessionGain = new(StringComparer.Ordinal);
-    private float _liveGainScale = 1f;
+    private float _liveGainScale = BroadcastPlaybackGain.SipSourcePassthroughScale;
 
     public event Action<string>? FileSessionPlaybackCompleted;
 
@@ -793,7 +793,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
 
         var sessionId = fileSessionId.Trim();
         return _fileLegReconnectStates.TryGetValue(sessionId, out var state)
-               && state.AttemptCount < 8;
+               && state.AttemptCount < FilePumpSessionPolicy.DefaultMaxLegReconnectAttempts;
     }
 
     public bool IsFileLegReconnectInProgress(string? fileSessionId)
@@ -875,7 +875,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
                 $"pos={position} len={length} loop={(loop ? 1 : 0)} -> reconnect");
         }
 
-        if (state.AttemptCount >= 8)
+        if (state.AttemptCount >= FilePumpSessionPolicy.DefaultMaxLegReconnectAttempts)
         {
             _ = Task.Run(() => TryCompleteFileSessionAfterReconnectFailedAsync(key, position, length, loop));
             return;
@@ -955,7 +955,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             Interlocked.Exchange(ref state.ReconnectInFlight, 0);
         }
 
-        if (state.AttemptCount >= 8)
+        if (state.AttemptCount >= FilePumpSessionPolicy.DefaultMaxLegReconnectAttempts)
         {
             long position = 0;
             long length = 0;
@@ -3580,7 +3580,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             {
                 transport.AddSIPChannel(new SIPUDPChannel(new IPEndPoint(bind, OutboundSipPort)));
                 TryEnsureFirewallUdpAllow(OutboundSipPort);
-                TryEnsureFirewallUdpRange(40000, 40199);
+                TryEnsureFirewallUdpRange(LiveMediaSession.RtpPortStart, LiveMediaSession.RtpPortEnd);
                 Log($"SIP UA transport bound {bind}:{OutboundSipPort}");
             }
             catch (Exception firstEx)
@@ -3713,16 +3713,16 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             return;
         }
 
-        _fileSessionGain[fileSessionId.Trim()] = 1f;
+        _fileSessionGain[fileSessionId.Trim()] = BroadcastPlaybackGain.SipSourcePassthroughScale;
     }
 
     public void PassthroughLiveGain()
     {
-        _liveGainScale = 1f;
+        _liveGainScale = BroadcastPlaybackGain.SipSourcePassthroughScale;
     }
 
     private float ResolveFileSessionGain(string sessionId)
-        => _fileSessionGain.TryGetValue(sessionId, out var scale) ? scale : 1f;
+        => _fileSessionGain.TryGetValue(sessionId, out var scale) ? scale : BroadcastPlaybackGain.SipSourcePassthroughScale;
 
     private void ClearFileSessionGain(string? sessionId)
     {

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using AllaDor.Contracts.Playback;
 using AllaDor.Contracts.Sip;
 
 namespace AllaDor.Sip;
@@ -13,11 +14,11 @@ internal static class SipHotspotMcastDynamicNotifyBuilder
         string hotspotDomain)
     {
         var clientId = string.IsNullOrWhiteSpace(target.HotspotClientId) ? "1" : target.HotspotClientId.Trim();
-        var domain = string.IsNullOrWhiteSpace(hotspotDomain) ? "1.hotspot" : hotspotDomain.Trim();
+        var domain = string.IsNullOrWhiteSpace(hotspotDomain) ? SipHotspotProtocol.DefaultDomain : hotspotDomain.Trim();
         var mcHost = target.MulticastHost.Trim();
         var mcPort = target.MulticastPort;
         var vol = Math.Clamp(target.PhoneVolume, 0, 9);
-        var priority = Math.Clamp(target.Priority, 1, 15);
+        var priority = Math.Clamp(target.Priority, HotspotMcEntryPriority.Min, HotspotMcEntryPriority.Max);
         var mcEntry = string.IsNullOrWhiteSpace(target.McEntryName)
             ? DefaultEntryName(mcHost, mcPort)
             : target.McEntryName.Trim();
@@ -38,11 +39,11 @@ internal static class SipHotspotMcastDynamicNotifyBuilder
         string hotspotDomain)
     {
         var clientId = string.IsNullOrWhiteSpace(target.HotspotClientId) ? "1" : target.HotspotClientId.Trim();
-        var domain = string.IsNullOrWhiteSpace(hotspotDomain) ? "1.hotspot" : hotspotDomain.Trim();
+        var domain = string.IsNullOrWhiteSpace(hotspotDomain) ? SipHotspotProtocol.DefaultDomain : hotspotDomain.Trim();
         var mcHost = target.MulticastHost.Trim();
         var mcPort = target.MulticastPort;
         var vol = Math.Clamp(target.PhoneVolume, 0, 9);
-        var priority = Math.Clamp(target.Priority, 1, 15);
+        var priority = Math.Clamp(target.Priority, HotspotMcEntryPriority.Min, HotspotMcEntryPriority.Max);
         var mcEntry = string.IsNullOrWhiteSpace(target.McEntryName)
             ? DefaultEntryName(mcHost, mcPort)
             : target.McEntryName.Trim();
