@@ -1554,9 +1554,8 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
                 continue;
             }
 
-            var calls = _calls.Values.Where(call =>
-                !call.IsLive && string.Equals(call.FileSessionId, session.SessionId, StringComparison.Ordinal));
-            var callArray = calls.ToArray();
+            var callArray = _calls.Values.Where(call =>
+                !call.IsLive && string.Equals(call.FileSessionId, session.SessionId, StringComparison.Ordinal)).ToArray();
             if (callArray.Length == 0)
             {
                 if (session.PlaybackStarted != 0
@@ -1659,10 +1658,9 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             }
 
             session.Position += read;
-            var bytesRead = read;
-            var sampleCount = bytesRead / 2;
+            var sampleCount = read / 2;
             var frame = new short[FilePumpSamplesPerFrame];
-            Buffer.BlockCopy(buffer, 0, frame, 0, bytesRead);
+            Buffer.BlockCopy(buffer, 0, frame, 0, read);
             if (sampleCount < FilePumpSamplesPerFrame)
             {
                 Array.Clear(frame, sampleCount, FilePumpSamplesPerFrame - sampleCount);
@@ -1727,8 +1725,7 @@ public sealed class SipBroadcastCaller : ISipBroadcastCaller, IDisposable
             return;
         }
 
-        var hasDeliveringLeg = HasActiveFileCalls(sessionId);
-        if (hasDeliveringLeg)
+        if (HasActiveFileCalls(sessionId))
         {
             lock (_filePumpSync)
             {
