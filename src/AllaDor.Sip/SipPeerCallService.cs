@@ -335,10 +335,10 @@ public sealed class SipPeerCallService
 
     private static string? ResolveCalledUser(SIPRequest req)
     {
-        var fromUri = req.URI?.User?.Trim();
-        if (!string.IsNullOrWhiteSpace(fromUri))
+        var uriUser = req.URI?.User?.Trim();
+        if (!string.IsNullOrWhiteSpace(uriUser))
         {
-            return fromUri;
+            return uriUser;
         }
 
         return req.Header.To?.ToURI?.User?.Trim();
