@@ -1,3 +1,5 @@
+using AllaDor.Contracts.Playback;
+
 namespace AllaDor.Contracts.Models;
 
 /// <summary>广播任务（定时 / 音乐 / 紧急 / 喊话 / 本机）。</summary>
@@ -22,7 +24,7 @@ public sealed class BroadcastTaskRecord
 
     public string? SourceId { get; set; }
 
-    public int Priority { get; set; } = 50;
+    public int Priority { get; set; } = BroadcastPriorityPolicy.Default;
 
     /// <summary>音量 1～9。</summary>
     public int Volume { get; set; } = 5;

@@ -1,3 +1,5 @@
+using AllaDor.Contracts.Sip;
+
 namespace AllaDor.Contracts.Playback;
 
 /// <summary>本机文件广播 → 组播 RTP 发送（与 SIP 收侧 MulticastReceive 配合）。</summary>
@@ -13,7 +15,7 @@ public sealed class BroadcastMulticastPlaybackOptions
 
     public byte HotspotRtpPayloadType { get; init; } = 9;
 
-    public string HotspotDomain { get; init; } = "1.hotspot";
+    public string HotspotDomain { get; init; } = SipHotspotProtocol.DefaultDomain;
 
     /// <summary>热点文件广播组播发送失败时是否回退 SIP 推流。</summary>
     public bool AllowSipFallback { get; init; }
