@@ -2,7 +2,7 @@ namespace AllaDor.Contracts.Playback;
 
 /// <summary>
 /// 任务优先级（仅用户可调，32 位）：预设档位 + 高位区间排序。
-/// 热点 MC 第二 socket 策略见 <see cref="AllaDor.Contracts.BroadcastTasks.AudioChannelPolicy"/>。
+/// 热点 MC 第二 socket 策略见 <see cref="BroadcastMediaTransitionKind.HotspotPriorityHold"/>。
 /// </summary>
 public static class BroadcastPriorityPolicy
 {
