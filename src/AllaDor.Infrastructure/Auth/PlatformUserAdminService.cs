@@ -3,6 +3,7 @@ using AllaDor.Contracts.Auth;
 using AllaDor.Infrastructure.Auth.Entities;
 using AllaDor.Infrastructure.Auth.Repositories;
 using AllaDor.Infrastructure.Options;
+using AllaDor.Infrastructure.Persistence;
 using AllaDor.Infrastructure.Security;
 
 namespace AllaDor.Infrastructure.Auth;
@@ -176,7 +177,7 @@ public sealed class PlatformUserAdminService(
 
         if (codes.Length == 0)
         {
-            codes = ["SUPER_ADMIN"];
+            codes = [RenlelinAuthDbSeeder.SuperAdminRoleCode];
         }
 
         var found = await roles.GetByCodesAsync(codes, cancellationToken).ConfigureAwait(false);

@@ -46,7 +46,7 @@ public sealed class JwtTokenService : ITokenService
         // Добавляем права пользователя как отдельные claims
         if (permissionCodes != null && permissionCodes.Count > 0)
         {
-            claims.AddRange(permissionCodes.Select(code => new Claim("perm", code)));
+            claims.AddRange(permissionCodes.Select(code => new Claim(ITokenService.PermissionClaimType, code)));
         }
 
         var credentials = new SigningCredentials(
