@@ -40,13 +40,12 @@ public sealed class PlatformUserAdminService(
     {
         var username = request.Username.Trim();
         var displayName = string.IsNullOrWhiteSpace(request.DisplayName) ? username : request.DisplayName.Trim();
-        var password = request.Password;
         if (username.Length is < 2 or > 64)
         {
             throw new InvalidOperationException("用户名长度须为 2–64。");
         }
 
-        if (string.IsNullOrWhiteSpace(password))
+        if (string.IsNullOrWhiteSpace(request.Password))
         {
             throw new InvalidOperationException("密码不能为空。");
         }
@@ -69,7 +68,7 @@ public sealed class PlatformUserAdminService(
             Status = 1,
             CreatedBy = actor,
         };
-        user.PasswordHash = passwords.HashPassword(user, password);
+        user.PasswordHash = passwords.HashPassword(user, request.Password);
 
         foreach (var role in resolvedRoles)
         {
@@ -125,13 +124,12 @@ public sealed class PlatformUserAdminService(
         var user = await users.GetByIdAsync(userId, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException("用户不存在。");
 
-        var password = newPassword;
-        if (string.IsNullOrWhiteSpace(password))
+        if (string.IsNullOrWhiteSpace(newPassword))
         {
             throw new InvalidOperationException("新密码不能为空。");
         }
 
-        user.PasswordHash = passwords.HashPassword(user, password);
+        user.PasswordHash = passwords.HashPassword(user, newPassword);
         user.UpdatedAt = DateTimeOffset.UtcNow;
         user.UpdatedBy = actor;
         await users.SaveChangesAsync(cancellationToken).ConfigureAwait(false);

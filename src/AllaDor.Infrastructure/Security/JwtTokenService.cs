@@ -53,8 +53,7 @@ public sealed class JwtTokenService : ITokenService
             new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_jwtOptions.SigningKey)),
             SecurityAlgorithms.HmacSha256);
 
-        var expiresAt = GetAccessTokenExpiresAt();
-        var expiresAtUtc = expiresAt.UtcDateTime;
+        var expiresAtUtc = GetAccessTokenExpiresAt().UtcDateTime;
 
         var token = new JwtSecurityToken(
             issuer: _jwtOptions.Issuer,
