@@ -81,10 +81,10 @@ public sealed class AppConfigDocumentStore : IAppConfigDocumentStore
             EnsureSchema(db);
             RefreshStorageLabel(db);
 
-            var exists = db.AppConfigDocuments.AsNoTracking().FirstOrDefault(x => x.Id == 1);
-            if (exists is not null && !string.IsNullOrWhiteSpace(exists.Json))
+            var existing = db.AppConfigDocuments.AsNoTracking().FirstOrDefault(x => x.Id == 1);
+            if (existing is not null && !string.IsNullOrWhiteSpace(existing.Json))
             {
-                return Deserialize(exists.Json);
+                return Deserialize(existing.Json);
             }
 
             var config = TryReadLegacyJson(legacyJsonPath);
