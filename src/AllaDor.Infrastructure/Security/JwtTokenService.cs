@@ -46,15 +46,14 @@ public sealed class JwtTokenService : ITokenService
         // Добавляем права пользователя как отдельные claims
         if (permissionCodes != null && permissionCodes.Count > 0)
         {
-            claims.AddRange(permissionCodes.Select(code => new Claim("perm", code)));
+            claims.AddRange(permissionCodes.Select(code => new Claim(ITokenService.PermissionClaimType, code)));
         }
 
         var credentials = new SigningCredentials(
             new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_jwtOptions.SigningKey)),
             SecurityAlgorithms.HmacSha256);
 
-        var expiresAt = GetAccessTokenExpiresAt();
-        var expiresAtUtc = expiresAt.UtcDateTime;
+        var expiresAtUtc = GetAccessTokenExpiresAt().UtcDateTime;
 
         var token = new JwtSecurityToken(
             issuer: _jwtOptions.Issuer,
