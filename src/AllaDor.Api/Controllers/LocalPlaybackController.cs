@@ -53,10 +53,10 @@ public sealed class LocalPlaybackController : ControllerBase
     [HttpGet("capability")]
     public ActionResult<ApiResponse<LocalPlaybackCapabilityDto>> Capability()
     {
-        var candidates = HttpContext.Connection.RemoteIpAddress;
+        var remoteAddress = HttpContext.Connection.RemoteIpAddress;
         var localAddresses = SipLocalNetwork.ListLocalIpv4Addresses();
         var localInterface = HttpContext.Connection.LocalIpAddress;
-        var mode = LocalPlaybackClientClassifier.Classify(candidates, localAddresses, localInterface);
+        var mode = LocalPlaybackClientClassifier.Classify(remoteAddress, localAddresses, localInterface);
         var modeText = mode switch
         {
             LocalPlaybackCaptureMode.ServerLoopback => "serverLoopback",

@@ -67,8 +67,8 @@ public sealed class SourcesController : ControllerBase
 
         var dir = Path.Combine(_env.ContentRootPath, "Data", "sources");
         Directory.CreateDirectory(dir);
-        var file2 = $"{Guid.NewGuid():N}{ext}";
-        var fullPath = Path.Combine(dir, file2);
+        var fileName = $"{Guid.NewGuid():N}{ext}";
+        var fullPath = Path.Combine(dir, fileName);
         await using (var stream = System.IO.File.Create(fullPath))
         {
             await file.CopyToAsync(stream, cancellationToken);

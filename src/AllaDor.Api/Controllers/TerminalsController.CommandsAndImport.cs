@@ -398,7 +398,7 @@ public sealed partial class TerminalsController
         }
 
         var normalizedRows = rows.Skip(1).Select(values => new Dictionary<string, string?>(values, StringComparer.OrdinalIgnoreCase)).ToList();
-        var groups = normalizedRows
+        var terminalRows = normalizedRows
             .Select(values =>
             {
                 var id = GetStringValue(values, "id");
@@ -426,7 +426,7 @@ public sealed partial class TerminalsController
             .Where(item => item.row is not null && !string.IsNullOrWhiteSpace(item.ipAddress))
             .ToList();
 
-        if (groups.Count == 0)
+        if (terminalRows.Count == 0)
         {
             throw new InvalidOperationException("文件未包含有效表头或数据行");
         }
@@ -448,7 +448,7 @@ public sealed partial class TerminalsController
                 group => group.Select(item => new TerminalBatchImportAudioItem(item.assetName, item.triggerKey, ParseInteger(item.volumeText, 20))).ToList(),
                 StringComparer.OrdinalIgnoreCase);
 
-        return groups
+        return terminalRows
             .Select(item => new TerminalBatchImportItem(
                 item.id ?? string.Empty,
                 item.ipAddress!,

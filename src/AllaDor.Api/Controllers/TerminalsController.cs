@@ -184,12 +184,12 @@ public sealed partial class TerminalsController : ControllerBase
 
         _sip.ApplySettings();
 
-        var sipBody = _persistence.Config.SipServer;
+        var sipSettings = _persistence.Config.SipServer;
         var sipLineChanged = previousSipLine != sipLineIndex;
         if (!string.IsNullOrWhiteSpace(terminal.IpAddress) &&
             (sipLineChanged ||
              wasLinesOccupied ||
-             TerminalSipConfigFingerprint.NeedsDevicePush(terminal, sipBody)))
+             TerminalSipConfigFingerprint.NeedsDevicePush(terminal, sipSettings)))
         {
             _provisioner.ScheduleTerminalSipProvision(
                 terminal,
