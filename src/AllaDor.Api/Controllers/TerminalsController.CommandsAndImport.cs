@@ -199,9 +199,7 @@ public sealed partial class TerminalsController
             return BadRequest(new { message = "未找到可导入的有效终端数据", errors = duplicateMessages });
         }
 
-        var batchZoneId = defaultZoneId;
-
-        var batchZoneResolver = await terminalRepository.CreateZoneResolverAsync("import_terminal", batchZoneId, cancellationToken);
+        var batchZoneResolver = await terminalRepository.CreateZoneResolverAsync("import_terminal", defaultZoneId, cancellationToken);
         if (batchZoneResolver is null)
         {
             return BadRequest(new { message = "导入分区无效" });
@@ -264,7 +262,7 @@ public sealed partial class TerminalsController
         foreach (var validItem in validItems.Skip(1))
         {
             var itemAccountId = typedAccountId(validItem.Item);
-            var (zoneId, resolver) = await resolveItemZoneContextAsync(validItem.Item, batchZoneId, cancellationToken);
+            var (zoneId, resolver) = await resolveItemZoneContextAsync(validItem.Item, defaultZoneId, cancellationToken);
             if (resolver is null)
             {
                 duplicateMessages.Add($"{validItem.Item.Id}: 导入分区无效");

@@ -236,8 +236,7 @@ public sealed partial class TerminalsController : ControllerBase
         }
 
         var batch = await _batchOps.RebootAsync([terminal], cancellationToken).ConfigureAwait(false);
-        var item = batch.Items[0];
-        var result = item.Result;
+        var result = batch.Items[0].Result;
         return Ok(ApiResponse<TerminalCommandResultDto>.Ok(
             new TerminalCommandResultDto(result.Success, result.Message)));
     }
@@ -271,14 +270,13 @@ public sealed partial class TerminalsController : ControllerBase
         int storedVolume;
         if (requested is >= 1 and <= 9)
         {
-            var level = requested;
             result = await _deviceControl.SetHandFreeVolumeLevelAsync(
                     terminal.IpAddress,
                     terminal.ToDeviceCredentials(),
-                    level,
+                    requested,
                     cancellationToken)
                 .ConfigureAwait(false);
-            storedVolume = level;
+            storedVolume = requested;
         }
         else
         {

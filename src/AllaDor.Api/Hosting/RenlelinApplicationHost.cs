@@ -189,8 +189,7 @@ public sealed class RenlelinApplicationHost : IDisposable
             () => SipRegistrarCoordinator.Registrar.GetActiveRegistrations());
         DeviceControlService = new SylaraDeviceControlService();
         InitializeBroadcastPipeline(_saveConfig);
-        var sylaraDiscovery = new AllaDor.Device.SylaraDeviceDiscoveryService();
-        DeviceDiscoveryService = sylaraDiscovery;
+        DeviceDiscoveryService = new AllaDor.Device.SylaraDeviceDiscoveryService();
         TerminalIdentityEnricher = new TerminalIdentityEnricher(DeviceDiscoveryService, TerminalService, _saveConfig);
         TerminalPresenceMonitor = new TerminalPresenceMonitor(
             TerminalService,
