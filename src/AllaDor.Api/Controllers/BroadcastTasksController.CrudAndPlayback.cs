@@ -142,7 +142,7 @@ public sealed partial class BroadcastTasksController : ControllerBase
 
         var updated = _persistence.Run(_ =>
         {
-            existing.Volume = Math.Clamp(request.Volume, 1, 9);
+            existing.Volume = Math.Clamp(request.Volume, BroadcastPlaybackGain.MinLevel, BroadcastPlaybackGain.MaxLevel);
             existing.UpdatedAt = DateTime.UtcNow.ToString("O");
             return _tasks.Update(existing) ? existing : null;
         });
