@@ -199,9 +199,7 @@ public sealed partial class TerminalsController
             return BadRequest(new { message = "未找到可导入的有效终端数据", errors = duplicateMessages });
         }
 
-        var batchZoneId = defaultZoneId;
-
-        var batchZoneResolver = await terminalRepository.CreateZoneResolverAsync("import_terminal", batchZoneId, cancellationToken);
+        var batchZoneResolver = await terminalRepository.CreateZoneResolverAsync("import_terminal", defaultZoneId, cancellationToken);
         if (batchZoneResolver is null)
         {
             return BadRequest(new { message = "导入分区无效" });
@@ -264,7 +262,7 @@ public sealed partial class TerminalsController
         foreach (var validItem in validItems.Skip(1))
         {
             var itemAccountId = typedAccountId(validItem.Item);
-            var (zoneId, resolver) = await resolveItemZoneContextAsync(validItem.Item, batchZoneId, cancellationToken);
+            var (zoneId, resolver) = await resolveItemZoneContextAsync(validItem.Item, defaultZoneId, cancellationToken);
             if (resolver is null)
             {
                 duplicateMessages.Add($"{validItem.Item.Id}: 导入分区无效");
@@ -398,7 +396,7 @@ public sealed partial class TerminalsController
         }
 
         var normalizedRows = rows.Skip(1).Select(values => new Dictionary<string, string?>(values, StringComparer.OrdinalIgnoreCase)).ToList();
-        var groups = normalizedRows
+        var terminalRows = normalizedRows
             .Select(values =>
             {
                 var id = GetStringValue(values, "id");
@@ -426,7 +424,7 @@ public sealed partial class TerminalsController
             .Where(item => item.row is not null && !string.IsNullOrWhiteSpace(item.ipAddress))
             .ToList();
 
-        if (groups.Count == 0)
+        if (terminalRows.Count == 0)
         {
             throw new InvalidOperationException("文件未包含有效表头或数据行");
         }
@@ -448,7 +446,7 @@ public sealed partial class TerminalsController
                 group => group.Select(item => new TerminalBatchImportAudioItem(item.assetName, item.triggerKey, ParseInteger(item.volumeText, 20))).ToList(),
                 StringComparer.OrdinalIgnoreCase);
 
-        return groups
+        return terminalRows
             .Select(item => new TerminalBatchImportItem(
                 item.id ?? string.Empty,
                 item.ipAddress!,
