@@ -291,7 +291,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
         }
     }
 
-    private bool TryIsMulticastSession(string sessionId) => _multicastSessions.ContainsKey(sessionId.Trim());
+    private bool IsMulticastSession(string sessionId) => _multicastSessions.ContainsKey(sessionId.Trim());
 
     private bool IsMulticastMediaActive(string sessionId)
     {
@@ -1152,7 +1152,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
         }
 
         var sessionId = playbackSessionId.Trim();
-        if (TryIsMulticastSession(sessionId))
+        if (IsMulticastSession(sessionId))
         {
             await SuspendMulticastForPreemptionAsync(sessionId, terminalIds, sipDialogVacate, cancellationToken).ConfigureAwait(false);
             return;
@@ -1450,7 +1450,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
         }
 
         var sessionId = playbackSessionId.Trim();
-        if (TryIsMulticastSession(sessionId))
+        if (IsMulticastSession(sessionId))
         {
             await StopMulticastSessionAsync(sessionId, cancellationToken).ConfigureAwait(false);
             return;
