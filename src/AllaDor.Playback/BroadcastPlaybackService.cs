@@ -208,7 +208,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
             return;
         }
 
-        _hotspotNotifyPhoneVolume[playbackSessionId.Trim()] = Math.Clamp(level1to9, 1, 9);
+        _hotspotNotifyPhoneVolume[playbackSessionId.Trim()] = Math.Clamp(level1to9, BroadcastPlaybackGain.MinLevel, BroadcastPlaybackGain.MaxLevel);
     }
 
     /// <summary>下一参播会话的 RENLELIN 优先级（见 <see cref="BroadcastPriorityPolicy"/>）。</summary>
@@ -240,7 +240,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
             return HotspotMulticastSessionPolicy.MapMcEntryPriority(renlelinPri);
         }
 
-        return HotspotMulticastSessionPolicy.MapMcEntryPriority(55);
+        return HotspotMulticastSessionPolicy.MapMcEntryPriority(BroadcastPriorityPolicy.TierMedium);
     }
 
     /// <summary>同一主机上各会话端口不同：分配未占用端口避免 UDP 串台。</summary>
@@ -535,7 +535,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
 
         var terminalsById = playableTerminals.ToDictionary(t => t.Id, StringComparer.Ordinal);
         var phoneVolume = hotspot ? ResolveHotspotNotifyPhoneVolume(sessionId) : 5;
-        var hotspotPriority = hotspot ? ResolveHotspotMcEntryPriority(sessionId) : HotspotMulticastSessionPolicy.MapMcEntryPriority(55);
+        var hotspotPriority = hotspot ? ResolveHotspotMcEntryPriority(sessionId) : HotspotMulticastSessionPolicy.MapMcEntryPriority(BroadcastPriorityPolicy.TierMedium);
         var payloadType = hotspot ? _multicastOptions.HotspotRtpPayloadType : (byte)0;
 
         var fanout = new PcmuRtpMulticastFanout();
@@ -679,7 +679,7 @@ public sealed class BroadcastPlaybackService : IBroadcastFileMedia, IPlaybackSer
             return false;
         }
 
-        var vol = Math.Clamp(level1to9, 1, 9);
+        var vol = Math.Clamp(level1to9, BroadcastPlaybackGain.MinLevel, BroadcastPlaybackGain.MaxLevel);
         var sent = false;
         foreach (var leg in entry.Legs)
         {

@@ -177,7 +177,7 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
 
     public void SetVolume(int level)
     {
-        var normalized = Math.Clamp(level, 1, 9);
+        var normalized = Math.Clamp(level, BroadcastPlaybackGain.MinLevel, BroadcastPlaybackGain.MaxLevel);
         lock (_sync)
         {
             _volumeScale = normalized / 10f;
