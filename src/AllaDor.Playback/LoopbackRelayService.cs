@@ -1004,17 +1004,17 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
             }
         }
 
-        var haveRealFrame = _sourcePrimed && _frameAssembler.TryTakeFrame(frameBuffer);
-        var realFrameEmitted = haveRealFrame;
+        var haveFrame = _sourcePrimed && _frameAssembler.TryTakeFrame(frameBuffer);
+        var realFrameEmitted = haveFrame;
 
         // 有真实帧即发；无帧且通话接通时填充静音帧（160 采样），保持发送节拍。
-        if (!haveRealFrame && call)
+        if (!haveFrame && call)
         {
-            haveRealFrame = _frameAssembler.TryTakeOrPadSilence(frameBuffer);
-            if (!haveRealFrame)
+            haveFrame = _frameAssembler.TryTakeOrPadSilence(frameBuffer);
+            if (!haveFrame)
             {
                 frameBuffer.AsSpan(0, 320).Clear();
-                haveRealFrame = true;
+                haveFrame = true;
             }
         }
 
@@ -1024,7 +1024,7 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
             _firstRealFrame = false;
         }
 
-        if (!haveRealFrame)
+        if (!haveFrame)
         {
             return false;
         }
@@ -1050,22 +1050,22 @@ public sealed class LoopbackRelayService : ILoopbackRelayService, IDisposable
             return true;
         }
 
-        var short16k = new short[160];
-        Buffer.BlockCopy(frameBuffer, 0, short16k, 0, 320);
+        var samples = new short[160];
+        Buffer.BlockCopy(frameBuffer, 0, samples, 0, 320);
         if (isFirstFrameAfterCall)
         {
-            LivePcmFrameFadeIn.Apply(short16k);
+            LivePcmFrameFadeIn.Apply(samples);
         }
 
         if (volume < 0.999f)
         {
-            for (var i = 0; i < short16k.Length; i++)
+            for (var i = 0; i < samples.Length; i++)
             {
-                short16k[i] = (short)(short16k[i] * volume);
+                samples[i] = (short)(samples[i] * volume);
             }
         }
 
-        _sipCaller.PushLivePcm8kMono(short16k);
+        _sipCaller.PushLivePcm8kMono(samples);
         return true;
     }
 
