@@ -358,7 +358,7 @@ public sealed class TerminalBatchOperations
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                return (terminal, (DeviceCommandResult?)DeviceCommandResult.Fail(ex.Message));
+                return (terminal, DeviceCommandResult.Fail(ex.Message));
             }
             finally
             {
