@@ -150,11 +150,11 @@ public static class BroadcastTaskTargetTerminals
         bool requireIp)
     {
         var list = new List<Terminal>();
-        var fmSeen = new HashSet<string>(StringComparer.Ordinal);
+        var seen = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var terminalId in terminalIds)
         {
-            if (string.IsNullOrWhiteSpace(terminalId) || !fmSeen.Add(terminalId))
+            if (string.IsNullOrWhiteSpace(terminalId) || !seen.Add(terminalId))
                 continue;
 
             var terminal = terminals.GetAll().FirstOrDefault(t => t.Id == terminalId);

@@ -129,10 +129,10 @@ public sealed class SipStartupReconciler
         _sipCoordinator.SyncTerminalRegistrationStates();
         _saveConfig?.Invoke();
 
-        var ok = _sipCoordinator.Registrar.RegisteredCount;
+        var active = _sipCoordinator.Registrar.RegisteredCount;
         var msg = stillMissing.Count == 0
-            ? $"Reconcile done: natural REGISTER ok, active={ok}"
-            : $"Reconcile done: still waiting for REGISTER [{string.Join(",", stillMissing.Select(t => t.SipExtension))}], active={ok}";
+            ? $"Reconcile done: natural REGISTER ok, active={active}"
+            : $"Reconcile done: still waiting for REGISTER [{string.Join(",", stillMissing.Select(t => t.SipExtension))}], active={active}";
         Log(msg);
     }
 
