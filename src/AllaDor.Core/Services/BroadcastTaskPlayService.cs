@@ -987,10 +987,8 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
         // 每次推送读取当前任务音量，避免补推陈旧值。
         var volume = _tasks.GetById(snapshot.TaskId)?.Volume ?? snapshot.Volume;
 
-        var terminalIds = snapshot.TerminalIds;
-
         var targets = BroadcastTaskTargetTerminals.ResolveForVolumePush(
-            _terminals, terminalIds, _getRegistrations());
+            _terminals, snapshot.TerminalIds, _getRegistrations());
 
         if (targets.Count == 0)
         {

@@ -40,7 +40,6 @@ public sealed class TerminalNewDeviceProvisioner
         }
 
         var terminalId = terminal.Id;
-        var snapshot = terminal;
         _ = Task.Run(async () =>
         {
             try
@@ -49,8 +48,8 @@ public sealed class TerminalNewDeviceProvisioner
                     ? new Dictionary<string, int> { [terminalId] = previousLineIndexOnEdit.Value }
                     : null;
                 await PushSipOnlyAsync(
-                    new[] { snapshot },
-                    snapshot.ToDeviceCredentials(),
+                    new[] { terminal },
+                    terminal.ToDeviceCredentials(),
                     previousIndexes,
                     CancellationToken.None).ConfigureAwait(false);
             }
@@ -151,8 +150,7 @@ public sealed class TerminalNewDeviceProvisioner
             _batchOps.EnsureSipAccountsAndApply(pushTargets);
         }
 
-        var needsPush = pushTargets;
-        if (needsPush.Count == 0)
+        if (pushTargets.Count == 0)
         {
             if (terminals.Count > 0)
             {
@@ -164,7 +162,7 @@ public sealed class TerminalNewDeviceProvisioner
             return;
         }
 
-        await PushSipOnlyAsync(needsPush, credentials, null, cancellationToken).ConfigureAwait(false);
+        await PushSipOnlyAsync(pushTargets, credentials, null, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task PushSipOnlyAsync(
