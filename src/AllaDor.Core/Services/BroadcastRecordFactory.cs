@@ -63,7 +63,7 @@ public static class BroadcastRecordFactory
             SourceId = plan.SourceId,
             SourceName = sourceName,
             TerminalCount = plan.TerminalIds.Count,
-            Priority = 50,
+            Priority = BroadcastPriorityPolicy.Default,
             Result = result,
             Message = message
         };

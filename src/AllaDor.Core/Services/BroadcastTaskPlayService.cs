@@ -588,7 +588,7 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
             SourceId = source.Id,
             SourceName = source.Name,
             TerminalCount = terminalCount,
-            Priority = 50,
+            Priority = BroadcastPriorityPolicy.Default,
             Result = BroadcastRecordFactory.ResultOf(result),
             Message = result.Started ? null : result.Message,
         };
@@ -725,7 +725,7 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
     {
         if (string.Equals(task?.Category, "emergency", StringComparison.OrdinalIgnoreCase))
         {
-            return 100;
+            return BroadcastPriorityPolicy.EmergencyTask;
         }
 
         return priorityOverride ?? task?.Priority

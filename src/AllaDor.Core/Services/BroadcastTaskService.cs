@@ -98,9 +98,9 @@ public sealed class BroadcastTaskService
             : task.Mode.Trim().ToLowerInvariant();
 
         task.Status = string.IsNullOrWhiteSpace(task.Status) ? "idle" : task.Status.Trim().ToLowerInvariant();
-        task.Priority = Math.Clamp(task.Priority, 0, 100);
+        task.Priority = Math.Clamp(task.Priority, 0, BroadcastPriorityPolicy.EmergencyTask);
         if (task.Category == "emergency")
-            task.Priority = 100;
+            task.Priority = BroadcastPriorityPolicy.EmergencyTask;
 
         task.Volume = NormalizeTaskVolume(task.Volume);
         task.Progress = Math.Clamp(task.Progress, 0, 100);
@@ -192,11 +192,11 @@ public sealed class BroadcastTaskService
 
     private static int NormalizeTaskVolume(int volume)
     {
-        if (volume > 9)
+        if (volume > BroadcastPlaybackGain.MaxLevel)
             volume = 1 + (int)Math.Round(
                 Math.Clamp(volume, 0, 100) / 100.0 * 8,
                 MidpointRounding.AwayFromZero);
 
-        return Math.Clamp(volume, 1, 9);
+        return Math.Clamp(volume, BroadcastPlaybackGain.MinLevel, BroadcastPlaybackGain.MaxLevel);
     }
 }

@@ -32,7 +32,7 @@ internal sealed class ConsoleManualPlaybackEngine
                 source,
                 terminalIds,
                 multi ? $"手动播放：音乐库（{queue.Count} 首）" : "手动播放：" + source.Name,
-                50,
+                BroadcastPriorityPolicy.Default,
                 "__manual__",
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);

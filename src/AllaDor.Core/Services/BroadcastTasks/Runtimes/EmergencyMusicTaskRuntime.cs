@@ -48,7 +48,7 @@ internal sealed class EmergencyMusicTaskRuntime
         var multi = queue.Count > 1;
         var loop = task.LoopFilePlayback && !multi;
         var label = task.Name;
-        const int effectivePriority = 100;
+        const int effectivePriority = BroadcastPriorityPolicy.EmergencyTask;
 
         _host.PrepareHotspotNotifyVolume(task);
         _host.PrepareHotspotNotifyPriority(task.Id, effectivePriority);
