@@ -66,7 +66,7 @@ public static class TerminalSipConfigFingerprint
         if (!terminal.TryBuildSipRegistration(server, out var reg, out _))
             return string.Empty;
 
-        // v3 版本标记，变更时强制重算指纹
+        // 版本标记，变更时强制重算指纹
         var payload = string.Join(
             '\u001f',
             "v3",
