@@ -1,6 +1,6 @@
 namespace AllaDor.Core.Services.BroadcastTasks;
 
-/// <summary>任务生命周期收尾（定时器、録音記錄、運行態）。由 <see cref="BroadcastTaskService"/> 編排調用。</summary>
+/// <summary>任务生命周期收尾（定时器、播音记录、运行态）。由 <see cref="BroadcastTaskPlayService"/> 编排调用。</summary>
 internal sealed class BroadcastTaskLifecycle
 {
     private readonly BroadcastTaskAutoStopService _autoStop;
