@@ -588,7 +588,7 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
             SourceId = source.Id,
             SourceName = source.Name,
             TerminalCount = terminalCount,
-            Priority = 50,
+            Priority = BroadcastPriorityPolicy.Default,
             Result = BroadcastRecordFactory.ResultOf(result),
             Message = result.Started ? null : result.Message,
         };
@@ -725,7 +725,7 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
     {
         if (string.Equals(task?.Category, "emergency", StringComparison.OrdinalIgnoreCase))
         {
-            return 100;
+            return BroadcastPriorityPolicy.EmergencyTask;
         }
 
         return priorityOverride ?? task?.Priority
@@ -987,10 +987,8 @@ internal sealed class BroadcastTaskPlayService : IBroadcastTaskPlayHost
         // 每次推送读取当前任务音量，避免补推陈旧值。
         var volume = _tasks.GetById(snapshot.TaskId)?.Volume ?? snapshot.Volume;
 
-        var terminalIds = snapshot.TerminalIds;
-
         var targets = BroadcastTaskTargetTerminals.ResolveForVolumePush(
-            _terminals, terminalIds, _getRegistrations());
+            _terminals, snapshot.TerminalIds, _getRegistrations());
 
         if (targets.Count == 0)
         {
