@@ -23,7 +23,7 @@ public sealed class BroadcastPlaybackServiceTests
         using var playback = new BroadcastPlaybackService(new FakeSipBroadcastCaller(), () => [terminal], () => [],
             () => [new Zone { Id = "z1", TerminalIds = [terminal.Id], MulticastChannelId = "c1" }], () => [channel]);
         string[] t = [terminal.Id];
-        void Flowing() => Assert.True(receiver.ReceiveAsync().Wait(TimeSpan.FromSeconds(2)), "no RTP");
+        void Flowing() => Assert.True(receiver.Client.Poll(TimeSpan.FromSeconds(2), SelectMode.SelectRead), "no RTP");
         void Silent()
         {
             IPEndPoint? from = null;

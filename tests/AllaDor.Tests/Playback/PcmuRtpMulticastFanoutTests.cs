@@ -28,9 +28,9 @@ public sealed class PcmuRtpMulticastFanoutTests : IDisposable
 
     private byte[] Receive()
     {
-        var task = _receiver.ReceiveAsync();
-        Assert.True(task.Wait(TimeSpan.FromSeconds(2)), "no RTP packet");
-        return task.Result.Buffer;
+        Assert.True(_receiver.Client.Poll(TimeSpan.FromSeconds(2), SelectMode.SelectRead), "no RTP packet");
+        IPEndPoint? from = null;
+        return _receiver.Receive(ref from);
     }
 
     [Fact]
@@ -44,7 +44,7 @@ public sealed class PcmuRtpMulticastFanoutTests : IDisposable
         fanout.Start(WritePcm("a.pcm", 1000, -2000, 3000), loop: true);
 
         var packets = Enumerable.Range(0, 7).Select(_ => Receive()).ToArray();
-        Assert.True(other.ReceiveAsync().Wait(TimeSpan.FromSeconds(2)));
+        Assert.True(other.Client.Poll(TimeSpan.FromSeconds(2), SelectMode.SelectRead));
 
         for (var i = 0; i < packets.Length; i++)
         {
